@@ -1,0 +1,9 @@
+using AlleRen.Pages.Shared;
+
+namespace AlleRen.Pages
+{
+    public class NewPassword : ConverterBasePageModel
+    {
+
+    }
+}
