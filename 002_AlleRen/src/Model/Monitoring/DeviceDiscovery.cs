@@ -7,7 +7,7 @@ using AlleRen.Model.Monitoring.OpcUa;
 using AlleRen.Model.Monitoring.Values;
 using AlleRen.Model.WebService;
 using AlleRen.Tools;
-using ZaldaRo.Driver.HygroLog;
+using RoDevicePortable.Driver.HygroLog;
 using JaldaTro;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;

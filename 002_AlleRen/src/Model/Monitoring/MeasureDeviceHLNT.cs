@@ -12,7 +12,7 @@ using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.HygroLog;
 using RoDevicePortable.Driver.HygroLog.HygroFlex;
 using RoDevicePortable.Driver.HygroLog.HygroLogNT;
-using RoDevicePortable.PortDriver.AsciiProtocoll;
+using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using wDevicePortable.Driver.AdjustInfo;
 using wDevicePortable.Driver.Enums;
 using wDevicePortable.PlattformImplementations.OSImpl;

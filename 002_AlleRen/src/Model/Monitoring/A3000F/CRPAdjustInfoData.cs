@@ -37,7 +37,7 @@ namespace AlleRen.Model.Monitoring.A3000F
 
       // Only the FDA read decides success. The internal-data read result does not affect the
       // answer.
-      if (code == AsciiProtocoll.Code.Ok)
+      if (code == AsciiProtocoll.Code.NoError)
       {
         // Die Antwort zum Lesen von Abgleichs-Informationen besteht aus der obligatorischen Strukturgröße (erstes Byte) und aufsteigend sortierten Abschnitten von Gerätedaten für
         // den Abgleich.

@@ -1,6 +1,6 @@
 using AlleRen.Attributes;
 using RoDevicePortable.Driver.A3000.HP23;
-using RoDevicePortable.PortDriver.AsciiProtocoll;
+using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using AlleRen.Model.Database;
 using System;
 using System.Collections.Generic;
@@ -213,23 +213,23 @@ namespace AlleRen.Model.Monitoring.A3000F
             var logsettings = new HP23LogSettings();
             var stat = new HP23Status();
 
-            var retstat = Code.Ok;
+            var retstat = Code.NoError;
             // Each read gets one retry before giving up.
             retstat = dev.Driver.Read(logsettings, 1000, 1000);
-            if (retstat != Code.Ok)
+            if (retstat != Code.NoError)
                 retstat = dev.Driver.Read(logsettings, 1000, 1000);
 
-            var retstat1 = Code.Ok;
+            var retstat1 = Code.NoError;
             retstat1 = dev.Driver.Read(stat, 1000, 1000);
-            if (retstat1 != Code.Ok)
+            if (retstat1 != Code.NoError)
                 retstat1 = dev.Driver.Read(stat, 1000, 1000);
 
-            if (retstat == Code.Ok && retstat1 == Code.Ok)
+            if (retstat == Code.NoError && retstat1 == Code.NoError)
             {
                 // The log file read receives the status and settings just read, which is why both
                 // must succeed first.
                 var hp23logfile = new HP23LogFile() { Status = stat, LogSettings = logsettings };
-                if (dev.Driver.Read(hp23logfile, 1000, 1000) == Code.Ok)
+                if (dev.Driver.Read(hp23logfile, 1000, 1000) == Code.NoError)
                 {
                     foreach (var entry in hp23logfile.Entries)
                     {

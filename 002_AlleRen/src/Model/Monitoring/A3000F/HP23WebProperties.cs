@@ -4,7 +4,7 @@ using System.IO;
 using wDevicePortable.Driver.Enums;
 using wDevicePortable.Interfaces;
 using AlleRen.Attributes;
-using RoDevicePortable.PortDriver.AsciiProtocoll;
+using static RoDevicePortable.PortDriver.AsciiProtocoll;
 
 namespace AlleRen.Model.Monitoring.A3000F
 {

@@ -1,6 +1,6 @@
 using AlleRen.Tools;
-using ZaldaRo.Driver.A3000;
-using ZaldaRo.Driver.A3000.HygroClip;
+using RoDevicePortable.Driver.A3000;
+using RoDevicePortable.Driver.A3000.HygroClip;
 using System.Reflection;
 
 namespace AlleRen.Model.Monitoring.A3000F

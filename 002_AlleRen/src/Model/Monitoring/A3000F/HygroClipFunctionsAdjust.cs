@@ -1,6 +1,6 @@
 using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.A3000.HygroClip;
-using RoDevicePortable.PortDriver.AsciiProtocoll;
+using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using wDevicePortable.Driver.AdjustInfo;
 using wDevicePortable.Driver.Enums;
 
@@ -29,7 +29,7 @@ public static class HygroClipFunctionsAdjust
         var readSensorRes = ReadRetry(dev, sensorData);
         var readFDARes    = ReadRetry(dev, adjData);
 
-        if (readSensorRes == Code.eOK && readFDARes == Code.eOK)
+        if (readSensorRes == Code.NoError && readFDARes == Code.NoError)
         {
             var adjInfo = new AdjustInfoDataHC2Humi();
             adjInfo.Status      = AdjustStatus.OK;
@@ -75,7 +75,7 @@ public static class HygroClipFunctionsAdjust
         var readSensorRes = ReadRetry(dev, sensorData);
         var readFDARes    = ReadRetry(dev, adjData);
 
-        if (readSensorRes == Code.eOK && readFDARes == Code.eOK)
+        if (readSensorRes == Code.NoError && readFDARes == Code.NoError)
         {
             // A count of 255 is treated as no acquired points.
             if (sensorData.AquireCount == 255) sensorData.AquireCount = 0;
@@ -133,7 +133,7 @@ public static class HygroClipFunctionsAdjust
             RefValue = refValue
         };
         var result = WriteRetry(dev, cmd);
-        if (result == Code.eOK)
+        if (result == Code.NoError)
         {
             if (returnAdjustInfos)
             {
@@ -159,7 +159,7 @@ public static class HygroClipFunctionsAdjust
         var tempMeas   = WakeUpAndMeasureHC2(dev);
         var readRes    = ReadRetry(dev, acquireCmd);
 
-        if (readRes == Code.eOK && tempMeas != null)
+        if (readRes == Code.NoError && tempMeas != null)
         {
             if (acquireCmd.AquireCount == 255) acquireCmd.AquireCount = 0;
             // At most two temperature points can be held. With two already stored, the call
@@ -180,7 +180,7 @@ public static class HygroClipFunctionsAdjust
                 acquireCmd.AquireCount++;
 
                 var writeRes = WriteRetry(dev, acquireCmd);
-                if (writeRes == Code.eOK)
+                if (writeRes == Code.NoError)
                 {
                     if (returnAdjustInfos)
                     {
@@ -206,7 +206,7 @@ public static class HygroClipFunctionsAdjust
 
         var sensorData = new HygroClipSensorData_AcquiredOnly();
         var readRes    = ReadRetry(dev, sensorData);
-        if (readRes == Code.eOK)
+        if (readRes == Code.NoError)
         {
             if (ptIdx != byte.MaxValue)
             {
@@ -235,7 +235,7 @@ public static class HygroClipFunctionsAdjust
             }
 
             var writeRes = WriteRetry(dev, sensorData);
-            if (writeRes == Code.eOK)
+            if (writeRes == Code.NoError)
             {
                 if (returnAdjustInfos)
                 {
@@ -260,7 +260,7 @@ public static class HygroClipFunctionsAdjust
 
         var sensorData = new HygroClipTempAcquire();
         var readRes    = ReadRetry(dev, sensorData);
-        if (readRes == Code.eOK)
+        if (readRes == Code.NoError)
         {
             if (sensorData.AquireCount == 255) sensorData.AquireCount = 0;
             if (ptIdx == 1)
@@ -279,7 +279,7 @@ public static class HygroClipFunctionsAdjust
             }
 
             var writeRes = WriteRetry(dev, sensorData);
-            if (writeRes == Code.eOK)
+            if (writeRes == Code.NoError)
             {
                 if (returnAdjustInfos)
                 {
@@ -299,20 +299,20 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var sensorData = new HygroClipSensorData_AcquiredOnly();
-        if (ReadRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
         // The count is saved before the adjustment so it can be restored after SaveAcquiredValues
         // when points are to be kept.
         var acquiredCount = sensorData.AquireCount; //to be able to restore AquireCount at the end (if deleteAcquiredPoints == false)
 
         var fdaData = new HygroClipFDA_UserOnly_Humi();
-        if (ReadRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
         // The user adjustment record is written before the save command, so it describes the
         // points the device is about to apply.
         fdaData.HumiAdjustCount  = sensorData.AquireCount;
         fdaData.HumiAdjustDate   = adjustDate;
         fdaData.HumiAdjustPoints = sensorData.NominalValues.Take(sensorData.AquireCount).Select(s => s / 100.0f).ToArray();
         fdaData.HumiAdjustID     = (int)Settings.Instance.DeviceSerial;
-        if (WriteRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
 
         var cmd = new DeviceAdjust
         {
@@ -321,15 +321,15 @@ public static class HygroClipFunctionsAdjust
             ProbeNumber = 0
         };
         // The save gets 9000 ms extra, so its second timeout is 10000 ms instead of 1000.
-        if (WriteRetry(dev, cmd, addTimeout: 9000) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, cmd, addTimeout: 9000) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
 
         if (!deleteAcquiredPoints)
         {
             // The block is read again so that only the count is put back over whatever the device
             // now holds.
-            if (ReadRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
             sensorData.AquireCount = acquiredCount;
-            if (WriteRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
         }
 
         if (returnAdjustInfos)
@@ -346,20 +346,20 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var tmpAcqData = new HygroClipTempAcquire();
-        if (ReadRetry(dev, tmpAcqData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, tmpAcqData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
 
         var sensorData = new HygroClipSensorData_TempOnly();
-        if (ReadRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
 
         var fdaData = new HygroClipFDA_UserOnly_Temp();
-        if (ReadRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
         fdaData.TempAdjustCount  = tmpAcqData.AquireCount;
         fdaData.TempAdjustDate   = adjustDate;
         // Any count other than 1 stores both reference values, including a count of 0.
         fdaData.TempAdjustPoints = (tmpAcqData.AquireCount == 1) ? new[] { tmpAcqData.RefValue1 } : new[] { tmpAcqData.RefValue1, tmpAcqData.RefValue2 };
         fdaData.TempAdjustID     = (int)Settings.Instance.DeviceSerial;
 
-        if (WriteRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
 
         // One point: only the offset changes, so the measured count at NominalValue1 maps to
         // RefValue1 with the existing coefficients.
@@ -371,7 +371,7 @@ public static class HygroClipFunctionsAdjust
             var y = CalcPT100Offset(tmpAcqData.RefValue1, x, sensorData);
 
             sensorData.TempOffset = y;
-            if (WriteRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
         }
         else if (tmpAcqData.AquireCount == 2)
         {
@@ -415,7 +415,7 @@ public static class HygroClipFunctionsAdjust
                 sensorData.PT100Koefficients = pt100Coeffs;
             }
 
-            if (WriteRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
         }
 
         // Clearing the count here keeps the points when deleteAcquiredPoints is false. Nothing is
@@ -423,7 +423,7 @@ public static class HygroClipFunctionsAdjust
         if (deleteAcquiredPoints)
         {
             tmpAcqData.AquireCount = 0;
-            if (WriteRetry(dev, tmpAcqData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, tmpAcqData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
         }
 
         if (returnAdjustInfos)
@@ -468,14 +468,14 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var fdaData = new HygroClipFDA_UserOnly_Humi();
-        if (ReadRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
         fdaData.HumiAdjustCount  = 0;
         fdaData.HumiAdjustDate   = deleteDate;
         // Zeroed to the same length so the record layout does not change.
         fdaData.HumiAdjustPoints = new float[fdaData.HumiAdjustPoints.Length];
         fdaData.HumiAdjustID     = (int)Settings.Instance.DeviceSerial;
 
-        if (WriteRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
 
         var cmd = new DeviceAdjust
         {
@@ -483,7 +483,7 @@ public static class HygroClipFunctionsAdjust
             Parameter   = DeviceAdjust.eAdjParameter.Humi,
             ProbeNumber = 0
         };
-        if (WriteRetry(dev, cmd) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, cmd) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
 
         if (returnAdjustInfos)
         {
@@ -499,20 +499,20 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var fdaData = new HygroClipFDA_UserOnly_Temp();
-        if (ReadRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
         fdaData.TempAdjustCount  = 0;
         fdaData.TempAdjustDate   = deleteDate;
         fdaData.TempAdjustPoints = new float[fdaData.TempAdjustPoints.Length];
         fdaData.TempAdjustID     = (int)Settings.Instance.DeviceSerial;
-        if (WriteRetry(dev, fdaData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
 
         // The temperature correction lives in the sensor data, so default coefficients and a zero
         // offset are written back as well.
         var sensorData = new HygroClipSensorData_TempOnly();
-        if (ReadRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
         sensorData.PT100Koefficients = HygroClipSensorData.GetDefaultPT100Coefficients();
         sensorData.TempOffset        = 0;
-        if (WriteRetry(dev, sensorData) != Code.eOK) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
 
         if (returnAdjustInfos)
         {
@@ -534,7 +534,7 @@ public static class HygroClipFunctionsAdjust
         do
         {
             var res = dev.Read(measData, 1000, 1000);
-            if (res == Code.eOK)
+            if (res == Code.NoError)
             {
                 if (!measData.Probe[0].Humi.nDef() || !measData.Probe[0].Temp.nDef())
                 {
@@ -578,11 +578,11 @@ public static class HygroClipFunctionsAdjust
     /// </summary>
     private static Code ReadRetry(DeviceBase dev, IReadObject ro, byte retry = 3, int addTimeout = 0)
     {
-        var ret = Code.eOK;
+        var ret = Code.NoError;
         for (var r = 0; r < retry; r++)
         {
             ret = dev.Read(ro, 1000, 1000 + addTimeout);
-            if (ret == Code.eOK) break;
+            if (ret == Code.NoError) break;
             Thread.Sleep(100);
         }
 
@@ -594,11 +594,11 @@ public static class HygroClipFunctionsAdjust
     /// </summary>
     private static Code WriteRetry(DeviceBase dev, IWriteObject wo, byte retry = 3, int addTimeout = 0)
     {
-        var ret = Code.eOK;
+        var ret = Code.NoError;
         for (var r = 0; r < retry; r++)
         {
             ret = dev.Write(wo, 800, 1000 + addTimeout);
-            if (ret == Code.eOK) break;
+            if (ret == Code.NoError) break;
             Thread.Sleep(100);
         }
 

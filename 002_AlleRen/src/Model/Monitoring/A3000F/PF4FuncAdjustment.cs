@@ -1,4 +1,4 @@
-using RoDevicePortable.PortDriver.AsciiProtocoll;
+using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,7 +34,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             var ret = dev.Read(adj, 1000, 1000);
             PF4InternalData ica = new PF4InternalData();
             dev.Read(ica, 1000, 1000);
-            if (ret == Code.OK)
+            if (ret == Code.NoError)
             {
                 AdjustInfoDataPF4DiffP ai = new AdjustInfoDataPF4DiffP
                 {

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.A3000.PF5;
-using RoDevicePortable.PortDriver.AsciiProtocoll;
+using static RoDevicePortable.PortDriver.AsciiProtocoll;
 
 namespace AlleRen.Model.Monitoring.A3000F
 {

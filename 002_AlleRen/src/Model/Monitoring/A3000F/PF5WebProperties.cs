@@ -12,7 +12,7 @@ namespace AlleRen.Model.Monitoring.A3000F
 
     using RoDevicePortable.Driver.A3000;
     using RoDevicePortable.Driver.A3000.PF5;
-    using RoDevicePortable.PortDriver.AsciiProtocoll;
+    using static RoDevicePortable.PortDriver.AsciiProtocoll;
 
     /// <summary>
     /// Property container for PF5 Transmitters, for use in the web configurator.

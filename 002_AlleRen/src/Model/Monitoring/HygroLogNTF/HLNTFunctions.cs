@@ -2,7 +2,7 @@ using AlleRen.Model.Database;
 using AlleRen.Tools;
 using RoDevicePortable;
 using RoDevicePortable.Driver.HygroLog.HygroLogNT;
-using RoDevicePortable.PortDriver.AsciiProtocoll;
+using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using RoMiscPortable.Conversion;
 using System;
 using System.Collections.Generic;
@@ -88,7 +88,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
             else if (r == 1 && value == 1) code = 24;
             else if (r == 1 && value == 0) code = 26;
             // With code 0 the short-circuit skips the device write and returns false.
-            return (code > 0 && dev.Driver.WriteTest(code,800,1000) == Code.Ok);
+            return (code > 0 && dev.Driver.WriteTest(code,800,1000) == Code.NoError);
         }
 
 #endregion
@@ -177,7 +177,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
                 // full 8 hours.
                 lastCleanupTime = DateTime.UtcNow;
                 List<HLNTDirectoryEntry> dirEntrys = new List<HLNTDirectoryEntry>();
-                if (dev.Driver.ReadDirectory(dirEntrys,800,2000) == Code.Ok)
+                if (dev.Driver.ReadDirectory(dirEntrys,800,2000) == Code.NoError)
                 {
                     List<HLNTDirectoryEntry> deleteList = new List<HLNTDirectoryEntry>();
                     foreach (HLNTDirectoryEntry e in dirEntrys)
@@ -292,7 +292,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
             List<Value> retval = new List<Value>();
             // 1. Get directory of all available measurement files on device
             List<HLNTDirectoryEntry> dirEntrys = new List<HLNTDirectoryEntry>();
-            if (dev.Driver.ReadDirectory(dirEntrys, 800, 2000) == Code.Ok)
+            if (dev.Driver.ReadDirectory(dirEntrys, 800, 2000) == Code.NoError)
             {
                 // 2. Filter for files created on the day of the requested start time
                 List<HLNTDirectoryEntry> MeasurmentFiles = new List<HLNTDirectoryEntry>();
@@ -336,7 +336,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
 
                         // Any failed download returns null for the whole call and discards values
                         // already collected. Callers must tell null apart from an empty list.
-                        if (dev.Driver.ReadFile(logFile, 800, 1000) == Code.Ok)
+                        if (dev.Driver.ReadFile(logFile, 800, 1000) == Code.NoError)
                         {
                             // 5. Convert HLNTLogFile to HLNTLogFileContent containg Data
                             HLNTLogFile.HLNTLogFileContent? logFileContent = logFile.ConvertFromBinary();
