@@ -22,7 +22,7 @@ namespace wExtDriverPortable.Generator
         /// appended.
         /// </summary>
         public MKT240(Type portType, string portAddress)
-            : base(portType, portAddress, "9600,n,8,1")
+            : base(portType, portAddress, "9600,n,8,1", 1)
         {
             if (portType.Name.Contains("TCP") && portAddress.IndexOf(":") == -1)
             {
