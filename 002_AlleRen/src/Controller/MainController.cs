@@ -228,9 +228,9 @@ public class MainController : BaseController
         var res = new List<MonitoringController.IdName>()
         {
             new() {Id = (ushort)MeasurePointType.Unknown, Name = "ADC/Unknown"},
-            new() {Id = (ushort)MeasurePointType.RH, Name = "Humidity"},
-            new() {Id = (ushort)MeasurePointType.Temp, Name = "Temperature"},
-            new() {Id = (ushort)MeasurePointType.Aw, Name = "Water Activity"},
+            new() {Id = (ushort)MeasurePointType.Humidity, Name = "Humidity"},
+            new() {Id = (ushort)MeasurePointType.Temperature, Name = "Temperature"},
+            new() {Id = (ushort)MeasurePointType.WaterActivity, Name = "Water Activity"},
         };
 
         var mpt = Enum.GetValues<MeasurePointType>();

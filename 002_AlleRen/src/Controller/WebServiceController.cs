@@ -1072,7 +1072,7 @@ namespace AlleRen.Controller
 
             switch (mode)
             {
-                case RfAdjustCommand.GetDeviceAdjustment:
+                case RfAdjustCommand.ReadAdjustInfo:
                     {
                         MeasurePointType parameter = 0;
                         byte probe = 0;
@@ -1087,7 +1087,7 @@ namespace AlleRen.Controller
                         ResponseAdjustCommand(cmd, res);
                     }
                     break;
-                case RfAdjustCommand.AcquireDeviceAdjust:
+                case RfAdjustCommand.Acquire:
                     using (var ms = new MemoryStream(cmd.CommandData))
                     {
                         ms.Position = 3;
@@ -1103,7 +1103,7 @@ namespace AlleRen.Controller
                         ResponseAdjustCommand(cmd, res);
                     }
                     break;
-                case RfAdjustCommand.DeleteAcqAdjust:
+                case RfAdjustCommand.DeleteAcquired:
                     {
                         MeasurePointType parameter = 0;
                         byte probe = 0;
@@ -1124,7 +1124,7 @@ namespace AlleRen.Controller
                         ResponseAdjustCommand(cmd, res);
                     }
                     break;
-                case RfAdjustCommand.AdjustDevice:
+                case RfAdjustCommand.Adjust:
                     {
                         MeasurePointType parameter = 0;
                         byte probe = 0;
@@ -1146,7 +1146,7 @@ namespace AlleRen.Controller
                         ResponseAdjustCommand(cmd, res);
                     }
                     break;
-                case RfAdjustCommand.AcquirePhysicalAdjust:
+                case RfAdjustCommand.AcquireAdjust:
                     {
                         MeasurePointType parameter = 0;
                         byte probe = 0;
@@ -1170,7 +1170,7 @@ namespace AlleRen.Controller
                         ResponseAdjustCommand(cmd, res);
                     }
                     break;
-                case RfAdjustCommand.DeletePhysicalAdjust:
+                case RfAdjustCommand.DeleteUserAdjust:
                     {
                         MeasurePointType parameter = 0;
                         byte probe = 0;

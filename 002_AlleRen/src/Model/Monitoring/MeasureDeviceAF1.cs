@@ -67,7 +67,7 @@ public class MeasureDeviceAF1 : BaseDevice
 
                 // Add temp probe
                 var tempProbe = new MeasureProbe();
-                tempProbe.Values.Add(new MeasureValue { Type = MeasurePointType.Temp });
+                tempProbe.Values.Add(new MeasureValue { Type = MeasurePointType.Temperature });
                 Probes.Add(tempProbe);
             }
 
@@ -115,12 +115,12 @@ public class MeasureDeviceAF1 : BaseDevice
 
     public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjustValue, AdjustStatus.NotSupported);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult DeleteAcquired(byte prbIdx, MeasurePointType mpType, byte ptIdx, bool returnInfos)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredAdjust, AdjustStatus.NotSupported);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult Adjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate)
@@ -131,7 +131,7 @@ public class MeasureDeviceAF1 : BaseDevice
     public override AdjustCommandResult AcquireAdjust(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate)
     {
         return AdjustCommandResult.Error(
-            RfAdjustCommand.AcquireAdjustValue,
+            RfAdjustCommand.Acquire,
             AdjustStatus.NotSupported);
     }
 

@@ -57,7 +57,7 @@ public class MeasureDeviceBF2 : BaseDevice
                 Probes.Add(pressProbe);
 
                 var tempProbe = new MeasureProbe();
-                tempProbe.Values.Add(new MeasureValue { Type = MeasurePointType.Temp });
+                tempProbe.Values.Add(new MeasureValue { Type = MeasurePointType.Temperature });
                 Probes.Add(tempProbe);
             }
 
@@ -120,12 +120,12 @@ public class MeasureDeviceBF2 : BaseDevice
     public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue,
         bool returnAdjustInfos)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjustValue, AdjustStatus.NotSupported);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult DeleteAcquired(byte prbIdx, MeasurePointType mpType, byte ptIdx, bool returnInfos)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredAdjust, AdjustStatus.NotSupported);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult Adjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos,
@@ -138,7 +138,7 @@ public class MeasureDeviceBF2 : BaseDevice
         bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate)
     {
         return AdjustCommandResult.Error(
-            RfAdjustCommand.AcquireAdjustValue,
+            RfAdjustCommand.Acquire,
             AdjustStatus.NotSupported);
     }
 

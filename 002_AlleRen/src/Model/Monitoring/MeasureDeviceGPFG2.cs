@@ -140,12 +140,12 @@ namespace AlleRen.Model.Monitoring
                     // and value.
                     if (devChannel.IsHumi())
                     {
-                        pChannel.Type = MeasurePointType.Relhum;
+                        pChannel.Type = MeasurePointType.Humidity;
                         pChannel.Value = GetDevValueOrNaN(dev, m);
                     }
                     else if (devChannel.IsTemp())
                     {
-                        pChannel.Type = MeasurePointType.Temp;
+                        pChannel.Type = MeasurePointType.Temperature;
                         pChannel.Value = GetDevValueOrNaN(dev, m);
                     }
                     else if (devChannel.IsCO2())
@@ -184,13 +184,13 @@ namespace AlleRen.Model.Monitoring
         public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue,
             bool returnAdjustInfos)
         {
-            return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjustValue, AdjustStatus.NotSupported);
+            return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.NotSupported);
         }
 
         public override AdjustCommandResult DeleteAcquired(byte prbIdx, MeasurePointType mpType, byte ptIdx,
             bool returnInfos)
         {
-            return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredAdjust, AdjustStatus.NotSupported);
+            return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.NotSupported);
         }
 
         public override AdjustCommandResult Adjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos,
@@ -203,7 +203,7 @@ namespace AlleRen.Model.Monitoring
             bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate)
         {
             return AdjustCommandResult.Error(
-                RfAdjustCommand.AcquireAdjustValue,
+                RfAdjustCommand.Acquire,
                 AdjustStatus.NotSupported);
         }
 

@@ -177,11 +177,11 @@ public class MeasureDeviceHLNT : BaseDevice
         if (CanAdjust(probeIndex, type))
         {
             DeviceBase dev = CreateHCCDriver(probeIndex);
-            if (type == MeasurePointType.Humi)
+            if (type == MeasurePointType.Humidity)
             {
                 return HygroClipFunctionsAdjust.ReadAdjustInfoHumi(dev);
             }
-            if (type == MeasurePointType.Temp)
+            if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
                 if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
@@ -194,7 +194,7 @@ public class MeasureDeviceHLNT : BaseDevice
 
         // Unlike the other adjust operations, an unadjustable probe yields success with empty info
         // instead of InvalidProbeType.
-        return AdjustCommandResult.Success(RfAdjustCommand.ReferenceAdjust_Start, new AdjustInfoEmpty(type).SerializeReadParameter());
+        return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, new AdjustInfoEmpty(type).SerializeReadParameter());
     }
 
     public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos)
@@ -202,11 +202,11 @@ public class MeasureDeviceHLNT : BaseDevice
         if (CanAdjust(probeIndex, type))
         {
             DeviceBase dev = CreateHCCDriver(probeIndex);
-            if (type == MeasurePointType.Humi)
+            if (type == MeasurePointType.Humidity)
             {
                 return HygroClipFunctionsAdjust.AcquireHumi(dev, refValue, returnAdjustInfos);
             }
-            if (type == MeasurePointType.Temp)
+            if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
                 HygroLogMeasurement.ProbeType pType = meas.Probes[probeIndex].Type;
@@ -220,7 +220,7 @@ public class MeasureDeviceHLNT : BaseDevice
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Start, AdjustStatus.InvalidProbeType);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.InvalidProbeType);
     }
 
     public override AdjustCommandResult DeleteAcquired(byte probeIndex, MeasurePointType type, byte ptIdx, bool returnAdjustInfos)
@@ -228,11 +228,11 @@ public class MeasureDeviceHLNT : BaseDevice
         if (CanAdjust(probeIndex, type))
         {
             DeviceBase dev = CreateHCCDriver(probeIndex);
-            if (type == MeasurePointType.Humi)
+            if (type == MeasurePointType.Humidity)
             {
                 return HygroClipFunctionsAdjust.DeleteAcquiredHumi(dev, ptIdx, returnAdjustInfos);
             }
-            if (type == MeasurePointType.Temp)
+            if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
                 if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
@@ -244,7 +244,7 @@ public class MeasureDeviceHLNT : BaseDevice
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Start, AdjustStatus.InvalidProbeType);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.InvalidProbeType);
     }
 
     public override AdjustCommandResult Adjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos, bool deleteAcquiredPoints,
@@ -253,11 +253,11 @@ public class MeasureDeviceHLNT : BaseDevice
         if (CanAdjust(probeIndex, type))
         {
             DeviceBase dev = CreateHCCDriver(probeIndex);
-            if (type == MeasurePointType.Humi)
+            if (type == MeasurePointType.Humidity)
             {
                 return HygroClipFunctionsAdjust.AdjustHumi(dev, adjustDate, deleteAcquiredPoints, returnAdjustInfos);
             }
-            if (type == MeasurePointType.Temp)
+            if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
                 if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
@@ -269,7 +269,7 @@ public class MeasureDeviceHLNT : BaseDevice
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Start, AdjustStatus.InvalidProbeType);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.InvalidProbeType);
     }
 
     public override AdjustCommandResult AcquireAdjust(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos,
@@ -278,11 +278,11 @@ public class MeasureDeviceHLNT : BaseDevice
         if (CanAdjust(probeIndex, type))
         {
             DeviceBase dev = CreateHCCDriver(probeIndex);
-            if (type == MeasurePointType.Humi)
+            if (type == MeasurePointType.Humidity)
             {
                 return HygroClipFunctionsAdjust.AcquireAdjustHumi(dev, refValue, adjustDate, deleteAcquiredPoints, returnAdjustInfos);
             }
-            if (type == MeasurePointType.Temp)
+            if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
                 if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
@@ -294,7 +294,7 @@ public class MeasureDeviceHLNT : BaseDevice
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Start, AdjustStatus.InvalidProbeType);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.InvalidProbeType);
     }
 
     public override AdjustCommandResult DeleteUserAdjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos, DateTime deleteDate)
@@ -302,11 +302,11 @@ public class MeasureDeviceHLNT : BaseDevice
         if (CanAdjust(probeIndex, type))
         {
             DeviceBase dev = CreateHCCDriver(probeIndex);
-            if (type == MeasurePointType.Humi)
+            if (type == MeasurePointType.Humidity)
             {
                 return HygroClipFunctionsAdjust.DeleteHumiAdjust(dev, deleteDate, returnAdjustInfos);
             }
-            if (type == MeasurePointType.Temp)
+            if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
                 if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
@@ -318,7 +318,7 @@ public class MeasureDeviceHLNT : BaseDevice
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Start, AdjustStatus.InvalidProbeType);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.InvalidProbeType);
     }
 
     public AdjustCommandResult ReadAdjustInfoTempPT100(byte probeIndex)
@@ -349,7 +349,7 @@ public class MeasureDeviceHLNT : BaseDevice
             info.Acquired[0].Measured = _acqData[probeIndex].Measured;
         }
 
-        return AdjustCommandResult.Success(RfAdjustCommand.ReferenceAdjust_Start, info.SerializeReadParameter());
+        return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, info.SerializeReadParameter());
     }
 
     public AdjustCommandResult AcquireTempPT100(DeviceBase dev, byte probeIndex, float refValue, float measValue)
@@ -361,10 +361,10 @@ public class MeasureDeviceHLNT : BaseDevice
         AdjustCommandResult acqInfo = ReadAdjustInfoTempPT100(probeIndex);
         if (acqInfo is not null)
         {
-            return AdjustCommandResult.Success(RfAdjustCommand.ReferenceAdjust_Add, acqInfo.Data);
+            return AdjustCommandResult.Success(RfAdjustCommand.Acquire, acqInfo.Data);
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Add, AdjustStatus.Failed);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
     }
 
     public AdjustCommandResult AdjustTempPT100(DeviceBase dev, byte probeIndex)
@@ -383,10 +383,10 @@ public class MeasureDeviceHLNT : BaseDevice
         AdjustCommandResult info = ReadAdjustInfoTempPT100(probeIndex);
         if (info is not null)
         {
-            return AdjustCommandResult.Success(RfAdjustCommand.ReferenceAdjust_Adjust, info.Data);
+            return AdjustCommandResult.Success(RfAdjustCommand.Adjust, info.Data);
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Adjust, AdjustStatus.Failed);
+        return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
     }
 
     public AdjustCommandResult AcquireAdjustTempPT100(DeviceBase dev, byte probeIndex, float refValue)
@@ -400,10 +400,10 @@ public class MeasureDeviceHLNT : BaseDevice
         AdjustCommandResult info = ReadAdjustInfoTempPT100(probeIndex);
         if (info is not null)
         {
-            return AdjustCommandResult.Success(RfAdjustCommand.ReferenceAdjust_Adjust, info.Data);
+            return AdjustCommandResult.Success(RfAdjustCommand.Adjust, info.Data);
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Adjust, AdjustStatus.Failed);
+        return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
     }
 
     public AdjustCommandResult DeleteAcquiredTempPT100(DeviceBase dev, byte probeIndex)
@@ -416,10 +416,10 @@ public class MeasureDeviceHLNT : BaseDevice
         AdjustCommandResult info = ReadAdjustInfoTempPT100(probeIndex);
         if (info is not null)
         {
-            return AdjustCommandResult.Success(RfAdjustCommand.ReferenceAdjust_Delete, info.Data);
+            return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, info.Data);
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.ReferenceAdjust_Delete, AdjustStatus.Failed);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -499,7 +499,7 @@ public class MeasureDeviceHLNT : BaseDevice
     {
         bool devAdj = CanAdjustDevice();
         bool prbAdj = CanAdjustProbe(prbIdx);
-        bool mpTypeAdj = mpType == MeasurePointType.Humi || mpType == MeasurePointType.Temp;
+        bool mpTypeAdj = mpType == MeasurePointType.Humidity || mpType == MeasurePointType.Temperature;
 
         return devAdj && prbAdj && mpTypeAdj;
     }

@@ -92,34 +92,34 @@ namespace AlleRen.Model.Monitoring
 
     public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos)
     {
-      return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.AdjustNotSupported);
+      return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult AcquireAdjust(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate)
     {
-      return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.AdjustNotSupported);
+      return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult Adjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate)
     {
-      return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.AdjustNotSupported);
+      return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult DeleteAcquired(byte probeIndex, MeasurePointType type, byte ptIdx, bool returnAdjustInfos)
     {
-      return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.AdjustNotSupported);
+      return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult DeleteUserAdjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos, DateTime deleteDate)
     {
-      return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.AdjustNotSupported);
+      return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.NotSupported);
     }
 
     public override AdjustCommandResult ReadAdjustInfo(byte probeIndex, MeasurePointType type)
     {
       // Reading adjust info succeeds with an empty info block for the requested type, unlike the
       // other adjust commands.
-      return AdjustCommandResult.Success(RfAdjustCommand.GetInfo, new AdjustInfoEmpty(type).SerializeReadParameter());
+      return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, new AdjustInfoEmpty(type).SerializeReadParameter());
     }
 
     public override bool SwitchRelais(int probeIndex, int value)

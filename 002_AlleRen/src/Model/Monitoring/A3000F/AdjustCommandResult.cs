@@ -21,7 +21,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             return new AdjustCommandResult
             {
                 Command = command,
-                Status = AdjustStatus.ADJ_SUCCESS,
+                Status = AdjustStatus.Success,
                 Data = data
             };
         }

@@ -14,7 +14,7 @@ namespace AlleRen.Model.Monitoring.A3000F
     {
         public static readonly byte MAXACQ = 10;
 
-        public override MeasurePointType ValueType => MeasurePointType.HUMI;
+        public override MeasurePointType ValueType => MeasurePointType.Humidity;
 
         public override byte Index { get => 0; set { } }
         public override AdjustStatus Status { get; set; }

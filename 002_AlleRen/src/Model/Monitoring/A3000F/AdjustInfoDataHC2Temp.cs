@@ -14,7 +14,7 @@ namespace AlleRen.Model.Monitoring.A3000F
     {
         public static readonly byte MAXACQ = 2;
 
-        public override MeasurePointType ValueType => MeasurePointType.TEMP;
+        public override MeasurePointType ValueType => MeasurePointType.Temperature;
 
         public override byte Index { get => 0; set { } }
         public override AdjustStatus Status { get; set; }

@@ -14,7 +14,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         public static readonly byte MAXACQ = 30;
 
         #region AdjustInfoData
-        public override MeasurePointType ValueType { get => MeasurePointType.AdjustInfoDataPF5DiffP; }
+        public override MeasurePointType ValueType { get => MeasurePointType.DifferentialPressure; }
         public override byte Index { get => 0; set { } }
         public override AdjustStatus Status { get; set; }
 

@@ -72,7 +72,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, adjInfo.SerializeReadParameter());
       }
       else
-        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.Fail);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ namespace AlleRen.Model.Monitoring.A3000F
       // Once the list is full, further points are rejected. With MAXACQ 1, a second acquire fails
       // until the point is deleted or an adjustment clears the list.
       if (_acqData.Count >= AdjustInfoDataCRPDiffP.MAXACQ)
-        return AdjustCommandResult.Error(RfAdjustCommand.AddPoint, AdjustStatus.Fail);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
 
       // If the device reports no pressure-difference value, this is 0.
       float measuredPressure = GetMeasuredDiffPressure(dev);
@@ -101,19 +101,19 @@ namespace AlleRen.Model.Monitoring.A3000F
       {
         AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
         if (adjustInfoDataResult != null)
-          return AdjustCommandResult.Success(RfAdjustCommand.AddPoint, adjustInfoDataResult.Data);
+          return AdjustCommandResult.Success(RfAdjustCommand.Acquire, adjustInfoDataResult.Data);
         else
-          return AdjustCommandResult.Error(RfAdjustCommand.AddPoint, AdjustStatus.Fail);
+          return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
       }
 
-      return AdjustCommandResult.Success(RfAdjustCommand.AddPoint, Array.Empty<byte>());
+      return AdjustCommandResult.Success(RfAdjustCommand.Acquire, Array.Empty<byte>());
     }
 
     public static AdjustCommandResult DeleteAcquiredDiffP(MeasureDeviceA3000 dev, DeviceBase baseDev, byte ptIdx, bool returnAdjustInfos)
     {
       // ptIdx is a byte, so only indices at or beyond the list count can fail here.
       if (ptIdx >= _acqData.Count)
-        return AdjustCommandResult.Error(RfAdjustCommand.DeletePoint, AdjustStatus.Fail);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
 
       _acqData.RemoveAt(ptIdx);
 
@@ -121,12 +121,12 @@ namespace AlleRen.Model.Monitoring.A3000F
       {
         AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
         if (adjustInfoDataResult != null)
-          return AdjustCommandResult.Success(RfAdjustCommand.DeletePoint, adjustInfoDataResult.Data);
+          return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, adjustInfoDataResult.Data);
         else
-          return AdjustCommandResult.Error(RfAdjustCommand.DeletePoint, AdjustStatus.Fail);
+          return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
       }
 
-      return AdjustCommandResult.Success(RfAdjustCommand.DeletePoint, Array.Empty<byte>());
+      return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, Array.Empty<byte>());
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         if (adjustInfoDataResult != null)
           return AdjustCommandResult.Success(RfAdjustCommand.Adjust, adjustInfoDataResult.Data);
         else
-          return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Fail);
+          return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
       }
       return AdjustCommandResult.Success(RfAdjustCommand.Adjust, Array.Empty<byte>());
     }
@@ -219,12 +219,12 @@ namespace AlleRen.Model.Monitoring.A3000F
       {
         AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
         if (adjustInfoDataResult != null)
-          return AdjustCommandResult.Success(RfAdjustCommand.AdjustAdd, adjustInfoDataResult.Data);
+          return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, adjustInfoDataResult.Data);
         else
-          return AdjustCommandResult.Error(RfAdjustCommand.AdjustAdd, AdjustStatus.Fail);
+          return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.Error);
       }
 
-      return AdjustCommandResult.Success(RfAdjustCommand.AdjustAdd, Array.Empty<byte>());
+      return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, Array.Empty<byte>());
     }
 
     public static AdjustCommandResult DeleteDiffPAdjust(MeasureDeviceA3000 dev, DeviceBase baseDev, bool returnAdjustInfos)
@@ -242,16 +242,16 @@ namespace AlleRen.Model.Monitoring.A3000F
         {
           AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
           if (adjustInfoDataResult != null)
-            return AdjustCommandResult.Success(RfAdjustCommand.DeleteAdjust, adjustInfoDataResult.Data);
+            return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, adjustInfoDataResult.Data);
           else
-            return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjust, AdjustStatus.UserCleared);
+            return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.UserCleared);
         }
 
-        return AdjustCommandResult.Success(RfAdjustCommand.DeleteAdjust, Array.Empty<byte>());
+        return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, Array.Empty<byte>());
       }
 
       // A failed delete command is reported with UserCleared as the status.
-      return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjust, AdjustStatus.UserCleared);
+      return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.UserCleared);
     }
 
     private static bool ResetCRP(MeasureDeviceA3000 dev)
@@ -322,7 +322,7 @@ namespace AlleRen.Model.Monitoring.A3000F
       {
         foreach (var value in probe.Values)
         {
-          if (value.Type == MeasurePointType.Pressure_Difference)
+          if (value.Type == MeasurePointType.DifferentialPressure)
             measuredPressure = value.Value;
         }
       }
@@ -338,7 +338,7 @@ namespace AlleRen.Model.Monitoring.A3000F
   {
     public static readonly byte MAXACQ = 1;
 
-    public override MeasurePointType ValueType => MeasurePointType.Pressure_Difference;
+    public override MeasurePointType ValueType => MeasurePointType.DifferentialPressure;
 
     public override byte Index { get => 0; set { } }
 

@@ -32,7 +32,7 @@ public static class HygroClipFunctionsAdjust
         if (readSensorRes == Code.NoError && readFDARes == Code.NoError)
         {
             var adjInfo = new AdjustInfoDataHC2Humi();
-            adjInfo.Status      = AdjustStatus.OK;
+            adjInfo.Status      = AdjustStatus.Success;
             adjInfo.FactoryAdjustCount  = adjData.OriginalHumiCount;
             adjInfo.FactoryAdjustDate      = adjData.OriginalHumiDate;
             adjInfo.FactoryAdjustRefs      = new float[AdjustInfoDataHC2Humi.MAXACQ];
@@ -56,10 +56,10 @@ public static class HygroClipFunctionsAdjust
                 };
             }
 
-            return AdjustCommandResult.Success(RfAdjustCommand.Read, adjInfo.SerializeReadParameter());
+            return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, adjInfo.SerializeReadParameter());
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.Read, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ public static class HygroClipFunctionsAdjust
             if (sensorData.AquireCount == 255) sensorData.AquireCount = 0;
 
             var adjInfo = new AdjustInfoDataHC2Temp();
-            adjInfo.Status      = AdjustStatus.OK;
+            adjInfo.Status      = AdjustStatus.Success;
             adjInfo.FactoryAdjustCount  = adjData.OriginalTempCount;
             adjInfo.FactoryAdjustDate      = adjData.OriginalTempDate;
             adjInfo.FactoryAdjustRefs      = new float[AdjustInfoDataHC2Temp.MAXACQ];
@@ -112,10 +112,10 @@ public static class HygroClipFunctionsAdjust
                 }
             }
 
-            return AdjustCommandResult.Success(RfAdjustCommand.Read, adjInfo.SerializeReadParameter());
+            return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, adjInfo.SerializeReadParameter());
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.Read, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -138,13 +138,13 @@ public static class HygroClipFunctionsAdjust
             if (returnAdjustInfos)
             {
                 var readRes = ReadAdjustInfoHumi(dev);
-                return readRes != null ? AdjustCommandResult.Success(RfAdjustCommand.AcquireAndReadAdjustInfo, readRes.Data) : AdjustCommandResult.Error(RfAdjustCommand.AcquireAndReadAdjustInfo, AdjustStatus.Error);
+                return readRes != null ? AdjustCommandResult.Success(RfAdjustCommand.Acquire, readRes.Data) : AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
             }
 
-            return AdjustCommandResult.Success(RfAdjustCommand.AcquireAndReadAdjustInfo, Array.Empty<byte>());
+            return AdjustCommandResult.Success(RfAdjustCommand.Acquire, Array.Empty<byte>());
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAndReadAdjustInfo, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -185,15 +185,15 @@ public static class HygroClipFunctionsAdjust
                     if (returnAdjustInfos)
                     {
                         var result = ReadAdjustInfoTemp(dev);
-                        return result != null ? AdjustCommandResult.Success(RfAdjustCommand.AcquireAndReadAdjustInfo, result.Data) : AdjustCommandResult.Error(RfAdjustCommand.AcquireAndReadAdjustInfo, AdjustStatus.Error);
+                        return result != null ? AdjustCommandResult.Success(RfAdjustCommand.Acquire, result.Data) : AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
                     }
 
-                    return AdjustCommandResult.Success(RfAdjustCommand.AcquireAndReadAdjustInfo, Array.Empty<byte>());
+                    return AdjustCommandResult.Success(RfAdjustCommand.Acquire, Array.Empty<byte>());
                 }
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAndReadAdjustInfo, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -240,14 +240,14 @@ public static class HygroClipFunctionsAdjust
                 if (returnAdjustInfos)
                 {
                     var result = ReadAdjustInfoHumi(dev);
-                    return result != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquiredValues, result.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredValues, AdjustStatus.Error);
+                    return result != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, result.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
                 }
 
-                return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquiredValues, Array.Empty<byte>());
+                return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, Array.Empty<byte>());
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredValues, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -284,14 +284,14 @@ public static class HygroClipFunctionsAdjust
                 if (returnAdjustInfos)
                 {
                     var result = ReadAdjustInfoTemp(dev);
-                    return result != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquiredValues, result.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredValues, AdjustStatus.Error);
+                    return result != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, result.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
                 }
 
-                return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquiredValues, Array.Empty<byte>());
+                return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, Array.Empty<byte>());
             }
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredValues, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
     }
 
     public static AdjustCommandResult AdjustHumi(DeviceBase dev, DateTime adjustDate, bool deleteAcquiredPoints, bool returnAdjustInfos)
@@ -299,20 +299,20 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var sensorData = new HygroClipSensorData_AcquiredOnly();
-        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         // The count is saved before the adjustment so it can be restored after SaveAcquiredValues
         // when points are to be kept.
         var acquiredCount = sensorData.AquireCount; //to be able to restore AquireCount at the end (if deleteAcquiredPoints == false)
 
         var fdaData = new HygroClipFDA_UserOnly_Humi();
-        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         // The user adjustment record is written before the save command, so it describes the
         // points the device is about to apply.
         fdaData.HumiAdjustCount  = sensorData.AquireCount;
         fdaData.HumiAdjustDate   = adjustDate;
         fdaData.HumiAdjustPoints = sensorData.NominalValues.Take(sensorData.AquireCount).Select(s => s / 100.0f).ToArray();
         fdaData.HumiAdjustID     = (int)Settings.Instance.DeviceSerial;
-        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
 
         var cmd = new DeviceAdjust
         {
@@ -321,24 +321,24 @@ public static class HygroClipFunctionsAdjust
             ProbeNumber = 0
         };
         // The save gets 9000 ms extra, so its second timeout is 10000 ms instead of 1000.
-        if (WriteRetry(dev, cmd, addTimeout: 9000) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, cmd, addTimeout: 9000) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
 
         if (!deleteAcquiredPoints)
         {
             // The block is read again so that only the count is put back over whatever the device
             // now holds.
-            if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
             sensorData.AquireCount = acquiredCount;
-            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         }
 
         if (returnAdjustInfos)
         {
             var res = ReadAdjustInfoHumi(dev);
-            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.AdjustHumidity, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.Adjust, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         }
 
-        return AdjustCommandResult.Success(RfAdjustCommand.AdjustHumidity, Array.Empty<byte>());
+        return AdjustCommandResult.Success(RfAdjustCommand.Adjust, Array.Empty<byte>());
     }
 
     public static AdjustCommandResult AdjustTemp(DeviceBase dev, DateTime adjustDate, bool deleteAcquiredPoints, bool returnAdjustInfos)
@@ -346,20 +346,20 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var tmpAcqData = new HygroClipTempAcquire();
-        if (ReadRetry(dev, tmpAcqData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, tmpAcqData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
 
         var sensorData = new HygroClipSensorData_TempOnly();
-        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
 
         var fdaData = new HygroClipFDA_UserOnly_Temp();
-        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         fdaData.TempAdjustCount  = tmpAcqData.AquireCount;
         fdaData.TempAdjustDate   = adjustDate;
         // Any count other than 1 stores both reference values, including a count of 0.
         fdaData.TempAdjustPoints = (tmpAcqData.AquireCount == 1) ? new[] { tmpAcqData.RefValue1 } : new[] { tmpAcqData.RefValue1, tmpAcqData.RefValue2 };
         fdaData.TempAdjustID     = (int)Settings.Instance.DeviceSerial;
 
-        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
 
         // One point: only the offset changes, so the measured count at NominalValue1 maps to
         // RefValue1 with the existing coefficients.
@@ -371,7 +371,7 @@ public static class HygroClipFunctionsAdjust
             var y = CalcPT100Offset(tmpAcqData.RefValue1, x, sensorData);
 
             sensorData.TempOffset = y;
-            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         }
         else if (tmpAcqData.AquireCount == 2)
         {
@@ -415,7 +415,7 @@ public static class HygroClipFunctionsAdjust
                 sensorData.PT100Koefficients = pt100Coeffs;
             }
 
-            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         }
 
         // Clearing the count here keeps the points when deleteAcquiredPoints is false. Nothing is
@@ -423,40 +423,40 @@ public static class HygroClipFunctionsAdjust
         if (deleteAcquiredPoints)
         {
             tmpAcqData.AquireCount = 0;
-            if (WriteRetry(dev, tmpAcqData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            if (WriteRetry(dev, tmpAcqData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         }
 
         if (returnAdjustInfos)
         {
             var res = ReadAdjustInfoTemp(dev);
-            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.AdjustHumidity, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.AdjustHumidity, AdjustStatus.Error_WriteParam);
+            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.Adjust, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error_WriteParam);
         }
 
-        return AdjustCommandResult.Success(RfAdjustCommand.AdjustHumidity, Array.Empty<byte>());
+        return AdjustCommandResult.Success(RfAdjustCommand.Adjust, Array.Empty<byte>());
     }
 
     public static AdjustCommandResult AcquireAdjustHumi(DeviceBase dev, float refValue, DateTime adjustDate, bool deleteAcquiredPoints, bool returnAdjustInfos)
     {
-        if (AcquireHumi(dev, refValue, false).Status == AdjustStatus.OK)
+        if (AcquireHumi(dev, refValue, false).Status == AdjustStatus.Success)
         {
             var adjRes = AdjustHumi(dev, adjustDate, deleteAcquiredPoints, returnAdjustInfos);
-            if (adjRes.Status == AdjustStatus.OK)
-                return AdjustCommandResult.Success(RfAdjustCommand.AcquireAndAdjustHumidity, adjRes.Data);
+            if (adjRes.Status == AdjustStatus.Success)
+                return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, adjRes.Data);
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAndAdjustHumidity, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.Error);
     }
 
     public static AdjustCommandResult AcquireAdjustTemp(DeviceBase dev, float refValue, DateTime adjustDate, bool deleteAcquiredPoints, bool returnAdjustInfos)
     {
-        if (AcquireTemp(dev, refValue, false).Status == AdjustStatus.OK)
+        if (AcquireTemp(dev, refValue, false).Status == AdjustStatus.Success)
         {
             var adjRes = AdjustTemp(dev, adjustDate, deleteAcquiredPoints, returnAdjustInfos);
-            if (adjRes.Status == AdjustStatus.OK)
-                return AdjustCommandResult.Success(RfAdjustCommand.AcquireAndAdjustHumidity, adjRes.Data);
+            if (adjRes.Status == AdjustStatus.Success)
+                return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, adjRes.Data);
         }
 
-        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAndAdjustHumidity, AdjustStatus.Error);
+        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.Error);
     }
 
     /// <summary>
@@ -468,14 +468,14 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var fdaData = new HygroClipFDA_UserOnly_Humi();
-        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
         fdaData.HumiAdjustCount  = 0;
         fdaData.HumiAdjustDate   = deleteDate;
         // Zeroed to the same length so the record layout does not change.
         fdaData.HumiAdjustPoints = new float[fdaData.HumiAdjustPoints.Length];
         fdaData.HumiAdjustID     = (int)Settings.Instance.DeviceSerial;
 
-        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
 
         var cmd = new DeviceAdjust
         {
@@ -483,15 +483,15 @@ public static class HygroClipFunctionsAdjust
             Parameter   = DeviceAdjust.eAdjParameter.Humi,
             ProbeNumber = 0
         };
-        if (WriteRetry(dev, cmd) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, cmd) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
 
         if (returnAdjustInfos)
         {
             var res = ReadAdjustInfoHumi(dev);
-            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteAdjustData, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
         }
 
-        return AdjustCommandResult.Success(RfAdjustCommand.DeleteAdjustData, Array.Empty<byte>());
+        return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, Array.Empty<byte>());
     }
 
     public static AdjustCommandResult DeleteTempAdjust(DeviceBase dev, DateTime deleteDate, bool returnAdjustInfos)
@@ -499,28 +499,28 @@ public static class HygroClipFunctionsAdjust
         if (dev.ComViaHCC || dev.ComViaHygroLog) WakeUpAndMeasureHC2(dev);
 
         var fdaData = new HygroClipFDA_UserOnly_Temp();
-        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
         fdaData.TempAdjustCount  = 0;
         fdaData.TempAdjustDate   = deleteDate;
         fdaData.TempAdjustPoints = new float[fdaData.TempAdjustPoints.Length];
         fdaData.TempAdjustID     = (int)Settings.Instance.DeviceSerial;
-        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, fdaData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
 
         // The temperature correction lives in the sensor data, so default coefficients and a zero
         // offset are written back as well.
         var sensorData = new HygroClipSensorData_TempOnly();
-        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (ReadRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
         sensorData.PT100Koefficients = HygroClipSensorData.GetDefaultPT100Coefficients();
         sensorData.TempOffset        = 0;
-        if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+        if (WriteRetry(dev, sensorData) != Code.NoError) return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
 
         if (returnAdjustInfos)
         {
             var res = ReadAdjustInfoTemp(dev);
-            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteAdjustData, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjustData, AdjustStatus.Error_WriteParam);
+            return res != null ? AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, res.Data) : AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.Error_WriteParam);
         }
 
-        return AdjustCommandResult.Success(RfAdjustCommand.DeleteAdjustData, Array.Empty<byte>());
+        return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, Array.Empty<byte>());
     }
 
     /// <summary>

@@ -57,9 +57,9 @@ namespace AlleRen.Model.Monitoring.A3000F
                     ai.Acquired[i].Reference = _acqData[i].Reference;
                     ai.Acquired[i].Measured = _acqData[i].Measured;
                 }
-                return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfos, ai.SerializeReadParameter());
+                return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, ai.SerializeReadParameter());
             }
-            return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfos, AdjustStatus.DeviceNoResponse);
+            return AdjustCommandResult.Error(RfAdjustCommand.ReadAdjustInfo, AdjustStatus.DeviceNoResponse);
         }
 
         /// <summary>
@@ -80,11 +80,11 @@ namespace AlleRen.Model.Monitoring.A3000F
             {
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
                 if (r != null)
-                    return AdjustCommandResult.Success(RfAdjustCommand.AcquireDataPoint, r.Data);
-                return AdjustCommandResult.Error(RfAdjustCommand.AcquireDataPoint, AdjustStatus.DeviceNoResponse);
+                    return AdjustCommandResult.Success(RfAdjustCommand.Acquire, r.Data);
+                return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.DeviceNoResponse);
 
             }
-            return AdjustCommandResult.Success(RfAdjustCommand.AcquireDataPoint, new byte[] { });
+            return AdjustCommandResult.Success(RfAdjustCommand.Acquire, new byte[] { });
         }
 
         public static AdjustCommandResult DeleteAcquiredDiffP(MeasureDeviceA3000 dev, RoDevicePortable.Driver.A3000.DeviceBase baseDev, byte ptIdx, bool returnAdjustInfos)
@@ -96,10 +96,10 @@ namespace AlleRen.Model.Monitoring.A3000F
             {
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
                 if (r != null)
-                    return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquiredDataPoint, r.Data);
-                return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquiredDataPoint, AdjustStatus.DeviceNoResponse);
+                    return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, r.Data);
+                return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.DeviceNoResponse);
             }
-            return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquiredDataPoint, new byte[] { });
+            return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, new byte[] { });
             
         }
 
@@ -140,10 +140,10 @@ namespace AlleRen.Model.Monitoring.A3000F
                 Task.Delay(1000).Wait();
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
                 if (r != null)
-                    return AdjustCommandResult.Success(RfAdjustCommand.DoAdjustLine, r.Data);
-                return AdjustCommandResult.Error(RfAdjustCommand.DoAdjustLine, AdjustStatus.DeviceNoResponse);
+                    return AdjustCommandResult.Success(RfAdjustCommand.Adjust, r.Data);
+                return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.DeviceNoResponse);
             }
-            return AdjustCommandResult.Success(RfAdjustCommand.DoAdjustLine, new byte[] { });
+            return AdjustCommandResult.Success(RfAdjustCommand.Adjust, new byte[] { });
         }
 
         /// <summary>
@@ -186,10 +186,10 @@ namespace AlleRen.Model.Monitoring.A3000F
                 Task.Delay(1000).Wait();
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
                 if (r != null)
-                    return AdjustCommandResult.Success(RfAdjustCommand.AcquireAndAdjustDataPoint, r.Data);
-                return AdjustCommandResult.Error(RfAdjustCommand.AcquireAndAdjustDataPoint, AdjustStatus.DeviceNoResponse);
+                    return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, r.Data);
+                return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.DeviceNoResponse);
             }
-            return AdjustCommandResult.Success(RfAdjustCommand.AcquireAndAdjustDataPoint, new byte[] { });
+            return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, new byte[] { });
         }
 
         /// <summary>
@@ -205,13 +205,13 @@ namespace AlleRen.Model.Monitoring.A3000F
                 {
                     AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
                     if (r != null)
-                        return AdjustCommandResult.Success(RfAdjustCommand.DeleteAllPlausibleDataPoints, r.Data);
-                    return AdjustCommandResult.Error(RfAdjustCommand.DeleteAllPlausibleDataPoints, AdjustStatus.SavingError);
+                        return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, r.Data);
+                    return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.SavingError);
                 }
-                return AdjustCommandResult.Success(RfAdjustCommand.DeleteAllPlausibleDataPoints, new byte[] { });
+                return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, new byte[] { });
             }
                 
-            return AdjustCommandResult.Error(RfAdjustCommand.DeleteAllPlausibleDataPoints, AdjustStatus.SavingError);
+            return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.SavingError);
         }
 
         private static bool ResetPF4(MeasureDeviceA3000 dev)
@@ -248,7 +248,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             {
                 foreach(Values.MeasureValue mv in probe.Values)
                 {
-                    if(mv.Type == MeasurePointType.DifferenceButtonBottonToAmbientPressure)
+                    if(mv.Type == MeasurePointType.DifferentialPressure)
                     {
                         value = mv.Value;
                     }
@@ -266,7 +266,7 @@ namespace AlleRen.Model.Monitoring.A3000F
     {
         public static readonly byte MAXACQ = 1;
 
-        public override MeasurePointType ValueType => MeasurePointType.DifferenceButtonBottonToAmbientPressure;
+        public override MeasurePointType ValueType => MeasurePointType.DifferentialPressure;
         public override byte Index { get { return 0; } set { } }
 
         public override AdjustStatus Status { get; set; }

@@ -49,7 +49,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         {
             // Only PF5_DK firmware is handled. Any other fwId returns Error without any device
             // access.
-            if (fwId == wDevicePortable.Driver.Enums.FirmwareID.PF5_DK)
+            if (fwId == wDevicePortable.Driver.Enums.FirmwareID.Pf5DiffP)
             {
                 var mfg = dev.ReadSpecific<PF5MFG>(true);
                 if (mfg == null)

@@ -14,7 +14,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF;
 /// Handles parameter instance 2 of the HygroFlex device, which carries only the two analog inputs.
 /// The instance number here, PropertyId and the value written after the device id must all stay 2.
 /// </summary>
-[ConverterDeviceIdentify(FirmwareID.HYGROFLEX, 2)]
+[ConverterDeviceIdentify(FirmwareID.HygroFlex, 2)]
 public class FlexWebProperties_HTS2 : FlexWebProperties_Base
 {
     public const ushort PropertyId = 2;
@@ -64,7 +64,7 @@ public class FlexWebProperties_HTS2 : FlexWebProperties_Base
         using var stream = new MemoryStream();
 
         // FlexId muss immer 1008 sein
-        stream.Write((ushort)FirmwareID.HYGROFLEX);
+        stream.Write((ushort)FirmwareID.HygroFlex);
         // InstanceId ist immer 2
         stream.Write((ushort)2);
 

@@ -16,7 +16,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF;
 /// and the output stage. The instance number in this attribute, PropertyId and the value written
 /// after the device id in SerializeWriteParameter are all 1 and must stay equal.
 /// </summary>
-[ConverterDeviceIdentify(FirmwareID.HYGROFLEX, 1)]
+[ConverterDeviceIdentify(FirmwareID.HygroFlex, 1)]
 public class FlexWebProperties_HTS3 : FlexWebProperties_Base
 {
     public const ushort PropertyId = 1;
@@ -92,7 +92,7 @@ public class FlexWebProperties_HTS3 : FlexWebProperties_Base
         using var stream = new MemoryStream();
 
         // FlexId muss immer 1008 sein
-        stream.Write((ushort)FirmwareID.HYGROFLEX);
+        stream.Write((ushort)FirmwareID.HygroFlex);
         // InstanceId ist immer 1
         stream.Write((ushort)1);
 

@@ -220,7 +220,7 @@ public class MeasureDeviceAiryP231 : BaseDevice
         // Unlike the other adjust commands, this returns success with empty adjust info for the
         // given type.
         return AdjustCommandResult.Success(
-            RfAdjustCommand.ReadAdjust, new AdjustInfoEmpty(type).SerializeReadParameter());
+            RfAdjustCommand.ReadAdjustInfo, new AdjustInfoEmpty(type).SerializeReadParameter());
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ public class MeasureDeviceAiryP231 : BaseDevice
     /// <returns>Always an error result</returns>
     public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.CaptureAdjust, AdjustStatus.InvalidCommand);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.InvalidCommand);
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public class MeasureDeviceAiryP231 : BaseDevice
     /// <returns>Always an error result</returns>
     public override AdjustCommandResult DeleteAcquired(byte prbIdx, MeasurePointType mpType, byte ptIdx, bool returnInfos)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquire, AdjustStatus.InvalidCommand);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.InvalidCommand);
     }
 
     /// <summary>
@@ -277,7 +277,7 @@ public class MeasureDeviceAiryP231 : BaseDevice
     public override AdjustCommandResult AcquireAdjust(byte probeIndex, MeasurePointType type, float refValue,
         bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.CaptureAdjust, AdjustStatus.InvalidCommand);
+        return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.InvalidCommand);
     }
 
     /// <summary>
@@ -291,7 +291,7 @@ public class MeasureDeviceAiryP231 : BaseDevice
     public override AdjustCommandResult DeleteUserAdjust(byte probeIndex, MeasurePointType type,
         bool returnAdjustInfos, DateTime deleteDate)
     {
-        return AdjustCommandResult.Error(RfAdjustCommand.DeleteAdjust, AdjustStatus.InvalidCommand);
+        return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.InvalidCommand);
     }
 
     /// <summary>

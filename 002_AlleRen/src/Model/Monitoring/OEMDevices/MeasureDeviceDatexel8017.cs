@@ -211,7 +211,7 @@ namespace AlleRen.Model.Monitoring.OEMDevices
             AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, new AdjustInfoEmpty(type).SerializeReadParameter());
 
         public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos) =>
-            AdjustCommandResult.Error(RfAdjustCommand.AcquirePoint, AdjustStatus.InvalidArguments);
+            AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.InvalidArguments);
 
         public override AdjustCommandResult DeleteAcquired(byte prbIdx, MeasurePointType mpType, byte ptIdx, bool returnInfos) =>
             AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.InvalidArguments);
@@ -220,10 +220,10 @@ namespace AlleRen.Model.Monitoring.OEMDevices
             AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.InvalidArguments);
 
         public override AdjustCommandResult AcquireAdjust(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos, bool deleteAcquiredPoints, DateTime adjustDate) =>
-            AdjustCommandResult.Error(RfAdjustCommand.AcquirePoint, AdjustStatus.InvalidArguments);
+            AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.InvalidArguments);
 
         public override AdjustCommandResult DeleteUserAdjust(byte probeIndex, MeasurePointType type, bool returnAdjustInfos, DateTime deleteDate) =>
-            AdjustCommandResult.Error(RfAdjustCommand.DeleteAllAcquired, AdjustStatus.InvalidArguments);
+            AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.InvalidArguments);
 
         public override bool SwitchRelais(int probeIndex, int value) => false;
     }

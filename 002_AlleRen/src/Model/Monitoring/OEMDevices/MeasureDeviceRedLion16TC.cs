@@ -98,7 +98,7 @@ public class MeasureDeviceRedLion16TC : BaseDevice
 
     public override AdjustCommandResult ReadAdjustInfo(byte probeIndex, MeasurePointType type)
     {
-        return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustmentInfo, new AdjustInfoEmpty(type).SerializeReadParameter());
+        return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, new AdjustInfoEmpty(type).SerializeReadParameter());
     }
 
     public override AdjustCommandResult Acquire(byte probeIndex, MeasurePointType type, float refValue, bool returnAdjustInfos)
