@@ -47,7 +47,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         /// <returns></returns>
         public static PropertyCommandResult WriteProperties(MeasureDeviceA3000 dev, wDevicePortable.Driver.Enums.FirmwareID fwId, ushort prpId, byte[] data)
         {
-            // Only PF5_DK firmware is handled. Any other fwId returns Error without any device
+            // Only Pf5DiffP firmware is handled. Any other fwId returns Error without any device
             // access.
             if (fwId == wDevicePortable.Driver.Enums.FirmwareID.Pf5DiffP)
             {
