@@ -1,0 +1,2 @@
+// Namespace imported by six A3000F files; nothing in it is used yet.
+namespace AlleRen.Classes { }
