@@ -1,6 +1,6 @@
 using CliWrap;
 using AlleRen.Controller.Base;
-using AlleRen.Database;
+using AlleRen.Model.Database;
 using AlleRen.Model;
 using AlleRen.Tools;
 using RoDevicePortable.Devices.wExtDriver;

@@ -8,7 +8,7 @@ using AlleRen.Model.Monitoring;
 using AlleRen.Model.Monitoring.A3000F;
 using AlleRen.Model.Monitoring.OEMDevices;
 using AlleRen.Model.WebService;
-using AlleRen.Model.WebService.RequestCommand;
+using static AlleRen.Model.WebService.RequestCommand;
 using AlleRen.Tools;
 using wDeviceWin.PortDrivers;
 using wDevicePortable.Driver.Enums;
@@ -291,8 +291,8 @@ public class MainController : BaseController
             case RequestCommandEntry.EGatewayModeType.ForwardRF:
                 _rfGateway.SendDeviceCommand(cmd);
                 break;
-            case RequestCommandEntry.EGatewayModeType.DebugDriver:
-            case RequestCommandEntry.EGatewayModeType.OnlyDriver:
+            case RequestCommandEntry.EGatewayModeType.ForwardRFAtOnceWithAns:
+            case RequestCommandEntry.EGatewayModeType.ForwardRFAtOnceNoAns:
                 _rfGateway.SendDeviceCommandAtOnce(cmd);
                 break;
         }

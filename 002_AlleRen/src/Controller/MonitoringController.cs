@@ -13,7 +13,7 @@ using AlleRen.Model.Monitoring.OEMDevices;
 using AlleRen.Model.Monitoring.OpcUa;
 using AlleRen.Model.WebCam;
 using AlleRen.Model.WebService;
-using AlleRen.Model.WebService.RequestCommand;
+using static AlleRen.Model.WebService.RequestCommand;
 using AlleRen.Tools;
 using RoDevicePortable.Driver.HygroLog;
 using wDevicePortable.Driver.Enums;
@@ -500,7 +500,7 @@ namespace AlleRen.Controller
 
             // Unknown and ModbusDevice are left out. The generic Modbus entry is replaced by the
             // dynamic list below.
-            foreach (ConverterDriverType drvType in Enum.GetValues(typeof(ConverterDriverType)).Cast<ConverterDriverType>().Where(dt => dt != ConverterDriverType.Unknown).Where(dt => dt != ConverterDriverType.ModbusDevice))
+            foreach (ConverterDriverType drvType in Enum.GetValues(typeof(ConverterDriverType)).Cast<ConverterDriverType>().Where(dt => dt != ConverterDriverType.none).Where(dt => dt != ConverterDriverType.ModbusDevice))
             {
                 var item = new IdName() { Id = (int)drvType, Name = GetDriverName(drvType) };
                 items.Add(item);
@@ -604,7 +604,7 @@ namespace AlleRen.Controller
                     // Dynamically numbered Modbus types land here. Without a slave address, which
                     // keys the Modbus configuration, no driver is created and the device is not
                     // loaded.
-                    if ((int)devType >= (int)ConverterDriverType.ModbusDevice || devType == ConverterDriverType.Unknown)
+                    if ((int)devType >= (int)ConverterDriverType.ModbusDevice || devType == ConverterDriverType.none)
                     {
                         if (!string.IsNullOrEmpty(dbdev.SlaveAddress))
                             monDev = LoadModbusDevice(dbdev);

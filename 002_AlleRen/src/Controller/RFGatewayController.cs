@@ -4,7 +4,7 @@ using System.Text;
 using AlleRen.Model;
 using AlleRen.Model.Database;
 using AlleRen.Model.WebService;
-using AlleRen.Model.WebService.RequestCommand;
+using static AlleRen.Model.WebService.RequestCommand;
 using AlleRen.Tools;
 
 using wDeviceWin.PortDrivers;

@@ -78,7 +78,7 @@ public class WatchdogController:BaseController
 				// restartedFromWatchdog as true.
 				RestartConverter();
 				LogRestartConditions();
-				var closedPorts = PortDriver.Port.CloseAllOpenPorts();
+				var closedPorts = wDevicePortable.PortDriver.Port.CloseAllOpenPorts();
 				CLog.Instance.Write($"Close {closedPorts.Count} communication port(s).", LOG_CAT);
 				_main.StopMonitoring();
 			}

@@ -4,7 +4,7 @@ using AlleRen.Model;
 using AlleRen.Model.Monitoring.A3000F;
 using AlleRen.Model.WebService;
 using static AlleRen.Model.WebService.RequestCommand;
-using AlleRen.Model.WebService.WebServiceCommand;
+using static AlleRen.Model.WebService.WebServiceCommand;
 using AlleRen.Model.WebServiceImpl;
 using AlleRen.Tools;
 using System.Collections.Concurrent;
@@ -219,7 +219,7 @@ namespace AlleRen.Controller
             _requestGatewayAssignment = enable;
         }
 
-        public void SendLocalLoggedRFData(RequestCommandEntry cmd, List<Database.RFValue> logData)
+        public void SendLocalLoggedRFData(RequestCommandEntry cmd, List<Model.Database.RFValue> logData)
         {
             var data = Array.Empty<byte>();
             var firstdate = logData[0].Timestamp;
@@ -590,7 +590,7 @@ namespace AlleRen.Controller
             }
         }
 
-        private void UpdateRFConfig(global::RFGatewayController.GatewayRfConfig? rfCfg)
+        private void UpdateRFConfig(RFGatewayController.GatewayRfConfig? rfCfg)
         {
             _main.UpdateRFConfig(rfCfg);
         }
@@ -975,7 +975,7 @@ namespace AlleRen.Controller
             _main.ReadDeviceLogDataAsync(cmd, startDate, endDate, EndReadDeviceLogDataCommandCallback);
         }
 
-        private void EndReadDeviceLogDataCommandCallback(RequestCommandEntry cmd, List<Database.Value>? logData)
+        private void EndReadDeviceLogDataCommandCallback(RequestCommandEntry cmd, List<Model.Database.Value>? logData)
         {
             if (logData != null)
             {

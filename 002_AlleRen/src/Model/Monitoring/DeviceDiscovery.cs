@@ -50,7 +50,7 @@ namespace AlleRen.Model.Monitoring
                 // driver type searchIPs stays empty and Discover returns no results.
                 switch (dAddr.DriverType)
                 {
-                    case MonitoringAddress.ConverterDriverType.ObteTra:
+                    case MonitoringAddress.ConverterDriverType.RoAscii:
                     case MonitoringAddress.ConverterDriverType.HLNT:
                         //scan lokales netz nach geräteen
                         searchIPs.AddRange(TCP.GetDigiInterfaceAddresses(3000).Select(di => di.ToString()));
@@ -86,7 +86,7 @@ namespace AlleRen.Model.Monitoring
                 // it the Count check below would return no results.
                 switch(dAddr.DriverType)
                 {
-                    case MonitoringAddress.ConverterDriverType.ObteTra: rsAddrs.Add("99"); break;
+                    case MonitoringAddress.ConverterDriverType.RoAscii: rsAddrs.Add("99"); break;
                     case MonitoringAddress.ConverterDriverType.HLNT: rsAddrs.Add("255"); break;
                     case MonitoringAddress.ConverterDriverType.OEM_DatExel8014: rsAddrs.Add("1"); break;
                     case MonitoringAddress.ConverterDriverType.OEM_DatExel8017A: rsAddrs.Add("1"); break;
@@ -107,7 +107,7 @@ namespace AlleRen.Model.Monitoring
             if (rsAddrs.Count == 0) return [];
             switch (dAddr.DriverType)
             {
-                case MonitoringAddress.ConverterDriverType.ObteTra: return DiscoverObteTra(searchIPs, rsAddrs, dAddr.IsSlave);
+                case MonitoringAddress.ConverterDriverType.RoAscii: return DiscoverObteTra(searchIPs, rsAddrs, dAddr.IsSlave);
                 case MonitoringAddress.ConverterDriverType.HLNT: return DiscoverHLNT(searchIPs, rsAddrs, dAddr.IsSlave);
                 case MonitoringAddress.ConverterDriverType.GeoPrecision: return DiscoverGeoPrecision(searchIPs);
                 case MonitoringAddress.ConverterDriverType.OEM_DatExel8014: return DiscoverDatexel8014(searchIPs, rsAddrs);
@@ -173,7 +173,7 @@ namespace AlleRen.Model.Monitoring
                     {
                         Address = new()
                         {
-                            DriverType = MonitoringAddress.ConverterDriverType.ObteTra,
+                            DriverType = MonitoringAddress.ConverterDriverType.RoAscii,
                             IpAddress = device.Driver.PortAddress.Replace(":2101", string.Empty),
                             SlaveAddress = device.Driver.ReceiveAddress.ToString(),
                             IsSlave = device.Driver.Slave,
@@ -278,9 +278,9 @@ namespace AlleRen.Model.Monitoring
         private static List<DiscoverResult> SearchIPForGeoPrecision(string ip)
         {
             List<DiscoverResult> list = [];
-            // Only an interface reported as TS_TRUE is asked for devices. Any other state, a null
+            // Only an interface reported as OK is asked for devices. Any other state, a null
             // serial list or an empty one yields no results for this IP.
-            if (GPFG2Monitoring.GetAddInterface(ip, out GPFG2Monitoring.FG2InterfaceHolder holder) == TriState.TS_TRUE)
+            if (GPFG2Monitoring.GetAddInterface(ip, out GPFG2Monitoring.FG2InterfaceHolder holder) == GPFG2Monitoring.Status.OK)
             {
                 List<uint> serials = holder.DiscoveryDevices();
                 if (serials != null && serials.Count > 0)
@@ -307,30 +307,30 @@ namespace AlleRen.Model.Monitoring
                         // 0 and differ only by type.
                         switch (GPFG2Monitoring.FG2Device.GetDeviceTypeBySerial(serial))
                         {
-                            case DeviceType.TYPE_FREIBERG_HLRC:
+                            case DeviceType.HLRCB:
                                 dr.Name = "HL-RC-B";
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.TempSens });
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.DewPoint });
                                 break;
-                            case DeviceType.TYPE_FREIBERG_HLRC_T:
+                            case DeviceType.HLRCT:
                                 dr.Name = "HL-RC-T";
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.DewPoint });
                                 break;
-                            case DeviceType.TYPE_NEOCLOUD_MINI_T_MONOLITHIC:
+                            case DeviceType.NEO_MINI_RHT:
                                 dr.Name = "NeoCloud Mini";
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.TempSens });
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.DewPoint });
                                 break;
-                            case DeviceType.TYPE_NEOCLOUD_MINI_T_SPLIT:
+                            case DeviceType.NEO_MINI_T:
                                 dr.Name = "NeoCloud Mini";
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.DewPoint });
                                 break;
-                            case DeviceType.TYPE_NEOCLOUD_PROBOX:
+                            case DeviceType.NEO_PROBOX:
                                 dr.Name = "NeoCloud ProBox";
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.TempSens });
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.DewPoint });
                                 break;
-                            case DeviceType.TYPE_NEOCLOUD_MIDI_T_SPLIT:
+                            case DeviceType.NEO_MIDI:
                                 dr.Name = "NeoCloud Midi";
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.TempSens });
                                 dr.Mps.Add(new() { Index = 0, Typ = (uint)ProbeTyp.DewPoint });

@@ -3,7 +3,7 @@ using AlleRen.Model.Monitoring.GPFG2F;
 using AlleRen.Model.Monitoring.Probes;
 using AlleRen.Model.Monitoring.Values;
 using JaldaTro.Model;
-using JaldaTro.Model.DeviceParameters;
+using static JaldaTro.Model.DeviceParameters;
 using wDevicePortable.Driver.Enums;
 
 namespace AlleRen.Model.Monitoring
@@ -44,7 +44,7 @@ namespace AlleRen.Model.Monitoring
             // This only registers the callback, once per device object. If the gateway lookup
             // fails, registration is retried on the next Update. UpdateDone is raised from the
             // callback, not from here.
-            if (GPFG2Monitoring.GetAddDevice(InterfaceAddress, _serial, out GPFG2Monitoring.FG2Device? dev) == GPFG2Functions.CommandResult.SUCCEED && dev!.OnUpdateCallback == null)
+            if (GPFG2Monitoring.GetAddDevice(InterfaceAddress, _serial, out GPFG2Monitoring.FG2Device? dev) == GPFG2Monitoring.Status.OK && dev!.OnUpdateCallback == null)
             {
                 dev.OnUpdateCallback = OnMeasureUpdate;
             }

@@ -43,7 +43,7 @@ namespace AlleRen.Model.WebService
 
             public int Index { get; set; }
 
-            public int Typ { get; set; }
+            public uint Typ { get; set; }
         }
     }
 }

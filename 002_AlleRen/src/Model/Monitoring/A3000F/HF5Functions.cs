@@ -2,8 +2,6 @@ using AlleRen.Attributes;
 using AlleRen.Tools;
 using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.A3000.CRP;
-using RoDevicePortable.Driver.A3000.E1L;
-using RoDevicePortable.Driver.A3000.EGem;
 using RoDevicePortable.Driver.A3000.HF5;
 using System;
 using System.Linq;

@@ -1,6 +1,6 @@
 using JaldaTro;
 using JaldaTro.Model;
-using JaldaTro.Model.Decode;
+using static JaldaTro.Model.Decode;
 using AlleRen.Tools;
 using System.Collections.Generic;
 using System;
@@ -553,7 +553,7 @@ namespace AlleRen.Model.Monitoring.GPFG2F
                     case "FB":
                         return IdentifyEntry.DeviceType.GPFG2_Converter;
                     default:
-                        return IdentifyEntry.DeviceType.Unknown;
+                        return IdentifyEntry.DeviceType.Unkown;
                 }
             }
         }

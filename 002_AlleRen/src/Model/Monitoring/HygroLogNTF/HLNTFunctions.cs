@@ -3,7 +3,6 @@ using AlleRen.Tools;
 using RoDevicePortable;
 using RoDevicePortable.Driver.HygroLog.HygroLogNT;
 using static RoDevicePortable.PortDriver.AsciiProtocoll;
-using RoMiscPortable.Conversion;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +11,6 @@ using wDevicePortable.Driver.Enums;
 using wDevicePortable.Interfaces;
 using wDeviceWin;
 using static AlleRen.Model.Monitoring.HygroLogNTF.HLNTWebProperties_OptionDigitalAnalog;
-using static AlleRen.Model.Monitoring.HygroLogNTF.HLNTWebProperties_PushNotification;
 
 namespace AlleRen.Model.Monitoring.HygroLogNTF
 {

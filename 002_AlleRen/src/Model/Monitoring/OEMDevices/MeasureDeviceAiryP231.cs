@@ -8,7 +8,6 @@ using wDevicePortable;
 using wDevicePortable.Driver.Enums;
 using wExtDriverPortable.Modbus;
 using wExtDriverPortable.ParticleCounter;
-using wExtDriverPortable.Extensions;
 using wDevicePortable.Extensions;
 
 using static wExtDriverPortable.ParticleCounter.AiryP231;
