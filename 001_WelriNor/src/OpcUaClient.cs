@@ -826,7 +826,7 @@ namespace WelriNor
 				{
 					_credentials.UsingCredentials((credentials) =>
 					{
-						userIdentity = new UserIdentity(credentials.login, credentials.password.ToArray());
+						userIdentity = new UserIdentity(credentials.username, credentials.password.ToArray());
 					});
 				}
 

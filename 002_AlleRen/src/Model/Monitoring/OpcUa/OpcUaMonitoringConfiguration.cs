@@ -155,7 +155,7 @@ public static class OpcUaMonitoringConfiguration
 
         public string Key { get; init; }
 
-        public void UsingCredentials(Action<(string UserName, byte[] Password)> action)
+        public void UsingCredentials(Action<(string username, byte[] password)> action)
         {
             // Decrypted again on every call, so the decrypted bytes never outlive the callback.
             byte[] buffer = _dataProtector.Unprotect(_protectedData);
