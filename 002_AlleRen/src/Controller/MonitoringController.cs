@@ -19,6 +19,7 @@ using RoDevicePortable.Driver.HygroLog;
 using wDevicePortable.Driver.Enums;
 using wExtDriverPortable.Modbus;
 using static AlleRen.Model.WebService.MonitoringAddress;
+using JaldaTro.Model;
 
 
 namespace AlleRen.Controller

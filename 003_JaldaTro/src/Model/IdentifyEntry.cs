@@ -21,7 +21,9 @@ namespace JaldaTro.Model
       HLRCT = 110,
       NEO_MINI_RHT = 111,
       NEO_MINI_T = 112, 
-      NEO_MIDI = 115
+      NEO_MIDI = 115,
+      // Classes by serial prefix (GPFG2Monitoring.GetDeviceTypeBySerial), kept outside the 8-bit range above
+      GPFG2_AMB = 0x1C1, GPFG2_EXT = 0x1C3, GPFG2_INT = 0x1CA, GPFG2_PM = 0x1DA, GPFG2_Socket = 0x1FA, GPFG2_Converter = 0x1FB
     }
 
     public uint? Cookie { get; set; }

@@ -78,7 +78,8 @@ namespace wExtDriverPortable.ContaminationDetector
       None = 0,
       CPS = 1, //Counts / second
       NSvPerHour = 2, // nano Sievert / hour
-      USvPerHour = 3 // micro Sievert / hour
+      USvPerHour = 3, // micro Sievert / hour
+      C = 4, K = 5 // read by the converter (MeasureDeviceAlmo6), which scales K by 1000
     }
 
   }

@@ -4,6 +4,7 @@ using AlleRen.Model.Monitoring.A3000F;
 using AlleRen.Model.Monitoring.Probes;
 using RoDevicePortable.Driver.A3000;
 using wDevicePortable.Driver.Enums;
+using JaldaTro.Model;
 
 namespace AlleRen.Model.Monitoring
 {
@@ -408,7 +409,7 @@ namespace AlleRen.Model.Monitoring
         /// Returns the cached object unless forceRead is set. A failed read returns null but leaves
         /// the older cached object in place, so a later non-forced call still gets the stale value.
         /// </summary>
-        public T ReadSpecific<T>(bool forceRead) where T : class
+        public T ReadSpecific<T>(bool forceRead = false) where T : class
         {
             if (!forceRead && _deviceObjects.ContainsKey(typeof(T)))
                 return _deviceObjects[typeof(T)] as T;

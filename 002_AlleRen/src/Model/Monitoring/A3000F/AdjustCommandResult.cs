@@ -26,7 +26,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             };
         }
 
-        public static AdjustCommandResult Error(RfAdjustCommand command, AdjustStatus errorStatus)
+        public static AdjustCommandResult Error(RfAdjustCommand command, AdjustStatus errorStatus = AdjustStatus.NotSupported)
         {
             return new AdjustCommandResult
             {

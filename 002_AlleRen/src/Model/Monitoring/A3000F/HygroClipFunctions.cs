@@ -12,9 +12,9 @@ namespace AlleRen.Model.Monitoring.A3000F
     {
         public static PropertyCommandResult ReadProperties(MeasureDeviceA3000 dev)
         {
-            HygroClipProperties? props = dev.ReadSpecific<HygroClipProperties>();
-            HygroClipMFG? mfg = dev.ReadSpecific<HygroClipMFG>();
-            DeviceMeasurement? measurement = dev.ReadSpecific<DeviceMeasurement>(withoutReadingProperties: false);
+            HygroClipProperties? props = dev.ReadSpecific<HygroClipProperties>(true);
+            HygroClipMFG? mfg = dev.ReadSpecific<HygroClipMFG>(true);
+            DeviceMeasurement? measurement = dev.ReadSpecific<DeviceMeasurement>(forceRead: false);
 
             // All three reads must succeed; otherwise the result is an error with empty data.
             if (props != null && mfg != null && measurement != null)
@@ -34,9 +34,9 @@ namespace AlleRen.Model.Monitoring.A3000F
             // the device.
             if (fwId == wDevicePortable.Driver.Enums.FirmwareID.AHH)
             {
-                HygroClipProperties? props = dev.ReadSpecific<HygroClipProperties>();
-                HygroClipMFG? mfg = dev.ReadSpecific<HygroClipMFG>();
-                DeviceMeasurement? measurement = dev.ReadSpecific<DeviceMeasurement>(withoutReadingProperties: false);
+                HygroClipProperties? props = dev.ReadSpecific<HygroClipProperties>(true);
+                HygroClipMFG? mfg = dev.ReadSpecific<HygroClipMFG>(true);
+                DeviceMeasurement? measurement = dev.ReadSpecific<DeviceMeasurement>(forceRead: false);
 
                 if (props != null && mfg != null && measurement != null)
                 {
@@ -65,7 +65,7 @@ namespace AlleRen.Model.Monitoring.A3000F
 
         public static void CheckProperties(MeasureDeviceA3000 dev)
         {
-            HygroClipProperties? props = dev.ReadSpecific<HygroClipProperties>(withoutReadingProperties: false);
+            HygroClipProperties? props = dev.ReadSpecific<HygroClipProperties>(forceRead: false);
 
             if (props != null)
             {

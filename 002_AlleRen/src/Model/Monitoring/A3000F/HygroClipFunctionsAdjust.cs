@@ -3,6 +3,7 @@ using RoDevicePortable.Driver.A3000.HygroClip;
 using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using wDevicePortable.Driver.AdjustInfo;
 using wDevicePortable.Driver.Enums;
+using JaldaTro.Model;
 
 namespace AlleRen.Model.Monitoring.A3000F;
 
