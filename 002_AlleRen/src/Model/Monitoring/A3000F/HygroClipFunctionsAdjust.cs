@@ -575,7 +575,7 @@ public static class HygroClipFunctionsAdjust
 
     /// <summary>
     /// Returns the code of the last attempt. It waits 100 ms after every failure, including the
-    /// last one. With retry = 0 it returns eOK without any read.
+    /// last one. With retry = 0 it returns NoError without any read.
     /// </summary>
     private static Code ReadRetry(DeviceBase dev, IReadObject ro, byte retry = 3, int addTimeout = 0)
     {

@@ -1,4 +1,4 @@
-using RoDevicePortable.Driver.A3000.DeviceMeasurement;
+using static RoDevicePortable.Driver.A3000.DeviceMeasurement;
 using wDevicePortable.Driver.Enums;
 using AlleRen.Model.Monitoring.Values;
 
