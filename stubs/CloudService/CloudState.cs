@@ -66,6 +66,9 @@ namespace CloudService
         public byte DeviceFlags { get; init; }
         public byte Battery { get; init; }
         public int Rssi { get; init; }
+        /// <summary>RF only: the logger is assigned to the converter; its radio address.</summary>
+        public bool? Paired { get; init; }
+        public byte? Address { get; init; }
         public DateTime Received { get; init; } = DateTime.UtcNow;
     }
 
@@ -78,6 +81,7 @@ namespace CloudService
         public string StatusName => Status switch { 0 => "OK", 128 => "Error", 255 => "ErrorNotAssigned", >= 10 and <= 100 => $"Progress{Status}", _ => Status.ToString() };
         public string DataHex { get; init; }
         public string Xml { get; init; }
+        public bool Encrypted { get; init; }
         public DateTime Received { get; init; } = DateTime.UtcNow;
     }
 
@@ -195,7 +199,7 @@ namespace CloudService
         }
 
         /// <summary>Stores a command answer; an OK to a pairing request enables the converter, an OK to a key exchange stores its key.</summary>
-        public CommandResponse AddResponse(uint? serialHint, uint commandId, byte status, byte[] data)
+        public CommandResponse AddResponse(uint? serialHint, bool encrypted, uint commandId, byte status, byte[] data)
         {
             lock (_sync)
             {
@@ -209,6 +213,7 @@ namespace CloudService
                     Status = status,
                     DataHex = Wire.Hex(data),
                     Xml = Wire.TryDecompressXml(data),
+                    Encrypted = encrypted,
                 };
                 _responses.Add(resp);
 

@@ -78,7 +78,7 @@ namespace CloudService
                 case "ResponseCommand":
                     {
                         var r = new WireReader(body);
-                        state.AddResponse(null, r.U32(), r.U8(), r.Bytes(r.Remaining));
+                        state.AddResponse(null, false, r.U32(), r.U8(), r.Bytes(r.Remaining));
                         return Results.Ok();
                     }
                 default:
@@ -130,7 +130,7 @@ namespace CloudService
                     answer = [];
                     break;
                 case "ResponseCommand":
-                    state.AddResponse(conv.Serial, p.U32(), p.U8(), p.Bytes(p.Remaining));
+                    state.AddResponse(conv.Serial, true, p.U32(), p.U8(), p.Bytes(p.Remaining));
                     answer = [];
                     break;
                 default:
@@ -225,8 +225,8 @@ namespace CloudService
             while (r.Remaining > 0)
             {
                 var item = new WireReader(r.Bytes(r.U8()));
-                item.U8();
-                item.U8();
+                bool paired = item.Bool();
+                byte address = item.U8();
                 byte rssi = item.U8();
                 item.U8();
                 uint serial = item.U32();
@@ -241,7 +241,7 @@ namespace CloudService
                     {
                         Converter = converter, Source = "rf", DeviceSerial = serial, ProbeSerial = probeSerial,
                         ValueType = item.U8(), ValueFlags = item.U8(), Value = item.F32(), Time = time,
-                        DeviceFlags = flags, Battery = battery, Rssi = rssi,
+                        DeviceFlags = flags, Battery = battery, Rssi = (sbyte)rssi, Paired = paired, Address = address,
                     });
                 }
             }
