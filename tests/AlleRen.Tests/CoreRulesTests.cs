@@ -8,6 +8,7 @@ using AlleRen.Model.WebService;
 using AlleRen.Model.WebServiceImpl;
 using wDevicePortable.Driver.AdjustInfo;
 using wDevicePortable.Driver.Enums;
+using Xunit;
 
 namespace AlleRen.Tests
 {
