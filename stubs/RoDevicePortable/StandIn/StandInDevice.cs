@@ -221,17 +221,21 @@ namespace RoDevicePortable.StandIn
             if (obj is HP23WriteTime time)
                 _clockOffset = time.Time.ToUniversalTime() - DateTime.UtcNow;
             if (obj is HP23LogSettings)
-                _hp23Next = null;
+                _hp23Next = Now;
             if (obj is HLNTLogConfig)
             {
                 // A new log configuration restarts logging on every input, each in a new file.
                 var config = Get<HLNTLogConfig>();
-                foreach (var c in config.InputLogSettings)
-                    c.NextFile = (c.StartTime > Now ? c.StartTime : Now).AddDays(7);
-                Put(config);
                 Array.Clear(_stopped);
-                Array.Clear(_next);
                 Array.Clear(_current);
+                for (var i = 0; i < config.InputLogSettings.Count; i++)
+                {
+                    var start = config.InputLogSettings[i].StartTime > Now ? config.InputLogSettings[i].StartTime : Now;
+                    config.InputLogSettings[i].NextFile = start.AddDays(7);
+                    if (i < LoggerInputs)
+                        _next[i] = start;
+                }
+                Put(config);
             }
             return Code.NoError;
         }
