@@ -1206,7 +1206,7 @@ namespace JaldaTro
                 WriteExceptionLine();
                 // Only error code 10035 falls through to the writability poll. Any other socket
                 // error closes the socket and is rethrown.
-                if (e.ErrorCode != 10035)
+                if (e.SocketErrorCode != System.Net.Sockets.SocketError.WouldBlock)
                 {
                     client.Close();
                     throw;
