@@ -89,23 +89,23 @@ namespace RoDevicePortable.StandIn
                 dev._clockOffset = clock.Value.ToUniversalTime() - DateTime.UtcNow;
             if (dev.IsLogger)
             {
-                // A logger always reports all its inputs, used or not.
-                dev.Pad("HygroLogMeasurement", "Probes", () => new JObject
+                // A logger always reports all its inputs, used or not; the last one is the digital/analog input.
+                dev.Pad("HygroLogMeasurement", "Probes", i => new JObject
                 {
-                    ["Value1"] = float.NaN, ["Value2"] = float.NaN,
+                    ["Type"] = i == LoggerInputs - 1 ? "AnalogInput" : "Analog", ["Value1"] = float.NaN, ["Value2"] = float.NaN,
                     ["Value1Status"] = new JObject { ["Value"] = 1 }, ["Value2Status"] = new JObject { ["Value"] = 1 }
                 });
-                dev.Pad("HLNTLogConfig", "InputLogSettings", () => new JObject());
-                dev.Pad("HLNTStatus", "Probes", () => new JObject());
+                dev.Pad("HLNTLogConfig", "InputLogSettings", _ => new JObject());
+                dev.Pad("HLNTStatus", "Probes", _ => new JObject());
             }
             return dev;
         }
 
-        private void Pad(string record, string list, Func<JObject> item)
+        private void Pad(string record, string list, Func<int, JObject> item)
         {
             var items = (JArray)(Record(record)[list] ??= new JArray());
             while (items.Count < LoggerInputs)
-                items.Add(item());
+                items.Add(item(items.Count));
         }
 
         /// <summary>A probe reached through the device (HCC or logger) is a device of its own, created when first addressed.</summary>
