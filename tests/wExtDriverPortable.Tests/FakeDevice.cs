@@ -19,34 +19,45 @@ public sealed class FakeDevice : IDisposable
     {
         _answer = answer;
         _listener.Start();
-        Task.Run(AcceptLoop);
+        new Thread(AcceptLoop) { IsBackground = true }.Start();
     }
 
     public string Address => $"127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}";
 
-    /// <summary>Text protocol: the request is complete at CR or LF; answer null to stay silent.</summary>
-    public static FakeDevice Text(Func<string, string> answer) => new(b =>
-        b[^1] is not ((byte)'\r' or (byte)'\n') ? null
+    /// <summary>
+    /// Text protocol: the request is complete when it ends in one of the end characters; the
+    /// answer is sent as text (null: stay silent). Blank requests get no answer.
+    /// </summary>
+    public static FakeDevice Text(Func<string, string> answer, string ends = "\r\n") => new(b =>
+        !ends.Contains((char)b[^1]) ? null
         : Encoding.ASCII.GetString(b).Trim() == "" ? Array.Empty<byte>()
         : Encoding.ASCII.GetBytes(answer(Encoding.ASCII.GetString(b)) ?? ""));
 
+    /// <summary>Sent to every new connection before anything is read (a device that talks unasked).</summary>
+    public Func<string> OnConnect;
+
+    /// <summary>Waits until a request containing text has been received.</summary>
+    public bool Received(string text) => SpinWait.SpinUntil(() => TextRequests.Any(r => r.Contains(text)), 2000);
+
     public List<string> TextRequests { get { lock (Requests) return Requests.Select(Encoding.ASCII.GetString).ToList(); } }
 
-    private async Task AcceptLoop()
+    // Plain threads, so the device answers even while the tests keep pool threads busy.
+    private void AcceptLoop()
     {
         try
         {
             while (true)
             {
-                var client = await _listener.AcceptTcpClientAsync();
-                _ = Task.Run(() => Serve(client));
+                var client = _listener.AcceptTcpClient();
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
         catch (ObjectDisposedException) { }
         catch (SocketException) { }
+        catch (InvalidOperationException) { }
     }
 
-    private async Task Serve(TcpClient client)
+    private void Serve(TcpClient client)
     {
         using (client)
         {
@@ -55,8 +66,10 @@ public sealed class FakeDevice : IDisposable
             var buf = new byte[4096];
             try
             {
+                if (OnConnect?.Invoke() is string greeting)
+                    stream.Write(Encoding.ASCII.GetBytes(greeting));
                 int n;
-                while ((n = await stream.ReadAsync(buf)) > 0)
+                while ((n = stream.Read(buf)) > 0)
                 {
                     pending.AddRange(buf.Take(n));
                     var request = pending.ToArray();
@@ -65,7 +78,7 @@ public sealed class FakeDevice : IDisposable
                         continue;
                     lock (Requests) Requests.Add(request);
                     pending.Clear();
-                    await stream.WriteAsync(reply);
+                    stream.Write(reply);
                 }
             }
             catch (IOException) { }

@@ -59,13 +59,13 @@ namespace wExtDriverPortable.DA16200
       string wlan0_raw = getwlanmacResponse.FirstOrDefault(l => l.StartsWith("WLAN0"));
       string wlan0_mac = wlan0_raw
           ?.Split(new string[] { " - " }, StringSplitOptions.RemoveEmptyEntries)
-          ?.LastOrDefault();
+          ?.ElementAtOrDefault(1);
 
       // WLAN1 - 8C:CE:4E:9F:7F:A0 - 0x1E -> WLAN1 - Fast WiFi/Remote Commande
       string wlan1_raw = getwlanmacResponse.FirstOrDefault(l => l.StartsWith("WLAN1"));
       string wlan1_mac = wlan1_raw
           ?.Split(new string[] { " - " }, StringSplitOptions.RemoveEmptyEntries)
-          ?.LastOrDefault();
+          ?.ElementAtOrDefault(1);
 
       // Either entry may be null when its line is missing.
       return new string[] { wlan0_mac, wlan1_mac };

@@ -10,7 +10,7 @@ namespace wDeviceWin.PortDrivers
     public class TCP : PortBase
     {
         private readonly string _address;
-        private TcpClient _client;
+        private Socket _socket;
 
         /// <summary>address is "host:port", e.g. "127.0.0.1:502".</summary>
         public TCP(int hnd, string address) : base(hnd)
@@ -20,7 +20,7 @@ namespace wDeviceWin.PortDrivers
 
         public override string Address => _address;
 
-        public override bool IsOpen => _client?.Connected == true;
+        public override bool IsOpen => _socket?.Connected == true;
 
         /// <summary>Connects within maxWait ms; throws when the address is no "host:port" or nobody answers.</summary>
         public override Port.OpenResult Open(int maxWait)
@@ -29,9 +29,23 @@ namespace wDeviceWin.PortDrivers
             if (colon <= 0 || !int.TryParse(_address.Substring(colon + 1), out int port))
                 throw new ArgumentException($"TCP address must be host:port, not '{_address}'");
 
-            _client = new TcpClient { NoDelay = true };
-            if (!_client.ConnectAsync(_address.Substring(0, colon), port).Wait(maxWait))
+            string host = _address.Substring(0, colon);
+            var ip = IPAddress.TryParse(host, out var a) ? a : Dns.GetHostAddresses(host).First();
+            // A non-blocking connect waited for with Poll needs no thread-pool thread.
+            _socket = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true, Blocking = false };
+            try
+            {
+                _socket.Connect(ip, port);
+            }
+            catch (SocketException e) when (e.SocketErrorCode is SocketError.WouldBlock or SocketError.InProgress)
+            {
+            }
+            if (!_socket.Poll(maxWait * 1000, SelectMode.SelectWrite))
                 throw new TimeoutException($"No connection to {_address} within {maxWait} ms");
+            var error = (SocketError)(int)_socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error);
+            if (error != SocketError.Success)
+                throw new SocketException((int)error);
+            _socket.Blocking = true;
             return Port.OpenResult.NONE;
         }
 
@@ -39,14 +53,14 @@ namespace wDeviceWin.PortDrivers
 
         public override void Close(bool forcedClose)
         {
-            _client?.Dispose();
-            _client = null;
+            _socket?.Dispose();
+            _socket = null;
         }
 
         /// <summary>Reads until length bytes arrived, the peer closed or timeout ms passed.</summary>
         public override int Read(int length, ref byte[] data, int timeout)
         {
-            var socket = _client.Client;
+            var socket = _socket;
             int count = 0;
             int start = Environment.TickCount;
             while (count < length)
@@ -64,7 +78,7 @@ namespace wDeviceWin.PortDrivers
 
         public override int Write(byte[] data)
         {
-            _client.Client.Send(data);
+            _socket.Send(data);
             return data.Length;
         }
 
