@@ -22,7 +22,8 @@ public class TextDriverTests
 {
     private static readonly Type Tcp = typeof(TCP_AutoClose);
 
-    static TextDriverTests() => CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+    // Some drivers format and parse numbers with the current culture.
+    public TextDriverTests() => CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
     [Fact]
     public void ArduinoCO2_queries_id_and_values()
