@@ -95,7 +95,7 @@ namespace wDeviceWin.PortDrivers
         public static IEnumerable<IPAddress> GetDigiInterfaceAddresses(int timeoutMs)
         {
             var local = NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up)
+                .Where(n => n.OperationalStatus != OperationalStatus.Down)
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Select(u => u.Address)
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
