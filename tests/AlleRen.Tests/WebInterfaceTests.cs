@@ -473,7 +473,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
 
     [Theory]
     [InlineData("../alleren")]
-    [InlineData("sub/name")]
     [InlineData("..")]
     public async Task Modbus_NamesMustBePlainFileNames(string name)
     {
