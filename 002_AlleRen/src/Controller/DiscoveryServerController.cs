@@ -226,7 +226,7 @@ namespace AlleRen.Controller
         public EthConfig GetNetConfig()
         {
             if (Helper.IsLinux)
-                return ReadLinuxNetConfig();
+                return ReadLinuxNetConfig() ?? ReadWindowsNetConfig();
 
             return ReadWindowsNetConfig();
         }
