@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using AlleRen.Controller;
 using AlleRen.Model;
 using CloudService;
+using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using wDevicePortable.Driver.Enums;
@@ -42,16 +43,13 @@ public sealed class ConverterFixture : IDisposable
 
         Module = new ModbusInputModule();
 
-        // The cloud comes up only after the converter has started monitoring: a configuration taken at the
-        // first connect restarts monitoring, and doing that while MainController is still starting it
-        // leaves a second monitoring loop behind (see the report of the cloud stand-in's author).
-        var reserve = new TcpListener(IPAddress.Loopback, 0);
-        reserve.Start();
-        CloudAddress = $"127.0.0.1:{((IPEndPoint)reserve.LocalEndpoint).Port}";
-        reserve.Stop();
+        CloudApp = CloudService.Program.Build(["--urls", "http://127.0.0.1:0"]);
+        CloudApp.StartAsync().GetAwaiter().GetResult();
+        CloudAddress = new Uri(CloudApp.Urls.First()).Authority;
+        Cloud = CloudApp.Services.GetRequiredService<CloudState>();
 
-        Environment.SetEnvironmentVariable("RMS_CONVERTER_WebServiceAddress", CloudAddress);
-        Environment.SetEnvironmentVariable("RMS_CONVERTER_WebServiceHttps", "false");
+        // Set on the settings, not through RMS_CONVERTER_* variables: those are read once per process, and the
+        // next fixture's converter would be sent back to this one's cloud.
         Settings.Instance.WebServiceAddress = CloudAddress;
         Settings.Instance.WebServicePath = Settings.DEFAULTPATH;
         Settings.Instance.WebServiceHttps = false;
@@ -60,17 +58,31 @@ public sealed class ConverterFixture : IDisposable
         Settings.Instance.DeviceId = 0;
         Settings.Instance.Save();
 
+        // The converter starts without devices, connects to a cloud that has none for it and is enabled; only
+        // then it gets the module. A configuration change restarts monitoring from the thread that took it,
+        // and two restarts at once (at start-up: MainController's own start, the watchdog's stop while the
+        // first connect waits for that restart) leave the controller broken (see the stand-in author's report).
+        ForgetDevices();
+        var conv = Cloud.Touch(Serial, false);
+        conv.Enabled = true;
+        conv.CmdInterval = 1;
         Main = new MainController(new WebServiceHttpClient());
         Main.Start();
-        Thread.Sleep(2000);
-
-        CloudApp = CloudService.Program.Build(["--urls", "http://" + CloudAddress]);
-        Cloud = CloudApp.Services.GetRequiredService<CloudState>();
+        WaitFor(() => Main.WebServiceIsEnabled(), 30);
         Cloud.DefaultConfigXml = ModuleConfig(5);
-        CloudApp.StartAsync().GetAwaiter().GetResult();
+        SendDirect(RfCommand.UpdateMonitoringConfig);
+    }
 
-        var conv = WaitFor(() => Cloud.Find(Serial), 30);
-        conv.CmdInterval = 1;
+    private static void ForgetDevices()
+    {
+        var db = Path.Combine(AppContext.BaseDirectory, "alleren.db");
+        if (!File.Exists(db))
+            return;
+        using var con = new SqliteConnection($"Data Source={db}");
+        con.Open();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = "DELETE FROM [Devices]";
+        try { cmd.ExecuteNonQuery(); } catch (SqliteException) { }
     }
 
     /// <summary>Monitoring configuration with the input module as device 1 polled every <paramref name="interval"/> s.</summary>
