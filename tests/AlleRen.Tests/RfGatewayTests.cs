@@ -63,7 +63,7 @@ public sealed class RfConverter : IDisposable
         var ms = new MemoryStream();
         ms.Write(serial);
         ms.Write(true);
-        ms.Write((ushort)2);
+        ms.Write((ushort)5);
         ms.Write((ushort)address);
         Queue(0, 0, RfCommand.SetRFAssignment, ms.ToArray());
         ConverterFixture.WaitFor(() => IsAssigned(serial), 20);
@@ -115,7 +115,7 @@ public class RfGatewayTests : IClassFixture<RfConverter>
         ms.Write((byte)0);
         ms.Write((byte)7);
         ms.Write((byte)0);
-        ms.Write((ushort)2);
+        ms.Write((ushort)5);
         ms.Write((ushort)0);
         Assert.Equal(0, _c.F.Send(0, 0, RfCommand.RfDeviceInit, ms.ToArray(), 30).Status);
         Assert.True(_c.IsAssigned(RfConverter.Logger2));
