@@ -1,4 +1,5 @@
 using AlleRen.Tools;
+using System.Runtime.CompilerServices;
 
 namespace AlleRen.Controller.Base;
 
@@ -15,6 +16,7 @@ public abstract class BaseController
 
     protected abstract string LOG_CAT { get; }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void Start()
     {
         if (ControllerThread?.IsAlive == true) return;
@@ -30,6 +32,7 @@ public abstract class BaseController
         ControllerThread.Start();
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void Stop()
     {
         if (ControllerThread?.IsAlive != true) return;
