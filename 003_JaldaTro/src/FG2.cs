@@ -478,8 +478,7 @@ namespace JaldaTro
 
             byte[]? fileData = File.ReadAllBytes(file);
 
-            var firmware = Path.Combine($"{serial:X}", "par");
-            firmware = Path.Combine(firmware, $"{serial:X}_firmware.bin");
+            var firmware = $"{serial:X}\\par\\{serial:X}_firmware.bin";
 
             var res = Tranceive($"g {firmware}");
             if (res.RESCode != 1)
@@ -698,7 +697,7 @@ namespace JaldaTro
                             // path is returned without downloading.
                             if (_address.Equals("127.0.0.1") || _address.Equals("localhost"))
                             {
-                                fileName = Path.Combine(Decode.DecoderPath, fileName);
+                                fileName = Path.Combine(Decode.DecoderPath, fileName.Replace('\\', Path.DirectorySeparatorChar));
                                 logFilePath = fileName;
                                 break;
                             }
@@ -776,7 +775,7 @@ namespace JaldaTro
 
                         if (_address.Equals("127.0.0.1") || _address.Equals("localhost"))
                         {
-                            fileName = Path.Combine(Decode.DecoderPath, fileName);
+                            fileName = Path.Combine(Decode.DecoderPath, fileName.Replace('\\', Path.DirectorySeparatorChar));
                             logFilePath = fileName;
                             break;
                         }

@@ -72,6 +72,23 @@ public sealed class FG2LogTests : IDisposable
 	}
 
 	[Fact]
+	public void ReadLogFile_TakesTheFileOfAGatewayOnThisMachineFromTheDecoderPath()
+	{
+		using var local = new FakeFG2Gateway("127.0.0.1") { LocalFolder = Decode.DecoderPath };
+		local.Loggers.Add(_logger);
+		var fg2 = local.Client();
+		Assert.True(fg2.Connect());
+
+		Assert.True(fg2.ReadLogFileIncrementalMode(_logger.Serial, _logger.NetId, out var since));
+		Assert.True(fg2.ReadLogFile(_logger.Serial, _logger.NetId, out var log));
+		fg2.Disconnect();
+
+		Assert.Equal(2, since.LogEntries.Count);
+		Assert.Equal(2, log.LogEntries.Count);
+		Assert.DoesNotContain(local.Commands, c => c.StartsWith("g "));
+	}
+
+	[Fact]
 	public void ReadLogFile_FailsWithoutDecoderPath()
 	{
 		Decode.DecoderPath = "";

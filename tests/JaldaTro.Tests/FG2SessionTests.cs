@@ -252,6 +252,19 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
+	public void UpdateFirmware_NamesTheGatewayFileWithBackslashes()
+	{
+		var file = Path.GetTempFileName();
+		File.WriteAllBytes(file, [1, 2, 3]);
+		Connect();
+
+		Assert.True(_fg2.UpdateFirmware(_logger.Serial, _logger.NetId, file));
+
+		File.Delete(file);
+		Assert.Contains(@"g 1C10042\par\1C10042_firmware.bin", _gateway.Commands);
+	}
+
+	[Fact]
 	public void E15_AdjustCO2_SendsTheReferenceOnlyWhenConnected()
 	{
 		Assert.False(_fg2.AdjustCO2(_logger.Serial, _logger.NetId, 400));

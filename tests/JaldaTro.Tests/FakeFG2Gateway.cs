@@ -103,6 +103,8 @@ internal sealed class FakeFG2Gateway : IDisposable
 	/// <summary>The gateway's files by path ('/'-separated, no leading '/').</summary>
 	public readonly Dictionary<string, List<byte>> Files = new();
 	public readonly List<string> Commands = new();
+	/// <summary>When set, log files are also written under this folder, as a gateway on this machine keeps them.</summary>
+	public string LocalFolder;
 
 	public string InfoHex => Rec.Int(141, Serial) + Rec.UShort(156, 0xE423) + Rec.Int(143, Rec.Units(Time));
 
@@ -321,6 +323,12 @@ internal sealed class FakeFG2Gateway : IDisposable
 		end = end < 0 ? logger.Log.Count : end;
 		var name = $"nddata/{logger.Serial:X}/{logger.Serial:X}_{++_fileNumber}.f2l";
 		Files[name] = logger.Log.Skip(start).Take(end - start).ToList();
+		if (LocalFolder != null)
+		{
+			Directory.CreateDirectory(Path.Combine(LocalFolder, Path.GetDirectoryName(name)));
+			File.WriteAllBytes(Path.Combine(LocalFolder, name), Files[name].ToArray());
+		}
+
 		logger.LastRead = end;
 		return $"#0 MEM2 1 \"{name}\"\n";
 	}
