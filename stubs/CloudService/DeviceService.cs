@@ -49,7 +49,7 @@ namespace CloudService
                 case "GetTime":
                     return Bytes(new WireWriter().U32(Wire.UnixSeconds(DateTime.UtcNow)).ToArray());
                 case "GetTimeString":
-                    return Results.Json(new { CurrentTime = DateTime.UtcNow.ToString("O") });
+                    return Results.Json(new { CurrentTime = DateTime.UtcNow.ToString("O") }, new System.Text.Json.JsonSerializerOptions());
                 case "RequestCommand":
                     {
                         var r = new WireReader(body);
@@ -105,6 +105,7 @@ namespace CloudService
                 return answered ? Bytes(EncFrame.Reject()) : Results.BadRequest(ex.Message);
             }
 
+            byte[] key = conv.AesKey;
             conv = state.Touch(req.Serial, true);
             var p = new WireReader(req.Payload);
             byte[] answer;
@@ -137,7 +138,7 @@ namespace CloudService
                     return Results.NotFound();
             }
             var frame = new EncFrame { DeviceId = conv.DeviceId, Serial = conv.Serial, Rpc = conv.Rpc, Payload = answer };
-            return Bytes(frame.Encode(conv.AesKey));
+            return Bytes(frame.Encode(key));
         }
 
         /// <summary>
