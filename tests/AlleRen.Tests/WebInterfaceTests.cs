@@ -1,9 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using AlleRen.Endpoints;
 using AlleRen.Model;
 using Xunit;
@@ -266,6 +268,14 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.DoesNotContain("reboot", _host.Calls());
     }
 
+    [Fact]
+    public async Task Network_PageReadsTheSecondDnsAsTheEndpointNamesIt()
+    {
+        var browser = await LoggedIn();
+        Assert.True((await GetJson(browser, "wi/data/getnetcfg")).AsObject().ContainsKey("dnS2"));
+        Assert.Contains("'dnS2'", await browser.GetStringAsync("Network"));
+    }
+
     // A10
     [Fact]
     public async Task Mac_IsTheFirstNetworkCardsAddress()
@@ -290,6 +300,38 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Equal(3128, proxy["port"]?.GetValue<int>());
         Assert.True(proxy["useCredentials"]?.GetValue<bool>());
         Assert.Equal("proxypass", proxy["password"]?.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task Proxy_SavedConfigIsUsedByTheCloudClientAtOnce()
+    {
+        var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var settings = new { Enabled = true, Address = "127.0.0.1", Port = ((IPEndPoint)proxy.LocalEndpoint).Port.ToString(), UseCredentials = false, Username = "", Password = "" };
+        var served = Task.Run(async () =>
+        {
+            // The proxy answers every request (the converter's own cloud calls too) until the test's arrives.
+            while (true)
+            {
+                using var client = await proxy.AcceptTcpClientAsync();
+                var line = await new StreamReader(client.GetStream()).ReadLineAsync();
+                await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nConnection: close\r\n\r\n"));
+                if (line?.Contains("cloud.invalid") == true) return line;
+            }
+        });
+        var browser = await LoggedIn();
+        try
+        {
+            Assert.Equal("true", await Post(browser, "wi/data/saveproxycfg", settings));
+            var cloud = _host.Factory.Services.GetRequiredService<WebServiceHttpClient>().GetClient();
+            Assert.Equal(HttpStatusCode.NoContent, (await cloud.GetAsync("http://cloud.invalid/GetTime")).StatusCode);
+            Assert.Equal("GET http://cloud.invalid/GetTime HTTP/1.1", await served);
+        }
+        finally
+        {
+            await Post(browser, "wi/data/saveproxycfg", settings with { Enabled = false });
+            proxy.Stop();
+        }
     }
 
     // A05
@@ -419,6 +461,13 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         }
     }
 
+    [Fact]
+    public void Certificate_TrustScriptShipsBesideTheConverter()
+    {
+        var converter = typeof(WebInterfaceTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ConverterOutDir").Value;
+        Assert.Contains("update-ca-certificates", File.ReadAllText(Path.Combine(converter, "updateca.sh")));
+    }
+
     // A13
     [Fact]
     public async Task Diagnostics_ServeTheLogsBesideTheBinary()
@@ -532,6 +581,26 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         stop.Cancel();
         await served;
         device.Stop();
+    }
+
+    [Fact]
+    public async Task ModbusTest_ReadingACoilThatIsOnShowsItsValue()
+    {
+        var device = new TcpListener(IPAddress.Loopback, 0);
+        device.Start();
+        var served = Task.Run(async () =>
+        {
+            // A Modbus TCP device whose coils are all on.
+            using var client = await device.AcceptTcpClientAsync();
+            var request = new byte[12];
+            await client.GetStream().ReadExactlyAsync(request);
+            await client.GetStream().WriteAsync(new byte[] { request[0], request[1], 0, 0, 0, 4, request[6], 1, 1, 1 });
+        });
+        var read = JsonNode.Parse(await Post(await LoggedIn(), "wi/modbus/postmodbusdata",
+            new { ModbusCommand = 1, Address = 1, DataType = 1, IpAddress = "127.0.0.1:" + ((IPEndPoint)device.LocalEndpoint).Port }));
+        await served;
+        device.Stop();
+        Assert.Equal("1", read["result"]?.GetValue<string>());
     }
 
     // A16

@@ -427,7 +427,7 @@ namespace AlleRen.Controller
                 fileData.Add(String.Format("    address {0}", cfg.IPAddress));
                 fileData.Add(String.Format("    netmask {0}", cfg.Netmask));
                 fileData.Add(String.Format("    gateway {0}", cfg.Gateway));
-                if (cfg.DNS2 != null)
+                if (cfg.DNS2 != null && !cfg.DNS2.Equals(IPAddress.None))
                     fileData.Add(String.Format("    dns-nameservers {0} {1}", cfg.DNS, cfg.DNS2));
                 else
                     fileData.Add(String.Format("    dns-nameservers {0}", cfg.DNS));
@@ -447,7 +447,7 @@ namespace AlleRen.Controller
                     String.Format("nameserver {0}", cfg.DNS),
                 };
 
-                if (cfg.DNS2 != null)
+                if (cfg.DNS2 != null && !cfg.DNS2.Equals(IPAddress.None))
                 {
                     resolvData.Add(String.Format("nameserver {0}", cfg.DNS2));
                 }

@@ -187,7 +187,7 @@ public static class WebInterfaceEndpoints
             return Results.Ok(ProxyConfiguration.Instance);
         });
 
-        app.MapPost("wi/data/saveproxycfg", ([FromBody] JsonObject data) => {
+        app.MapPost("wi/data/saveproxycfg", ([FromServices] WebServiceHttpClient httpClient, [FromBody] JsonObject data) => {
             var proxy = ProxyConfiguration.Instance;
             proxy.Enabled = data["Enabled"]?.GetValue<bool>() ?? false;
             proxy.Address = data["Address"]?.GetValue<string>() ?? string.Empty;
@@ -196,6 +196,7 @@ public static class WebInterfaceEndpoints
             proxy.Username = data["Username"]?.GetValue<string>() ?? string.Empty;
             proxy.Password = data["Password"]?.GetValue<string>() ?? string.Empty;
             proxy.Save();
+            httpClient.ConfigChanged();
             return Results.Ok(true);
         });
 

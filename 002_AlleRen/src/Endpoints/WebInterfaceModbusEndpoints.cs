@@ -65,7 +65,7 @@ namespace AlleRen.Endpoints
                 {
                     r = "Invalid characters detected! Please check command.";
                 }
-                if(r == "1")
+                if(r == "1" && modbusDataItemViewModel.ModbusCommand == 5)
                 {
                     r = "Write command successful!";
                 }
