@@ -55,6 +55,23 @@ public class GarberioTests
         Canlib.canClose(node);
     }
 
+    [Fact]
+    public void PortDriverGarberio_keeps_the_order_of_reply_frames_sent_back_to_back()
+    {
+        int node = Canlib.canOpenChannel(8, 0);
+        Canlib.canBusOn(node);
+        int port = Port.Open(typeof(PortDriverGarberio), "8-5", 100);
+        var reply = Enumerable.Range(0, 700_000).Select(i => (byte)(i / 7)).ToArray(); // 100000 frames, numbered
+        Canlib.canWrite(node, 0x385, new byte[] { 1 }.Concat(BitConverter.GetBytes(reply.Length)).Concat(new byte[3]).ToArray(), 8, 0);
+        foreach (var chunk in reply.Chunk(7))
+            Canlib.canWrite(node, 0x385, new byte[] { 2 }.Concat(chunk).ToArray(), 8, 0);
+        var buf = new byte[reply.Length];
+        Assert.Equal(reply.Length, Port.Read(port, ref buf, 5000));
+        Assert.Equal(reply, buf);
+        Port.Close(port);
+        Canlib.canClose(node);
+    }
+
     [Theory]
     [InlineData("5")]
     [InlineData("0-5-1")]

@@ -47,6 +47,18 @@ public class TextDriverTests
     }
 
     [Fact]
+    public void DA16200DebugUart_finds_the_mac_in_the_defap_reply()
+    {
+        using var dev = FakeDevice.Text(r => r switch
+        {
+            "net\n" => "[/DA16200/\"NET\"] #\r\n",
+            "defap\n" => "Soft-AP Mode... Enabled\r\nSSID        : Renesas-4AAB\r\nMAC Address : 78:9C:85:DB:3C:4B\r\n001) 02:30:25:926 NOTICE> DHCP Server Start IF1\r\n003) Soft-AP is Ready\r\n",
+            _ => null,
+        });
+        Assert.Equal("78:9C:85:DB:3C:4B", new DA16200DebugUart(Tcp, dev.Address).RestartInDefaultApModeAndReturnMACAddress());
+    }
+
+    [Fact]
     public void TTI1906_identifies_scales_readings_and_checks_the_event_status_after_settings()
     {
         string reading = "12.5 MV\r\n";
@@ -193,11 +205,18 @@ public class TextDriverTests
     }
 
     [Fact]
+    public void HartBath7103_keeps_the_sign_of_a_temperature_below_zero()
+    {
+        using var dev = FakeDevice.Text(r => r == "t\r" ? "t: -12.5 C\r" : null);
+        Assert.Equal(-12.5f, new HartBath7103(Tcp, dev.Address).ReadTemp());
+    }
+
+    [Fact]
     public void TTI2050_sets_and_checks_the_frequency()
     {
         string freq = "0";
         using var dev = FakeDevice.Text(r => r.StartsWith("FREQ ") ? (freq = r[5..].Trim()) switch { _ => null }
-            : r == "FREQ?\n" ? freq + "\n" : r == "*IDN?\n" ? "THURLBY-THANDAR,TGR2O50,0,1.0\n" : null);
+            : r == "FREQ?\n" ? freq + "\n" : r == "*IDN?\n" ? "THURLBY-THANDAR,TGR2050,0,1.0\n" : null);
         var g = new TTI2050(Tcp, dev.Address);
         Assert.True(g.Idenitfy());
         Assert.True(g.SetFrequency(433.92f));

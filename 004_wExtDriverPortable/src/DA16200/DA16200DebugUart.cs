@@ -99,7 +99,7 @@ namespace wExtDriverPortable.DA16200
       002)
       003) Soft-AP is Ready
       */
-      var line = defapResponse.Last();
+      var line = defapResponse.FirstOrDefault(l => l.Contains("MAC Address")) ?? "";
       // Matches six two-hex-digit groups with optional colons, so both "78:9C:85:DB:3C:4B" and
       // "789C85DB3C4B" match. A trailing colon may be included.
       var match = _macAddressRegex.Match(line);

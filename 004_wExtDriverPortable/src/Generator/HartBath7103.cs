@@ -72,7 +72,7 @@ namespace wExtDriverPortable.Generator
         }
 
         /// <summary>
-        /// Concatenates every digit and '.' in the reply, so "t: 25.003C" becomes "25.003". A reply
+        /// Concatenates every digit, '.' and '-' in the reply, so "t: -2.5C" becomes "-2.5". A reply
         /// containing other numbers would merge them into one string.
         /// </summary>
         private string GetNumberString(string value)
@@ -80,7 +80,7 @@ namespace wExtDriverPortable.Generator
             StringBuilder sb = new StringBuilder();
             foreach (var ch in value)
             {
-                if (Char.IsDigit(ch) || ch == '.')
+                if (Char.IsDigit(ch) || ch == '.' || ch == '-')
                 {
                     sb.Append(ch);
                 }

@@ -23,7 +23,7 @@ namespace wExtDriverPortable.Generator
         {
             string resp = Tranceive("*IDN?", 200);
             // Only a reply starting with this exact model string counts; no reply gives false.
-            return resp != null && resp.StartsWith("THURLBY-THANDAR,TGR2O50");
+            return resp != null && resp.StartsWith("THURLBY-THANDAR,TGR2050");
         }
 
         /// <summary>

@@ -86,20 +86,17 @@ namespace wExtDriverPortable.Garberio.Internal
                              FlagRemoteTransmissionRequest = (flags & Canlib.canMSG_RTR) > 0
                         };
 
-                        // Listeners run on a pool task, so a slow listener does not delay the next
-                        // read. The lock keeps register and unregister from changing the
+                        // Listeners run on the read loop, so they get the frames in the order they
+                        // were read. The lock keeps register and unregister from changing the
                         // dictionary during enumeration.
-                        Task.Run(() =>
+                        lock (_messageListeners)
                         {
-                            lock (_messageListeners)
+                            foreach (var action in _messageListeners.Values)
                             {
-                                foreach (var action in _messageListeners.Values)
-                                {
-                                    if (action.Filter(msg.ID))
-                                        action.Action(msg);
-                                }
+                                if (action.Filter(msg.ID))
+                                    action.Action(msg);
                             }
-                        });
+                        }
                     }
                     else
                     {
