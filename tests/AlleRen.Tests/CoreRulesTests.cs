@@ -323,4 +323,35 @@ namespace AlleRen.Tests
             Assert.Equal(new byte[] { 0x1F, 0x8B }, File.ReadAllBytes(FilePath)[0..2]);
         }
     }
+
+    /// <summary>
+    /// JOBS.md B03: the cleanup of the local store removes the values older than KEEPTIME (7 days) and keeps the
+    /// fresh ones, stored as the converter stores them.
+    /// </summary>
+    [Collection("Converter")]
+    public class RetentionTests
+    {
+        [Fact]
+        public void B03_Cleanup_RemovesOldValuesAndKeepsFreshOnes()
+        {
+            const int devId = 9003;
+            var now = DateTime.UtcNow;
+            AlleRen.Model.Database.Value Row(DateTime ts, float val) => new() { DeviceSQLID = devId, Timestamp = ts, Val = val };
+            var db = new AlleRen.Controller.DatabaseController();
+            db.Start();
+            try
+            {
+                db.SaveRemoteLogValues([Row(now.AddDays(-9), 1), Row(now.AddDays(-8), 1), Row(now.AddDays(-6), 2), Row(now.AddMinutes(-1), 2)]);
+
+                typeof(AlleRen.Controller.DatabaseController).GetMethod("CleanDb", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(db, null);
+
+                var left = db.GetAllValues(devId, now.AddDays(-30), now.AddDays(1));
+                Assert.Equal(new[] { 2f, 2f }, left.Select(v => v.Val));
+            }
+            finally
+            {
+                db.Stop();
+            }
+        }
+    }
 }

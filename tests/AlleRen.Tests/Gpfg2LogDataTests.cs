@@ -103,4 +103,37 @@ public class Gpfg2LogDataTests
             listener.Stop();
         }
     }
+
+    /// <summary>JOBS.md B01: once the converter has stopped, no GPFG2 gateway holder polls the gateway any more.</summary>
+    [Fact]
+    public void B01_stop_leaves_no_holder_polling_the_gateway()
+    {
+        using var gateway = new FakeFG2Gateway();
+        var listener = new TcpListener(IPAddress.Parse(gateway.Address), FG2.DEFAULT_PORT);
+        listener.Start();
+        _ = Forward(listener, gateway);
+        try
+        {
+            var logger = new FakeLogger();
+            logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
+            gateway.Loggers.Add(logger);
+
+            using var f = new ConverterFixture();
+            var started = DateTime.UtcNow;
+            f.Cloud.DefaultConfigXml = Gpfg2Config(logger.Serial);
+            f.SendDirect(RfCommand.UpdateMonitoringConfig);
+            ConverterFixture.WaitFor(() => f.Cloud.Measurements(f.Serial).Any(m => m.DeviceId == DeviceId && m.Received > started), 90);
+
+            f.Main.Stop();
+            int seen;
+            lock (gateway) seen = gateway.Commands.Count;
+            // A holder polls every 10 s.
+            Thread.Sleep(TimeSpan.FromSeconds(15));
+            lock (gateway) Assert.Equal(seen, gateway.Commands.Count);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
 }

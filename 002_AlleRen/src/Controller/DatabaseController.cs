@@ -206,13 +206,13 @@ namespace AlleRen.Controller
                     {
                         string query = "DELETE FROM [Values] WHERE Timestamp < @limit";
                         cmd.CommandText = query;
-                        cmd.Parameters.AddWithValue("@limit", DateTime.UtcNow.Subtract(KEEPTIME));
+                        cmd.Parameters.Add("@limit", SqliteType.Real).Value = DateTime.UtcNow.Subtract(KEEPTIME);
                         cmd.ExecuteNonQuery();
 
                         cmd.Parameters.Clear();
                         query = "DELETE FROM [RFValues] WHERE Timestamp < @limit";
                         cmd.CommandText = query;
-                        cmd.Parameters.AddWithValue("@limit", DateTime.UtcNow.Subtract(KEEPTIME));
+                        cmd.Parameters.Add("@limit", SqliteType.Real).Value = DateTime.UtcNow.Subtract(KEEPTIME);
                         cmd.ExecuteNonQuery();
 
                         tran.Commit();

@@ -59,15 +59,16 @@ namespace AlleRen.Controller
 
         /// <summary>
         /// Shared GPFG2 and OPC UA state is cleared so that a restart builds fresh interfaces and
-        /// clients.
+        /// clients. The executor is disposed before the GPFG2 interfaces are cleared: that runs its
+        /// queued device tasks to the end, so none of them creates an interface again afterwards.
         /// </summary>
         protected override void OnAfterStop()
         {
             _devices.Clear();
-            GPFG2Monitoring.ClearInterfaces();
             OpcUaMonitoring.Instance.ClearClients();
             _executor.Dispose();
             _executor = null;
+            GPFG2Monitoring.ClearInterfaces();
         }
 
         protected override void ControlLoop()
