@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using Xunit;
 
 namespace AlleRen.Tests;
@@ -34,7 +33,7 @@ public class BoxNetworkTests
     [Fact]
     public async Task SelfCheck_WritesNoSecondDnsWhenThereIsNone()
     {
-        var converter = typeof(BoxNetworkTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ConverterOutDir").Value;
+        var converter = WebInterfaceTests.ConverterOutDir;
         var dir = Directory.CreateTempSubdirectory("alleren-box-").FullName;
         Directory.CreateDirectory(Path.Combine(dir, "ns"));
         var bin = Directory.CreateDirectory(Path.Combine(dir, "bin")).FullName;

@@ -55,8 +55,11 @@ public class Gpfg2LogDataTests
         </ArrayOfMonitoringConfig>
         """;
 
-    [Fact]
-    public void C14_restores_the_samples_the_logger_holds_through_the_gateway()
+    /// <summary>
+    /// A converter with the logger as its GPFG2 device behind the fake gateway (reached through the forwarder),
+    /// once its first live value is uploaded.
+    /// </summary>
+    private static void WithGpfg2Device(FakeLogger logger, Action<FakeFG2Gateway, ConverterFixture> job)
     {
         using var gateway = new FakeFG2Gateway();
         var listener = new TcpListener(IPAddress.Parse(gateway.Address), FG2.DEFAULT_PORT);
@@ -64,22 +67,33 @@ public class Gpfg2LogDataTests
         _ = Forward(listener, gateway);
         try
         {
-            var logger = new FakeLogger();
-            logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
-            logger.ParamMemory[0xB20 + 25] = 0x03; // channel 1: humidity
-            var t1 = DateTime.UtcNow.AddHours(-2).RoundDown(TimeSpan.FromSeconds(2));
-            var t2 = t1.AddMinutes(10);
-            logger.AddSample(t1, 21.5f, 45.25f);
-            logger.AddSample(t2, -1.75f, 50f);
             gateway.Loggers.Add(logger);
-
             using var f = new ConverterFixture();
             var started = DateTime.UtcNow;
             f.Cloud.DefaultConfigXml = Gpfg2Config(logger.Serial);
             f.SendDirect(RfCommand.UpdateMonitoringConfig);
             // Live values are uploaded once the gateway holder has read the logger's identity and parameters.
             ConverterFixture.WaitFor(() => f.Cloud.Measurements(f.Serial).Any(m => m.DeviceId == DeviceId && m.Received > started), 90);
+            job(gateway, f);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
 
+    [Fact]
+    public void C14_restores_the_samples_the_logger_holds_through_the_gateway()
+    {
+        var logger = new FakeLogger();
+        logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
+        logger.ParamMemory[0xB20 + 25] = 0x03; // channel 1: humidity
+        var t1 = DateTime.UtcNow.AddHours(-2).RoundDown(TimeSpan.FromSeconds(2));
+        var t2 = t1.AddMinutes(10);
+        logger.AddSample(t1, 21.5f, 45.25f);
+        logger.AddSample(t2, -1.75f, 50f);
+        WithGpfg2Device(logger, (_, f) =>
+        {
             Decode.DecoderPath = AppContext.BaseDirectory;
             Decode.DecoderExecutable = "decoder3";
             var cmdData = new MemoryStream();
@@ -97,43 +111,23 @@ public class Gpfg2LogDataTests
             expected.Write(50f);
             expected.Write(-1.75f);
             Assert.Equal(expected.ToArray(), Convert.FromHexString(r.DataHex));
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        });
     }
 
     /// <summary>JOBS.md B01: once the converter has stopped, no GPFG2 gateway holder polls the gateway any more.</summary>
     [Fact]
     public void B01_stop_leaves_no_holder_polling_the_gateway()
     {
-        using var gateway = new FakeFG2Gateway();
-        var listener = new TcpListener(IPAddress.Parse(gateway.Address), FG2.DEFAULT_PORT);
-        listener.Start();
-        _ = Forward(listener, gateway);
-        try
+        var logger = new FakeLogger();
+        logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
+        WithGpfg2Device(logger, (gateway, f) =>
         {
-            var logger = new FakeLogger();
-            logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
-            gateway.Loggers.Add(logger);
-
-            using var f = new ConverterFixture();
-            var started = DateTime.UtcNow;
-            f.Cloud.DefaultConfigXml = Gpfg2Config(logger.Serial);
-            f.SendDirect(RfCommand.UpdateMonitoringConfig);
-            ConverterFixture.WaitFor(() => f.Cloud.Measurements(f.Serial).Any(m => m.DeviceId == DeviceId && m.Received > started), 90);
-
             f.Main.Stop();
             int seen;
             lock (gateway) seen = gateway.Commands.Count;
             // A holder polls every 10 s.
             Thread.Sleep(TimeSpan.FromSeconds(15));
             lock (gateway) Assert.Equal(seen, gateway.Commands.Count);
-        }
-        finally
-        {
-            listener.Stop();
-        }
+        });
     }
 }

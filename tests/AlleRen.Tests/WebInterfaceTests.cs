@@ -76,6 +76,10 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         return port;
     }
 
+    /// <summary>The converter's own build output (recorded by AlleRen.Tests.csproj).</summary>
+    internal static string ConverterOutDir =>
+        typeof(WebInterfaceTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ConverterOutDir").Value;
+
     private static StringContent Json(object body) =>
         new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
@@ -464,8 +468,7 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
     [Fact]
     public void Certificate_TrustScriptShipsBesideTheConverter()
     {
-        var converter = typeof(WebInterfaceTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ConverterOutDir").Value;
-        Assert.Contains("update-ca-certificates", File.ReadAllText(Path.Combine(converter, "updateca.sh")));
+        Assert.Contains("update-ca-certificates", File.ReadAllText(Path.Combine(ConverterOutDir, "updateca.sh")));
     }
 
     // A13
