@@ -179,6 +179,10 @@ namespace WelriNor
 				}
 				
 			}
+			catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+			{
+				throw;
+			}
 			catch (Exception ex)
 			{
 				await CloseSessionCore();
