@@ -439,7 +439,7 @@ namespace AlleRen.Controller
             // for the same range can be served from the database.
             getTask.ContinueWith(resT =>
             {
-                var monLog = getTask.Result;
+                var monLog = resT.Status == TaskStatus.RanToCompletion ? resT.Result : null;
                 if (monLog != null)
                 {
                     _main.SaveRemoteLogValues(monLog);
