@@ -300,6 +300,11 @@ namespace AlleRen.Controller
                             Interval = TimeSpan.FromSeconds(interval)
                         };
                     }
+                    else
+                    {
+                        _assignedDevices[serial].Address = address;
+                        _assignedDevices[serial].Interval = TimeSpan.FromSeconds(interval);
+                    }
                     CLog.Instance.Write($"Device assigned <{serial}>", LOG_CAT);
                 }
                 else
@@ -485,9 +490,18 @@ namespace AlleRen.Controller
                     return;
 
                 AssignedDevice? dev = null;
-                lock (_sync)
+                while (!Monitor.TryEnter(_sync, 50))
+                {
+                    if (_atOnceCommandQueue.IsAddingCompleted)
+                        return;
+                }
+                try
                 {
                     dev = GetAssignedDevice(cmd.DeviceId);
+                }
+                finally
+                {
+                    Monitor.Exit(_sync);
                 }
 
                 if (dev != null)
@@ -503,7 +517,10 @@ namespace AlleRen.Controller
                     do
                     {
                         //Wait for the send window of this gateway within the sync second
-                        var syncNow = DateTime.UtcNow.AddMilliseconds(_rFCont!.SyncOffset);
+                        var rfCont = _rFCont;
+                        if (rfCont == null)
+                            break;
+                        var syncNow = DateTime.UtcNow.AddMilliseconds(rfCont.SyncOffset);
                         bool inSlot = syncNow.Second % _rFCfg!.Count == _rFCfg.Index;
                         bool inWindow = syncNow.Millisecond >= 850 && syncNow.Millisecond <= 950;
                         if (inSlot && inWindow)
@@ -511,10 +528,10 @@ namespace AlleRen.Controller
                             CLog.Instance.Write("RF OUT ASYNC", "");
                             if (cmd.GatewayModeType == RequestCommandEntry.EGatewayModeType.ForwardRFAtOnceNoAns)
                             {
-                                _rFCont.SendRFCommandWithoutSync(dev.Address, pcmd);
+                                rfCont.SendRFCommandWithoutSync(dev.Address, pcmd);
                                 break;
                             }
-                            if (_rFCont.TranceiveRFCommandWithoutSync(dev.Address, pcmd) == SimplewRfController.CommandStatus.Ok)
+                            if (rfCont.TranceiveRFCommandWithoutSync(dev.Address, pcmd) == SimplewRfController.CommandStatus.Ok)
                             {
                                 _main.SendRFCommandResponse(WebServiceCommand.ResponseStatus.OK, pcmd);
                                 break;
