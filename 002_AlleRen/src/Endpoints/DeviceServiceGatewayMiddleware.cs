@@ -85,7 +85,8 @@ namespace AlleRen.Endpoints
                             Method = HttpMethod.Parse(sourceCtx.Request.Method),
                             RequestUri = new UriBuilder(baseUrl)
                             {
-                                Port = TargetEndpointHttpsPort
+                                Port = TargetEndpointHttpsPort,
+                                Query = sourceCtx.Request.QueryString.Value ?? string.Empty
                             }.Uri
                         };
 
@@ -93,6 +94,21 @@ namespace AlleRen.Endpoints
                         if (targetRequest.Method == HttpMethod.Post)
                         {
                             targetRequest.Content = new StreamContent(sourceCtx.Request.Body);
+                        }
+
+                        // Copy the source request headers (host and encoding are set per target connection)
+                        foreach (var header in sourceCtx.Request.Headers)
+                        {
+                            if (string.Equals(header.Key, "Host", StringComparison.OrdinalIgnoreCase)
+                                || string.Equals(header.Key, "Accept-Encoding", StringComparison.OrdinalIgnoreCase))
+                            {
+                                continue;
+                            }
+
+                            if (!targetRequest.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray()))
+                            {
+                                targetRequest.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
+                            }
                         }
 
                         // Send the request to the WebService endpoint
