@@ -125,8 +125,7 @@ public static class WebInterfaceEndpoints
                     Path = "/",
                     Expires = DateTime.UtcNow.AddHours(8)
                 });
-                var uri = new Uri(context.Request.Headers["Referer"]);
-                var query = QueryHelpers.ParseNullableQuery(uri.Query);
+                var query = Uri.TryCreate(context.Request.Headers["Referer"], UriKind.Absolute, out var uri) ? QueryHelpers.ParseNullableQuery(uri.Query) : null;
                 var redirectUrl = query != null && query.TryGetValue("RedirectUrl", out var redirect) ? redirect : new StringValues("/Network");
                 return Results.Ok(new { redirectUrl });
             }
