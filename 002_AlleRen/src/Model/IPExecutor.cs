@@ -22,20 +22,18 @@ namespace AlleRen.Model
 
         public void RunIPTask(string ip, Task ipTask)
         {
-            if (!this._workers.ContainsKey(ip))
+            lock (_workers)
             {
-                lock (_workers)
+                if (!this._workers.ContainsKey(ip))
                 {
-                    if (!this._workers.ContainsKey(ip))
-                    {
-                        var newWorker = new IPWorker(_semaphoreSlim);
-                        newWorker.UnhandledException += Worker_UnhandledException;
-                        this._workers.Add(ip, newWorker);
-                    }
+                    var newWorker = new IPWorker(_semaphoreSlim);
+                    newWorker.UnhandledException += Worker_UnhandledException;
+                    this._workers.Add(ip, newWorker);
                 }
+
+                this._workers[ip].Enqueue(ipTask);
             }
 
-            this._workers[ip].Enqueue(ipTask);
             CheckCleanUp();
         }
 
