@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -137,7 +138,9 @@ namespace AlleRen.Model.Monitoring.A3000F
       baseDev.ComViaHCC = false;
       
       CRPFDA fda = new CRPFDA();
-      baseDev.Read(fda, 1000, 1000);
+      var code = baseDev.Read(fda, 1000, 1000);
+      if (code != AsciiProtocoll.Code.NoError)
+        return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
       
       // The adjustment date and ID are written to the device before any adjustment command,
       // whatever the number of acquired points.
@@ -186,7 +189,9 @@ namespace AlleRen.Model.Monitoring.A3000F
       // Die Parameter zum Speichern von Fabrikabgleichsinformationen oder Benutzerabgleichsinformationen müssen aktualisiert werden.
       // Die Parameter umfassen den Datums-/Zeitstempel und die Kundenkennung des Instruments, das den Abgleich durchgeführt hat.
       CRPFDA fda = new CRPFDA();
-      baseDev.Read(fda, 1000, 1000);
+      var code = baseDev.Read(fda, 1000, 1000);
+      if (code != AsciiProtocoll.Code.NoError)
+        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.Error);
 
       fda.PressureAdjustDate = DateTime.Now;
       fda.PressureAdjustID = (int)Settings.Instance.DeviceSerial;
@@ -281,7 +286,7 @@ namespace AlleRen.Model.Monitoring.A3000F
       var cmd = new CRPTest()
       {
         Number = 45,
-        Parameter = $"{2};{20};{refValue};",
+        Parameter = $"{2};{20};{refValue.ToString(CultureInfo.InvariantCulture)};",
       };
       return dev.WriteObject(cmd);
     }
