@@ -50,7 +50,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 };
                 // Copies buffer entries into the slots in buffer order, so slot i is buffer point
                 // i.
-                for (int i = 0; i < _acqData.Count; i++)
+                for (int i = 0; i < _acqData.Count && i < ai.Acquired.Length; i++)
                 {
                     ai.Acquired[i] = new AcquiredItem();
                     ai.Acquired[i].Time = _acqData[i].Time;
@@ -116,13 +116,15 @@ namespace AlleRen.Model.Monitoring.A3000F
             // 0.001 goes to the gain adjust.
             if (cnt == 1 && _acqData[0].Reference == 0)
             {
-                ZeroPointAdjust(dev);
+                if (!ZeroPointAdjust(dev))
+                    return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.SavingError);
                 _acqData.Clear();
                 
             }
             else if (cnt == 1)
             {
-                DoGainAdjust(dev, _acqData[0].Reference);
+                if (!DoGainAdjust(dev, _acqData[0].Reference))
+                    return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.SavingError);
                 _acqData.Clear();
                 // Runs after the gain command. ResetPF4 blocks for 4 s, so this call takes at
                 // least that long.
@@ -161,23 +163,27 @@ namespace AlleRen.Model.Monitoring.A3000F
                 Measured = measAct
             });
             int cnt = _acqData.Count;
+            bool adjusted = true;
             if (cnt == 1 && _acqData[0].Reference == 0)
             {
-                ZeroPointAdjust(dev);
+                adjusted = ZeroPointAdjust(dev);
                 _acqData.Clear();
 
             }
             else if (cnt == 1)
             {
-                DoGainAdjust(dev, _acqData[0].Reference);
+                adjusted = DoGainAdjust(dev, _acqData[0].Reference);
                 _acqData.Clear();
                 ResetPF4(dev);
             }
+            if (!adjusted)
+                return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.SavingError);
 
             // Read through baseDev but written through dev; only date and ID are changed before
             // the write.
             PF4FDA pfda = new PF4FDA();
-            baseDev.Read(pfda, 1000, 1000);
+            if (baseDev.Read(pfda, 1000, 1000) != Code.NoError)
+                return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.DeviceNoResponse);
             pfda.PressureAdjustDate = DateTime.Now;
             pfda.PressureAdjustID = (int)Settings.Instance.DeviceSerial;
             dev.WriteObject(pfda);
