@@ -69,7 +69,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                     var prpApp = ConstructWebServicePropertiesTypeFromPropertyId(prpId);
                     // The payload type chosen by prpId must be the same type the device yields,
                     // otherwise nothing is written and Error is returned.
-                    if (Equals(prpDev.GetType(), prpApp.GetType()))
+                    if (prpApp != null && Equals(prpDev.GetType(), prpApp.GetType()))
                     {
                         prpApp.DeserializeReadAnswer(data);
                         prpApp.PutDeviceProperties(pf5Properties);
