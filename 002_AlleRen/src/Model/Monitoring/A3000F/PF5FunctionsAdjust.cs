@@ -35,9 +35,8 @@ namespace AlleRen.Model.Monitoring.A3000F
             Task.Factory.StartNew(() => { return acqResult = dev.Read(acqDataUser, 1000, 1000); }).Wait();
             Task.Factory.StartNew(() => { return adjustResult = dev.Read(lookUpUserAdjustObject, 1000, 1000); }).Wait();
 
-            // Only the user-adjust read result decides success. The other read codes are not
-            // checked here.
-            if (adjustResult == Code.NoError)
+            // All four read results must succeed before the data is reported.
+            if (fdaResult == Code.NoError && lookUpResult == Code.NoError && acqResult == Code.NoError && adjustResult == Code.NoError)
             {
                 // The entry and point counts must not exceed MAXACQ, or the copy loops below
                 // throw. The byte casts wrap counts above 255.
@@ -115,7 +114,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 if (returnAdjustInfos)
                 {
                     var rs = ReadAdjustInfoDiffP(baseDev);
-                    if (rs != null)
+                    if (rs != null && rs.Data != null && rs.Data.Length > 0)
                         return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustAddPoint, rs.Data);
                     return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAddPoint, wDevicePortable.Driver.Enums.AdjustStatus.Error);
                 }
@@ -143,14 +142,17 @@ namespace AlleRen.Model.Monitoring.A3000F
             Task.Factory.StartNew(() => { return deleteCommandOk = dev.WriteObject(pf5Command); }).Wait();
 
             // The reset and the 4-second wait run whether or not the delete write succeeded.
-            // Success is then reported the same way in both cases.
+            // A failed delete write is then reported as an error.
             ResetPF5(dev);
             System.Threading.Thread.Sleep(4000);
+
+            if (!deleteCommandOk)
+                return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustDeleteAcquired, wDevicePortable.Driver.Enums.AdjustStatus.Error);
 
             if (returnAdjustInfos)
             {
                 var rs = ReadAdjustInfoDiffP(baseDev);
-                if (rs != null)
+                if (rs != null && rs.Data != null && rs.Data.Length > 0)
                     return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustDeleteAcquired, rs.Data);
                 return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustDeleteAcquired, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
@@ -169,7 +171,8 @@ namespace AlleRen.Model.Monitoring.A3000F
         {
             baseDev.ComViaHCC = false;
             var fdaDataObject = new PF5FDA();
-            baseDev.Read(fdaDataObject, 1000, 1000);
+            if (baseDev.Read(fdaDataObject, 1000, 1000) != Code.NoError)
+                return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             // The adjust date and ID are stamped through dev before the adjustment itself, after
             // reading the current block through baseDev.
             fdaDataObject.PressureAdjustDate = DateTime.Now;
@@ -183,7 +186,8 @@ namespace AlleRen.Model.Monitoring.A3000F
             if ((acqDataUser.AcquiredPoints.Count == 1) && (acqDataUser.AcquiredPoints[0].ReferenceValue == 0.0f))
             {
                 // Nullpunktabgleich
-                ZeroPointAdjust(dev);
+                if (!ZeroPointAdjust(dev))
+                    return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
             else
             {
@@ -192,12 +196,14 @@ namespace AlleRen.Model.Monitoring.A3000F
                 Task.Factory.StartNew(() => { return testCommandOk = dev.WriteObject(pf5Command); }).Wait();
                 ResetPF5(dev);
                 System.Threading.Thread.Sleep(4000);
+                if (!testCommandOk)
+                    return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
 
             if (returnAdjustInfos)
             {
                 var rs = ReadAdjustInfoDiffP(baseDev);
-                if (rs != null)
+                if (rs != null && rs.Data != null && rs.Data.Length > 0)
                     return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustAdjust, rs.Data);
                 return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
@@ -216,36 +222,41 @@ namespace AlleRen.Model.Monitoring.A3000F
         {
             baseDev.ComViaHCC = false;
             var fdaDataObject = new PF5FDA();
-            baseDev.Read(fdaDataObject, 1000, 1000);
+            if (baseDev.Read(fdaDataObject, 1000, 1000) != Code.NoError)
+                return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAddAndAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             fdaDataObject.PressureAdjustDate = DateTime.Now;
             fdaDataObject.PressureAdjustID = (Int32)Settings.Instance.DeviceSerial;
             dev.WriteObject(fdaDataObject);
 
             var acqDataUser = new PF5AcquiredDataUser();
             baseDev.Read(acqDataUser, 1000, 1000);
+            var testCommandOk = true;
             // With no acquired points and refValue 0, the zero-point adjustment replaces adding
             // the point. Either way the reset and the 4-second wait below follow.
             if ((acqDataUser.AcquiredPoints.Count == 0) && (refValue == 0.0f))
             {
                 // Nullpunktabgleich
-                ZeroPointAdjust(dev);
+                testCommandOk = ZeroPointAdjust(dev);
             }
             else
             {
                 // This is the same command 51 as AcquireDiffP, differing only in the leading
                 // parameter 1 instead of 0.
                 var pf5Command = new PF5Test() { Number = 51, Parameter = string.Format("{0};{1};", 1, refValue) };
-                var testCommandOk = false;
+                testCommandOk = false;
                 Task.Factory.StartNew(() => { return testCommandOk = dev.WriteObject(pf5Command); }).Wait();
             }
 
             ResetPF5(dev);
             System.Threading.Thread.Sleep(4000);
 
+            if (!testCommandOk)
+                return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAddAndAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
+
             if (returnAdjustInfos)
             {
                 var rs = ReadAdjustInfoDiffP(baseDev);
-                if (rs != null)
+                if (rs != null && rs.Data != null && rs.Data.Length > 0)
                     return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustAddAndAdjust, rs.Data);
                 return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAddAndAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
@@ -275,7 +286,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 if (returnAdjustInfos)
                 {
                     var rs = ReadAdjustInfoDiffP(baseDev);
-                    if (rs != null)
+                    if (rs != null && rs.Data != null && rs.Data.Length > 0)
                         return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustDeleteAdjust, rs.Data);
                     // A failed read-back after a successful delete is reported as Rejected rather
                     // than Error.
