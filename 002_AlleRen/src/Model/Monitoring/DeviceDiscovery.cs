@@ -139,7 +139,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             // Results are concatenated in searchIPs order, not in completion order, and only tasks
             // that ran to completion contribute.
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
@@ -208,7 +208,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
 
@@ -271,7 +271,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
 
@@ -361,7 +361,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
 
@@ -422,7 +422,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
 
@@ -481,7 +481,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
         
@@ -537,7 +537,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
 
@@ -591,7 +591,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
         
@@ -654,7 +654,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
 
@@ -725,7 +725,7 @@ namespace AlleRen.Model.Monitoring
                 tasks.Add(newTask);
             }
             var all = tasks.ToArray();
-            Task.WaitAll(all);
+            try { Task.WaitAll(all); } catch (AggregateException) { }
             return tasks.Where(t => t.Status == TaskStatus.RanToCompletion).SelectMany(t => t.Result).ToList();
         }
 
