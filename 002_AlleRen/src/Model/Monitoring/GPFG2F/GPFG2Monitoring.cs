@@ -377,7 +377,7 @@ namespace AlleRen.Model.Monitoring.GPFG2F
             /// </summary>
             private bool UpdateDevicesSettings()
             {
-                foreach(var iDev in Devices.Values)
+                foreach(var iDev in GetDevicesSnapshot())
                 {
                     if (iDev.NetId > 0)
                     {
@@ -411,7 +411,7 @@ namespace AlleRen.Model.Monitoring.GPFG2F
 
             private bool WriteDevicesSettings()
             {
-                foreach (var iDev in Devices.Values)
+                foreach (var iDev in GetDevicesSnapshot())
                 {
                     if (iDev.NetId > 0)
                     {
@@ -470,6 +470,14 @@ namespace AlleRen.Model.Monitoring.GPFG2F
                 }
 
                 return true;
+            }
+
+            private List<FG2Device> GetDevicesSnapshot()
+            {
+                lock (Devices)
+                {
+                    return Devices.Values.ToList();
+                }
             }
 
             /// <summary>
