@@ -81,6 +81,8 @@ public class FlexWebProperties_HTS3 : FlexWebProperties_Base
         Out3Source = (eDataChannel)stream.ReadBYTE();
         Out3Low = stream.ReadShort();
         Out3High = stream.ReadShort();
+
+        OutputStage = (eOutputType)stream.ReadBYTE();
     }
 
     /// <summary>
@@ -191,5 +193,7 @@ public class FlexWebProperties_HTS3 : FlexWebProperties_Base
         prop.Out3DataChannel = Out3Source;
         prop.Out3ScaleLow = Out3Low;
         prop.Out3ScaleHigh = Out3High;
+
+        prop.Endstufe = OutputStage;
     }
 }
