@@ -380,6 +380,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
                                         {
                                             posInVepo = checkedProb + 1;
                                             checkedValue = i;
+                                            fwVptt = (ushort)GetValueType(dev, posInVepo, i);
                                         }
 
                                         Value t = new Value()
