@@ -393,7 +393,7 @@ namespace AlleRen.Model.Monitoring
         }
 
         /// <summary>
-        /// Copies port type, address, device id, device address and slave flag from the main
+        /// Copies port type, address, device id, device address, slave flag and baud rate from the main
         /// driver; the main driver itself is not changed.
         /// </summary>
         private DeviceBase CreateHCCDriver(byte prbIdx)
@@ -401,7 +401,7 @@ namespace AlleRen.Model.Monitoring
             return new DeviceBase(Driver.PortType, Driver.PortAddress, Driver.DeviceID, Driver.DeviceAddress,
                 Driver.Slave)
             {
-                ComViaHCC = true, HCCProbeNumber = prbIdx
+                Baudrate = Driver.Baudrate, ComViaHCC = true, HCCProbeNumber = prbIdx
             };
         }
 
