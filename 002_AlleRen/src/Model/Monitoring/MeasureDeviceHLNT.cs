@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -184,7 +185,7 @@ public class MeasureDeviceHLNT : BaseDevice
             if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
-                if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
+                if (ConvertProbes(meas.Probes)[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
                 {
                     return ReadAdjustInfoTempPT100(probeIndex);
                 }
@@ -209,8 +210,8 @@ public class MeasureDeviceHLNT : BaseDevice
             if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
-                HygroLogMeasurement.ProbeType pType = meas.Probes[probeIndex].Type;
-                float measValue = meas.Probes[probeIndex].Value1;
+                HygroLogMeasurement.ProbeType pType = ConvertProbes(meas.Probes)[probeIndex].Type;
+                float measValue = ConvertProbes(meas.Probes)[probeIndex].Value1;
                 if (pType == HygroLogMeasurement.ProbeType.PT100)
                 {
                     return AcquireTempPT100(dev, probeIndex, refValue, measValue);
@@ -235,7 +236,7 @@ public class MeasureDeviceHLNT : BaseDevice
             if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
-                if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
+                if (ConvertProbes(meas.Probes)[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
                 {
                     return DeleteAcquiredTempPT100(dev, ptIdx);
                 }
@@ -260,7 +261,7 @@ public class MeasureDeviceHLNT : BaseDevice
             if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
-                if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
+                if (ConvertProbes(meas.Probes)[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
                 {
                     return AdjustTempPT100(dev, probeIndex);
                 }
@@ -285,7 +286,7 @@ public class MeasureDeviceHLNT : BaseDevice
             if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
-                if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
+                if (ConvertProbes(meas.Probes)[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
                 {
                     return AcquireAdjustTempPT100(dev, probeIndex, refValue);
                 }
@@ -309,7 +310,7 @@ public class MeasureDeviceHLNT : BaseDevice
             if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
-                if (meas.Probes[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
+                if (ConvertProbes(meas.Probes)[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
                 {
                     return DeleteAcquiredTempPT100(dev, probeIndex);
                 }
@@ -371,11 +372,15 @@ public class MeasureDeviceHLNT : BaseDevice
     {
         // Adjustment runs only with exactly one stored point. Only its reference is sent, not the
         // stored measured value. With zero points or several, nothing is written and the current
-        // info is returned.
+        // info is returned. A failed write keeps the point and returns an error.
         if (_acqData.Count == 1)
         {
             AcquiredItem acqItem = _acqData.First().Value;
-            DoAdjustPT100(dev, acqItem.Reference);
+            Code code = DoAdjustPT100(dev, acqItem.Reference);
+            if (code != Code.NoError)
+            {
+                return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
+            }
             _acqData.Clear();
         }
 
@@ -392,8 +397,11 @@ public class MeasureDeviceHLNT : BaseDevice
     public AdjustCommandResult AcquireAdjustTempPT100(DeviceBase dev, byte probeIndex, float refValue)
     {
         // Adjusts directly with the given reference and discards any stored points, acquired or
-        // not.
-        DoAdjustPT100(dev, refValue);
+        // not. A failed write keeps them and returns an error.
+        if (DoAdjustPT100(dev, refValue) != Code.NoError)
+        {
+            return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
+        }
         _acqData.Clear();
 
         Task.Delay(1000);
@@ -466,6 +474,10 @@ public class MeasureDeviceHLNT : BaseDevice
         }
         for (int i = 0; i < probes.Count; i++)
         {
+            if (Probes[i] is not MeasureProbeHLNT)
+            {
+                Probes[i] = new MeasureProbeHLNT();
+            }
             (Probes[i] as MeasureProbeHLNT)!.Update(probes[i]);
         }
 
@@ -516,7 +528,7 @@ public class MeasureDeviceHLNT : BaseDevice
                 // drivers or an unparsable release never allow adjustment.
                 string vStr = new(hsta.FirmwareRelease.Where(c => char.IsDigit(c) || c == '.').ToArray());
                 float version = float.NaN;
-                if (float.TryParse(vStr, out version))
+                if (float.TryParse(vStr, NumberStyles.Float, CultureInfo.InvariantCulture, out version))
                 {
                     return version >= 2f;
                 }
@@ -550,10 +562,12 @@ public class MeasureDeviceHLNT : BaseDevice
     private DeviceBase CreateHCCDriver(byte prbIdx)
     {
         // A fresh driver on the logger's port settings, routed through the logger to the probe
-        // given by HCCProbeNumber.
+        // given by HCCProbeNumber. That is the logger's own input number: prbIdx counts in the
+        // converted list, where an analog input takes two places.
+        HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
         DeviceBase dev = new(Driver.PortType, Driver.PortAddress, Driver.DeviceID, Driver.DeviceAddress, Driver.Slave);
         dev.ComViaHygroLog = true;
-        dev.HCCProbeNumber = prbIdx;
+        dev.HCCProbeNumber = (byte)meas.Probes.IndexOf(ConvertProbes(meas.Probes)[prbIdx]);
         return dev;
     }
 
