@@ -68,7 +68,7 @@ namespace AlleRen.Model.Monitoring.OEMDevices
                     // The probe serial is the 1-based input number, "1" through "4".
                     Probes[i].Serial = (i + 1).ToString();
                     Probes[i].Values[0].Value = inputs[i];
-                    Probes[i].Values[0].Value = inputStates[i] ? float.NaN : inputs[i];
+                    Probes[i].Values[0].Value = inputStates != null && inputStates[i] ? float.NaN : inputs[i];
                 }
             }
 
