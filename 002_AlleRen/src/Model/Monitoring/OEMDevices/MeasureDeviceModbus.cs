@@ -54,10 +54,12 @@ public class MeasureDeviceModbus : BaseDevice
 
         if (Available)
         {
-            // Probes are built once, in measurepoint order. Later polls index them by position, so
-            // the probe list and Measurepoints must keep the same length.
-            if (Probes.Count == 0)
+            // Probes are built in measurepoint order, and again when a new config changed the number
+            // of measurepoints. Polls index them by position, so the probe list and Measurepoints
+            // must keep the same length.
+            if (Probes.Count != _config.Measurepoints.Length)
             {
+                Probes.Clear();
                 for (var i = 0; i < _config.Measurepoints.Length; i++)
                 {
                     var newProbe = new MeasureProbe();
