@@ -59,7 +59,7 @@ namespace AlleRen.Model.Monitoring.Probes
         case ProbeData.ProbeType.TemperatureProbe:
           if (!Values.Contains(_value1)) Values.Insert(0, _value1);
           if (Values.Contains(_value2)) Values.Remove(_value2);
-          _value1.Type = MeasurePointType.None;
+          _value1.Type = MeasurePointType.Temperature;
           _value2.Type = MeasurePointType.Unknown;
           // These single-value probe types take their reading from Humi, not Temp.
           _value1.Value = probeData.Humi;
