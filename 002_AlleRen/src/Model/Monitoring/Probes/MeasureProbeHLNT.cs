@@ -47,7 +47,7 @@ namespace AlleRen.Model.Monitoring.Probes
         case HygroLogMeasurement.ProbeType.Humi10_100_vuln_sensor:
           if (!Values.Contains(_value1)) Values.Insert(0, _value1);
           if (Values.Contains(_value2)) Values.Remove(_value2);
-          _value1.Type = MeasurePointType.None;
+          _value1.Type = MeasurePointType.Humidity;
           _value1.Value = CheckValidGetValue(probeData.Value1, probeData.Value1Status);
           _value2.Type = MeasurePointType.Unknown;
           _value2.Value = float.NaN;
@@ -57,7 +57,7 @@ namespace AlleRen.Model.Monitoring.Probes
         case HygroLogMeasurement.ProbeType.CTemp:
           if (!Values.Contains(_value1)) Values.Insert(0, _value1);
           if (Values.Contains(_value2)) Values.Remove(_value2);
-          _value1.Type = MeasurePointType.WaterActivity;
+          _value1.Type = MeasurePointType.Temperature;
           _value1.Value = CheckValidGetValue(probeData.Value1, probeData.Value1Status);
           _value2.Type = MeasurePointType.Unknown;
           _value2.Value = float.NaN;
