@@ -169,8 +169,9 @@ namespace AlleRen.Model
                 }
                 catch
                 {
+                    // The existing file is left untouched so its stored values are kept.
                     var settings = new Settings();
-                    settings.Save();
+                    settings.ApplyExternalSettings();
                     return settings;
                 }
 
