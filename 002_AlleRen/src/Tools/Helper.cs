@@ -67,7 +67,7 @@ namespace AlleRen.Tools
         {
             if (IsLinux)
             {
-                return StartProcessSilent("/sbin/ifconfig", $"eth0 | grep 'inet addr:' | wc –l", false, 5000);
+                return StartProcessSilent("/bin/sh", "-c \"/sbin/ifconfig eth0 | grep 'inet addr:' | wc -l\"", false, 5000);
             }
             else
             {
