@@ -89,6 +89,8 @@ namespace JaldaTro
                     byte[] transmit = [83, 67, 43, 255, 255, 255, 255, 255, 255, 144, 10, 13];
 
                     // create the UDP object that is going to send on a special port
+                    try
+                    {
                     using (var conn = new UdpClient(new IPEndPoint(ip, 3384)))
                     {
                         conn.EnableBroadcast = true;
@@ -191,6 +193,8 @@ namespace JaldaTro
                         }
                         while (!Ticks.TimedOut(timestamp, 3000));
                     }
+                    }
+                    catch (SocketException) { }
                 });
 
                 adapterListen.Start();
