@@ -335,7 +335,8 @@ namespace JaldaTro
                         if (line.StartsWith(".") && line.Contains($"{serial:X}"))
                         {
                             var fileName = line.Split('\"')[1];
-                            if (fileName != null)
+                            if (fileName != null && Path.GetFileNameWithoutExtension(fileName).Length > $"{serial:X}".Length
+                                && long.TryParse(Path.GetFileNameWithoutExtension(fileName).Substring($"{serial:X}".Length + 1), out _))
                             {
                                 newParFiles.Add(fileName);
                             }
