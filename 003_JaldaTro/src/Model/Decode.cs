@@ -113,8 +113,8 @@ namespace JaldaTro.Model
       // The wire order is big-endian; reversing matches BitConverter on a little-endian host.
       Array.Reverse(value);
 
-      // The result is the signed 16-bit value minus 32768.
-      int iValue = BitConverter.ToInt16(value, 0) - 0x8000;
+      // The result is the unsigned 16-bit value minus 32768.
+      int iValue = BitConverter.ToUInt16(value, 0) - 0x8000;
 
       entry.ValueInteger = iValue;
       return entry;
@@ -236,11 +236,12 @@ namespace JaldaTro.Model
       {
         string[] lines = File.ReadAllLines(outfile);
 
-        // Both files are removed before parsing, so a failed parse leaves nothing to rerun.
+        // Both files are removed only after parsing, so a failed parse leaves them to rerun.
+        LogFile log = ParseCSVFile(lines);
         File.Delete(filename);
         File.Delete(outfile);
 
-        return ParseCSVFile(lines);
+        return log;
       }
       return null;
 		}
