@@ -80,6 +80,8 @@ namespace wExtDriverPortable.EndTestBox
                 case SupplyMode.S110V:
                     cmd += "110V";
                     break;
+                default:
+                    return false;
             }
 
             var res = Tranceive(cmd, 1000);
