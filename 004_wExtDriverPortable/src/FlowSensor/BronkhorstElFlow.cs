@@ -109,9 +109,8 @@ namespace wExtDriverPortable.FlowSensor
         {
             if (string.IsNullOrWhiteSpace(cmd)) return null;
 
-            // Environment.NewLine is "\r\n" on Windows and "\n" elsewhere, so the terminator sent
-            // depends on the host OS.
-            if (!cmd.EndsWith(Environment.NewLine)) cmd += Environment.NewLine;
+            // The command is always terminated with "\r\n", whatever the host OS.
+            if (!cmd.EndsWith("\r\n")) cmd += "\r\n";
 
             var handle = -1;
 
