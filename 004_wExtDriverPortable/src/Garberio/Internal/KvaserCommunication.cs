@@ -101,9 +101,11 @@ namespace wExtDriverPortable.Garberio.Internal
 
             if (!(firstFrameResult == Canlib.canStatus.canOK && sendChunkResults.All(s => s == Canlib.canStatus.canOK)))
             {
-                // Write failures are not returned to the caller. They only break into an attached
-                // debugger.
+                // Write failures break into an attached debugger and are then reported to the
+                // caller as an exception.
                 System.Diagnostics.Debugger.Break();
+                var failedStatus = firstFrameResult != Canlib.canStatus.canOK ? firstFrameResult : sendChunkResults.First(s => s != Canlib.canStatus.canOK);
+                throw new InvalidOperationException("CAN write failed: " + failedStatus);
             }
 
             // canWriteSync waits until the transmit queue is empty or the timeout passes. Null
