@@ -65,9 +65,10 @@ namespace wExtDriverPortable.Generator
             if (!String.IsNullOrEmpty(resp))
             {
                 // The reply is expected to carry a four-character prefix, with the value running
-                // up to the ';'.
-                resp = resp.Substring(4);
-                resp = resp.Substring(0, resp.IndexOf(';')).Trim();
+                // up to the ';' or the end of the reply.
+                resp = resp.Length > 4 ? resp.Substring(4) : string.Empty;
+                int semi = resp.IndexOf(';');
+                resp = (semi >= 0 ? resp.Substring(0, semi) : resp).Trim();
                 result = StringHelper.TryParseFloatNaN(resp);
             }
 
