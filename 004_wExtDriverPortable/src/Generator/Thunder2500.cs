@@ -170,8 +170,8 @@ namespace wExtDriverPortable.Generator
                 var splits = read.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 if (splits.Length >= 6)
                 {
-                    Humi = StringHelper.TryParseFloatNaN(splits[0].Trim());
-                    Temp = StringHelper.TryParseFloatNaN(splits[5].Trim());
+                    Humi = StringHelper.TryParseFloatNaN(splits[0].Substring(splits[0].IndexOf('=') + 1).Trim());
+                    Temp = StringHelper.TryParseFloatNaN(splits[5].Substring(splits[5].IndexOf('=') + 1).Trim());
                     return true;
                 }
             }
