@@ -57,10 +57,10 @@ public class Datexel8014: ModbusTCPClient
     {
         // 30: CH1; 31: CH2; 32: CH3; 33: CH4
         // 0x00: Type-RTD; 0x01: Type-J; 0x02: Type-K; 0x03: Type-T; 0x04: Type-E; 0x05: Type-R; 0x06: Type-S; 0x08: Type-0 ~ +64mV; 0x09: Type-16 bit
-        this.PresetSingleRegister(30, inputTypes[0]);
-        this.PresetSingleRegister(31, inputTypes[1]);
-        this.PresetSingleRegister(32, inputTypes[2]);
-        return this.PresetSingleRegister(33, inputTypes[3]);
+        bool ok = this.PresetSingleRegister(30, inputTypes[0]);
+        ok &= this.PresetSingleRegister(31, inputTypes[1]);
+        ok &= this.PresetSingleRegister(32, inputTypes[2]);
+        return this.PresetSingleRegister(33, inputTypes[3]) && ok;
     }
 
     public bool[] ReadInputBreakStates()
