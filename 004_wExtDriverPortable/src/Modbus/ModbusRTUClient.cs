@@ -69,11 +69,15 @@ public class ModbusRTUClient
         txByte[7] = crc[1];
 
         // Expected reply: address, function, byte count, 2 bytes per register and 2 CRC bytes. Two
-        // registers give 9 bytes. Only the number of bytes received decides whether the read
-        // succeeds.
+        // registers give 9 bytes. The read succeeds only when the byte count matches and the
+        // address, function code and CRC of the reply are correct.
         byte[] rxByte = this.Tranceive(txByte, 1000, 5 + count * 2);
         if (rxByte != null)
         {
+            byte[] rxCrc = BitConverter.GetBytes(CRC16.CalcCRC16(rxByte, 0, rxByte.Length - 2));
+            if (rxByte[0] != ModbusAddress || rxByte[1] != 0x03 ||
+                rxCrc[0] != rxByte[rxByte.Length - 2] || rxCrc[1] != rxByte[rxByte.Length - 1])
+                return null;
             ushort[] data = new ushort[count];
             for (int i = 0; i < count; i++)
             {
@@ -125,6 +129,10 @@ public class ModbusRTUClient
         byte[] rxByte = this.Tranceive(txByte, 1000, 5 + count * 2);
         if (rxByte != null)
         {
+            byte[] rxCrc = BitConverter.GetBytes(CRC16.CalcCRC16(rxByte, 0, rxByte.Length - 2));
+            if (rxByte[0] != ModbusAddress || rxByte[1] != 0x04 ||
+                rxCrc[0] != rxByte[rxByte.Length - 2] || rxCrc[1] != rxByte[rxByte.Length - 1])
+                return null;
             ushort[] data = new ushort[count];
             for (int i = 0; i < count; i++)
             {
