@@ -196,7 +196,7 @@ public class ModbusTCPClient
             ms.WriteByte(newAddress[1]);
             ms.WriteByte(newAddress[0]);
 
-            byte[] coilData = BitConverter.GetBytes(value);
+            byte[] coilData = BitConverter.GetBytes((ushort)(value != 0 ? 0xFF00 : 0x0000));
             ms.WriteByte(coilData[1]);
             ms.WriteByte(coilData[0]);
 
