@@ -139,7 +139,7 @@ namespace wExtDriverPortable.ParticleCounter
         }
 
         /// <summary>
-        /// Same word swap as ReadCount1, but the bytes of each word come from GetModbusBytes.
+        /// Same word swap and byte order as ReadCount1.
         /// </summary>
         public uint? ReadCount2()
         {
@@ -148,7 +148,7 @@ namespace wExtDriverPortable.ParticleCounter
             if (words is not null)
             {
                 Array.Reverse(words);
-                byte[] bytes = words.SelectMany(w => w.GetModbusBytes()).ToArray();
+                byte[] bytes = words.SelectMany(w => BitConverter.GetBytes(w)).ToArray();
                 return BitConverter.ToUInt32(bytes, 0);
             }
             return null;
