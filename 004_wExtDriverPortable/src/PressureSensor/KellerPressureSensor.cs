@@ -87,8 +87,10 @@ namespace wExtDriverPortable.PressureSensor
       if (answer != null)
       {
         byte[] ret = new byte[4];
-        // Bytes 2 to 5 are used in host order with no reversal, unlike the float reads.
+        // Bytes 2 to 5 arrive high byte first and are reversed for BitConverter on a little-endian host.
         Array.Copy(answer, 2, ret, 0, 4);
+        if (BitConverter.IsLittleEndian)
+          Array.Reverse(ret);
         return BitConverter.ToUInt32(ret, 0);
       }
       else
