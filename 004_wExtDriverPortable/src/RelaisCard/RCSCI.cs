@@ -35,6 +35,7 @@ namespace wExtDriverPortable.RelaisCard
     public RCSCI(Type type)
     {
       this.type = type;
+      PortType = type;
     }
 
     #region Interface
