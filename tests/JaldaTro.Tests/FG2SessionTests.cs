@@ -301,6 +301,17 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
+	public void ReadProBoxNetParameters_SkipsTheNewparAndFirmwareFiles()
+	{
+		_gateway.Files["3C917912/par/3C917912_1738751256.f2p"] = NetParameters("127.0.0.7", false).ToList();
+		_gateway.Files["3C917912/par/3C917912_newpar.f2p"] = NetParameters("127.0.0.8", false).ToList();
+		_gateway.Files["3C917912/par/3C917912_firmware.bin"] = [1, 2, 3];
+		Connect();
+
+		Assert.Equal(IPAddress.Parse("127.0.0.7"), _fg2.ReadProBoxNetParameters().IP);
+	}
+
+	[Fact]
 	public void E17_WriteProBoxNetParameters_StoresTheNewFile()
 	{
 		Connect();
