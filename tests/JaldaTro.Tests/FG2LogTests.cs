@@ -89,6 +89,17 @@ public sealed class FG2LogTests : IDisposable
 	}
 
 	[Fact]
+	public void ReadLogFile_ReadsTwoByteChannelsAsOffsetBinary()
+	{
+		_logger.Log.Clear();
+		_logger.Log.AddRange(Convert.FromHexString(Rec.Int(137, Rec.Units(new DateTime(2026, 12, 13, 10, 0, 0))) + "C08005" + "C17FFB"));
+
+		Assert.True(_fg2.ReadLogFile(_logger.Serial, _logger.NetId, out var log));
+
+		Assert.Equal([5f, -5f], Assert.Single(log.LogEntries).Values);
+	}
+
+	[Fact]
 	public void ReadLogFile_FailsWithoutDecoderPath()
 	{
 		Decode.DecoderPath = "";
