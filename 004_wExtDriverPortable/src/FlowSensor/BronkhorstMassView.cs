@@ -104,8 +104,8 @@ namespace wExtDriverPortable.FlowSensor
         {
             if (string.IsNullOrWhiteSpace(cmd)) return null;
 
-            // The line ending added here follows the host OS: "\r\n" on Windows and "\n" on Linux.
-            if (!cmd.EndsWith(Environment.NewLine)) cmd += Environment.NewLine;
+            // The command is always terminated with "\r\n", whatever the host OS.
+            if (!cmd.EndsWith("\r\n")) cmd += "\r\n";
 
             var handle = -1;
 
