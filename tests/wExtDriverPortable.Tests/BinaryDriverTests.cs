@@ -76,7 +76,7 @@ public class BinaryDriverTests
             return r[1] switch
             {
                 0x30 => new byte[] { 0xFA, 0x30, 5, 20, 24, 12, 0, 0, 0, 0 },
-                0x45 => new byte[] { 0xFA, 0x45 }.Concat(BitConverter.GetBytes(123456u)).Concat(new byte[2]).ToArray(),
+                0x45 => new byte[] { 0xFA, 0x45, 0x00, 0x01, 0xE2, 0x40, 0, 0 }, // 123456, high byte first
                 _ => new byte[] { 0xFA, 0x49, 0x3F, 0x80, 0, 0, 0, 0, 0 },
             };
         });
