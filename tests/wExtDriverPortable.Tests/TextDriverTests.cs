@@ -192,6 +192,15 @@ public class TextDriverTests
         Assert.True(dev.Received(":pr 12\r") && dev.Received(":ps 100\r") && dev.Received(":swm z\r"));
     }
 
+    [Theory]
+    [InlineData(":pj 101.325\r", 101.325f)]
+    [InlineData(":p\r", float.NaN)]
+    public void CPC2000_reads_a_pressure_reply_without_semicolon_or_a_short_one(string reply, float expected)
+    {
+        using var dev = FakeDevice.Text(_ => reply);
+        Assert.Equal(expected, new CPC2000(Tcp, dev.Address).ReadPressure());
+    }
+
     [Fact]
     public void HartBath7103_reads_temperature_and_clamps_setpoints()
     {
@@ -254,6 +263,15 @@ public class TextDriverTests
         Assert.Equal((45.1f, 23.5f), (t.Humi, t.Temp));
         Assert.True(t.SetHumi(45f));
         Assert.True(dev.Received("R2=45.00\r"));
+    }
+
+    [Fact]
+    public void Thunder2500_reads_current_values_with_labels()
+    {
+        using var dev = FakeDevice.Text(_ => "^RH=-98.85,^T1=19.00,^T2=39.47,^T3=9.46,^FR=0.00,^TC=39.47\r\n");
+        var t = new Thunder2500(Tcp, dev.Address);
+        Assert.True(t.ReadCurrentValues());
+        Assert.Equal((-98.85f, 39.47f), (t.Humi, t.Temp));
     }
 
     [Fact]
