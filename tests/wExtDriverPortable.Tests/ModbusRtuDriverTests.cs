@@ -60,6 +60,30 @@ public class ModbusRtuDriverTests
     }
 
     [Fact]
+    public void AiryP231_reads_count2_in_the_same_order_as_count1()
+    {
+        var m = new ModbusMap();
+        m.Set(m.Holding, 11, 0x0001, 0x0002, 0x0001, 0x0002);
+        using var dev = m.ServeRtu();
+        var a = new AiryP231(Tcp, dev.Address);
+        Assert.Equal((65538u, 65538u), (a.ReadCount1(), a.ReadCount2()));
+    }
+
+    [Theory]
+    [InlineData(3, 2, 0)] // holding register answered by another unit
+    [InlineData(3, 1, 1)] // holding register with a corrupted byte
+    [InlineData(4, 254, 1)] // input register with a corrupted byte
+    public void ModbusRTU_reads_refuse_a_reply_from_another_unit_or_with_a_wrong_crc(byte fc, byte unit, byte flip)
+    {
+        var frame = new byte[] { unit, fc, 2, 0x03, 0x52 };
+        ushort crc = ModbusMap.Crc(frame, 5);
+        var reply = frame.Concat(new[] { (byte)crc, (byte)(crc >> 8) }).ToArray();
+        reply[4] ^= flip;
+        using var dev = new FakeDevice(r => r.Length < 8 ? null : reply);
+        Assert.Null(fc == 3 ? (object)new AiryP231(Tcp, dev.Address).ReadProductID() : new SenseAirS8(Tcp, dev.Address).ReadCO2());
+    }
+
+    [Fact]
     public void AF1_reads_flow_serial_and_date_and_writes_output_config_and_adjust_points()
     {
         var m = new ModbusMap();
