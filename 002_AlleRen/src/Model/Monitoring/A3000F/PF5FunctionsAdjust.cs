@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -93,7 +94,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         /// <returns></returns>
         public static AdjustCommandResult AcquireDiffP(MeasureDeviceA3000 dev, DeviceBase baseDev, float refValue, bool returnAdjustInfos)
         {
-            var pf5Command = new PF5Test() { Number = 51, Parameter = string.Format("{0};{1};", 0, refValue) };
+            var pf5Command = new PF5Test() { Number = 51, Parameter = string.Format(CultureInfo.InvariantCulture, "{0};{1};", 0, refValue) };
 
             // 2x senden!
             var result = false;
@@ -242,7 +243,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             {
                 // This is the same command 51 as AcquireDiffP, differing only in the leading
                 // parameter 1 instead of 0.
-                var pf5Command = new PF5Test() { Number = 51, Parameter = string.Format("{0};{1};", 1, refValue) };
+                var pf5Command = new PF5Test() { Number = 51, Parameter = string.Format(CultureInfo.InvariantCulture, "{0};{1};", 1, refValue) };
                 testCommandOk = false;
                 Task.Factory.StartNew(() => { return testCommandOk = dev.WriteObject(pf5Command); }).Wait();
             }
