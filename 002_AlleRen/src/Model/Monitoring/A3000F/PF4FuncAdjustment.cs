@@ -1,6 +1,7 @@
 using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using RoDevicePortable.Driver.A3000.PF4;
 using wDevicePortable.Driver.Enums;
@@ -239,7 +240,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         private static bool DoGainAdjust(MeasureDeviceA3000 dev, float refValue)
         {
             PF4Test dp = new PF4Test { Number = 26, 
-                                        Parameter = $"{refValue};" };
+                                        Parameter = $"{refValue.ToString(CultureInfo.InvariantCulture)};" };
             bool result = dev.WriteObject(dp);
             return result;
         }
