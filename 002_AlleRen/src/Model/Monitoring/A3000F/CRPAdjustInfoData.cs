@@ -101,7 +101,7 @@ namespace AlleRen.Model.Monitoring.A3000F
       if (returnAdjustInfos)
       {
         AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
-        if (adjustInfoDataResult != null)
+        if (adjustInfoDataResult.Status == AdjustStatus.Success)
           return AdjustCommandResult.Success(RfAdjustCommand.Acquire, adjustInfoDataResult.Data);
         else
           return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
@@ -121,7 +121,7 @@ namespace AlleRen.Model.Monitoring.A3000F
       if (returnAdjustInfos)
       {
         AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
-        if (adjustInfoDataResult != null)
+        if (adjustInfoDataResult.Status == AdjustStatus.Success)
           return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, adjustInfoDataResult.Data);
         else
           return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
@@ -154,13 +154,15 @@ namespace AlleRen.Model.Monitoring.A3000F
       // With 0 or more than 1 points, no command is sent and the list is kept.
       if (count == 1 && _acqData[0].Reference == 0)
       {
-        ZeroPointAdjust(dev);
-        // The list is cleared whether or not the device accepted the command.
+        if (!ZeroPointAdjust(dev))
+          return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
+        // The list is cleared only once the device accepted the command.
         _acqData.Clear();
       }
       else if (count == 1)
       {
-        DoGainAdjust(dev, _acqData[0].Reference);
+        if (!DoGainAdjust(dev, _acqData[0].Reference))
+          return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
         _acqData.Clear();
         ResetCRP(dev);
       }
@@ -168,7 +170,7 @@ namespace AlleRen.Model.Monitoring.A3000F
       if (returnAdjustInfos)
       {
         AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
-        if (adjustInfoDataResult != null)
+        if (adjustInfoDataResult.Status == AdjustStatus.Success)
           return AdjustCommandResult.Success(RfAdjustCommand.Adjust, adjustInfoDataResult.Data);
         else
           return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
@@ -208,22 +210,25 @@ namespace AlleRen.Model.Monitoring.A3000F
       });
 
       int count = _acqData.Count;
+      var adjusted = true;
       if (count == 1 && _acqData[0].Reference == 0)
       {
-        ZeroPointAdjust(dev);
+        adjusted = ZeroPointAdjust(dev);
         _acqData.Clear();
       }
       else if (count == 1)
       {
-        DoGainAdjust(dev, _acqData[0].Reference);
+        adjusted = DoGainAdjust(dev, _acqData[0].Reference);
         _acqData.Clear();
         ResetCRP(dev);
       }
+      if (!adjusted)
+        return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.Error);
 
       if (returnAdjustInfos)
       {
         AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
-        if (adjustInfoDataResult != null)
+        if (adjustInfoDataResult.Status == AdjustStatus.Success)
           return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, adjustInfoDataResult.Data);
         else
           return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.Error);
@@ -246,7 +251,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         if (returnAdjustInfos)
         {
           AdjustCommandResult adjustInfoDataResult = ReadAdjustInfoDiffP(baseDev);
-          if (adjustInfoDataResult != null)
+          if (adjustInfoDataResult.Status == AdjustStatus.Success)
             return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, adjustInfoDataResult.Data);
           else
             return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.UserCleared);
