@@ -80,7 +80,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             if (returnAdjustInfos)
             {
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.Acquire, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.DeviceNoResponse);
 
@@ -96,7 +96,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             if (returnAdjustInfos)
             {
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.DeviceNoResponse);
             }
@@ -142,7 +142,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 // Gives the device 1 s after the write before reading back the adjust info.
                 Task.Delay(1000).Wait();
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.Adjust, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.DeviceNoResponse);
             }
@@ -192,7 +192,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             {
                 Task.Delay(1000).Wait();
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.DeviceNoResponse);
             }
@@ -211,7 +211,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 if (returnAdjustInfos)
                 {
                     AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                    if (r != null)
+                    if (r.Status == AdjustStatus.Success)
                         return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, r.Data);
                     return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.SavingError);
                 }
