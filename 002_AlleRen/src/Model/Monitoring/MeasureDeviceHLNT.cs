@@ -561,11 +561,12 @@ public class MeasureDeviceHLNT : BaseDevice
 
     private DeviceBase CreateHCCDriver(byte prbIdx)
     {
-        // A fresh driver on the logger's port settings, routed through the logger to the probe
+        // A fresh driver on the logger's port settings (baud rate included), routed through the logger to the probe
         // given by HCCProbeNumber. That is the logger's own input number: prbIdx counts in the
         // converted list, where an analog input takes two places.
         HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
         DeviceBase dev = new(Driver.PortType, Driver.PortAddress, Driver.DeviceID, Driver.DeviceAddress, Driver.Slave);
+        dev.Baudrate = Driver.Baudrate;
         dev.ComViaHygroLog = true;
         dev.HCCProbeNumber = (byte)meas.Probes.IndexOf(ConvertProbes(meas.Probes)[prbIdx]);
         return dev;
