@@ -27,6 +27,8 @@ namespace AlleRen.Tests
             File.WriteAllText(file, "[" + string.Join(",", new[] { 11, 12, 13, 14, 15 }.Select(Hp23)) + "," +
                                     string.Join(",", new[] { 21, 22, 23 }.Select(Logger)) + "]");
             Environment.SetEnvironmentVariable("RODEVICE_STANDIN_FILE", file);
+            File.WriteAllText(file, File.ReadAllText(file).TrimEnd(']') + "," + Single(31, "HP23", "TemperatureProbe") + "," +
+                                    Single(32, "PF4", "PressureProbe") + "," + Single(33, "PF5", "PressureProbe") + "]");
         }
 
         private static string Hp23(int address) => $$"""
@@ -37,6 +39,11 @@ namespace AlleRen.Tests
                 "Relais": [ { "Description": "Relay 1", "Value": 0 }, { "Description": "Relay 2", "Value": 0 } ] },
               "HP23Properties": { "DAC": [ {}, {}, {}, {} ], "Probes": [ {}, {} ], "Relais": [ {}, {} ] },
               "HP23MFG": { "ProdID": 7, "DAC": true, "DACCount": 4 } }
+            """;
+
+        private static string Single(int address, string family, string probe) => $$"""
+            { "Port": "{{Host}}", "Address": {{address}}, "Family": "{{family}}", "DeviceMeasurement": { "Serialnumber": "6110{{address}}",
+                "Probe": [ { "Type": "{{probe}}", "Humi": 21.5, "Temp": 0, "HumiUnit": "°C", "TempUnit": "°C" } ] } }
             """;
 
         private static string Logger(int address) => $$"""
@@ -153,6 +160,37 @@ namespace AlleRen.Tests
             Assert.Equal((uint)new DateTimeOffset(date).ToUnixTimeSeconds(), BinaryPrimitives.ReadUInt32LittleEndian(info.AsSpan(29)));
             Assert.Equal(3500, BinaryPrimitives.ReadInt16LittleEndian(info.AsSpan(33)));
             Assert.Equal(0, info[53]);
+        }
+
+        [Fact]
+        public void Update_TemperatureProbe_IsTypedTemperature()
+        {
+            var dev = Transmitter(31);
+            Update(dev);
+            Assert.Equal(new[] { (MeasurePointType.Temperature, 21.5f) }, dev.Probes[0].Values.Select(v => (v.Type, v.Value)));
+        }
+
+        [Fact]
+        public void AdjustDiffPressure_Pf4_TwoAcquiredPoints_ReadAdjustInfoSucceeds()
+        {
+            var dev = Transmitter(32);
+            Update(dev);
+            dev.Acquire(0, MeasurePointType.DifferentialPressure, 1f, false);
+            dev.Acquire(0, MeasurePointType.DifferentialPressure, 2f, false);
+
+            var info = dev.ReadAdjustInfo(0, MeasurePointType.DifferentialPressure);
+
+            Assert.Equal(AdjustStatus.Success, info.Status);
+            dev.DeleteAcquired(0, MeasurePointType.DifferentialPressure, 1, false);
+            dev.DeleteAcquired(0, MeasurePointType.DifferentialPressure, 0, false);
+        }
+
+        [Fact]
+        public void WriteProperties_Pf5_UndeclaredPropertyId_ReturnsError()
+        {
+            var dev = Transmitter(33);
+            Update(dev);
+            Assert.False(dev.WriteProperties(new byte[] { 0xEE, 0x03, 0xFF, 0xFF }).Status);   // Pf5DiffP (1006), property id 0xFFFF
         }
 
         [Theory]
