@@ -25,7 +25,8 @@ namespace AlleRen.Tests
             Environment.SetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER", "true");
             var file = Path.Combine(Directory.CreateTempSubdirectory("rodevice-").FullName, "devices.json");
             File.WriteAllText(file, "[" + string.Join(",", new[] { 11, 12, 13, 14, 15 }.Select(Hp23)) + "," +
-                                    string.Join(",", new[] { 21, 22, 23 }.Select(Logger)) + "]");
+                                    string.Join(",", new[] { 21, 22, 23 }.Select(Logger)) + "," +
+                                    string.Join(",", new[] { 24, 25 }.Select(InputLogger)) + "]");
             Environment.SetEnvironmentVariable("RODEVICE_STANDIN_FILE", file);
             File.WriteAllText(file, File.ReadAllText(file).TrimEnd(']') + "," + Single(31, "HP23", "TemperatureProbe") + "," +
                                     Single(32, "PF4", "PressureProbe") + "," + Single(33, "PF5", "PressureProbe") + "]");
@@ -52,6 +53,17 @@ namespace AlleRen.Tests
                 "Probes": [ { "Type": "HortHumiTemp", "Value1": 55.5, "Value2": 19.75 } ],
                 "Relais": [ { "Name": "R1", "Value": 0 }, { "Name": "R2", "Value": 0 } ] },
               "HLNTStatus": { "Battery": 80, "FirmwareRelease": "V2.10", "OptionType": "None" } }
+            """;
+
+        // Ten inputs, the analog input eighth (it takes two places in Probes), and a log file of input 9.
+        private static string InputLogger(int address) => $$"""
+            { "Port": "{{Host}}:2101", "Address": {{address}}, "Family": "HygroLogNTF",
+              "HygroLogMeasurement": { "SerialNumber": "2030{{address}}", "Probes": [ {{string.Join(",",
+                  new[] { "Humi10_100", "CTemp", "Analog", "Analog", "Analog", "Analog", "Analog", "AnalogInput", "HortHumiTemp", "PT100" }
+                      .Select(t => "{ \"Type\": \"" + t + "\", \"Value1\": 55.5, \"Value2\": 19.75 }"))}} ] },
+              "HLNTStatus": { "FirmwareRelease": "V2.10" },
+              "LogFiles": [ { "FileName": "P9.log", "ProbeNr": 9, "CreationTime": "2026-03-04T10:00:00Z",
+                              "Data": [ { "TimeStamp": "2026-03-04T10:00:00Z", "Values": [ 55.5, 19.75 ] } ] } ] }
             """;
 
         private static MeasureDeviceA3000 Transmitter(int address, int interval = 60) =>
@@ -98,6 +110,33 @@ namespace AlleRen.Tests
             Assert.Equal((byte?)80, dev.Battery);
             Assert.Equal(new[] { 55.5f, 19.75f }, dev.Probes[0].Values.Select(v => v.Value));
             Assert.Equal(2, dev.Probes.OfType<MeasureProbeHLNTRelais>().Count());
+        }
+
+        [Fact]
+        public void Update_AndLogData_OfLoggerInputs_CarryTheirValueTypes()
+        {
+            var dev = new MeasureDeviceHLNT(2, 60, [9], "TCP", Host, 19200, 24, " ", false, "203024");
+            Update(dev);
+            var t = new DateTime(2026, 3, 4, 10, 0, 0, DateTimeKind.Utc);
+
+            var log = dev.GetLogData(t, t.AddHours(1));
+
+            Assert.Equal(new[] { MeasurePointType.Humidity }, dev.Probes[0].Values.Select(v => v.Type));
+            Assert.Equal(new[] { MeasurePointType.Temperature }, dev.Probes[1].Values.Select(v => v.Type));
+            Assert.Equal(new[] { (9, (int)MeasurePointType.Humidity), (9, (int)MeasurePointType.Temperature) },
+                         log.Select(v => (v.ProbeIdx, v.ValueType)));
+        }
+
+        [Fact]
+        public void AdjustPT100_BehindTheAnalogInput_AcquiresAndAdjustsThatProbe()
+        {
+            var dev = HygroLog(25);
+            Update(dev);
+
+            var acquired = dev.Acquire(10, MeasurePointType.Temperature, 20f, true);
+            var adjusted = dev.Adjust(10, MeasurePointType.Temperature, true, true, DateTime.UtcNow);
+
+            Assert.Equal((AdjustStatus.Success, AdjustStatus.Success), (acquired.Status, adjusted.Status));
         }
 
         [Theory]
