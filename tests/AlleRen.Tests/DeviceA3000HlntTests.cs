@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using AlleRen.Model.Monitoring;
 using AlleRen.Model.Monitoring.A3000F;
+using AlleRen.Model.Monitoring.OEMDevices;
 using AlleRen.Model.Monitoring.Probes;
 using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.HygroLog;
@@ -137,6 +138,21 @@ namespace AlleRen.Tests
             var adjusted = dev.Adjust(10, MeasurePointType.Temperature, true, true, DateTime.UtcNow);
 
             Assert.Equal((AdjustStatus.Success, AdjustStatus.Success), (acquired.Status, adjusted.Status));
+        }
+
+        [Fact]
+        public void Update_ModbusDevice_AfterConfigWithMoreMeasurepoints_ReadsAll()
+        {
+            using var module = new ModbusInputModule();
+            var config = ModbusDeviceConfig.GetRMS8ADC();
+            var dev = new MeasureDeviceModbus(3, 60, [0], "TCP", module.Address, config);
+            Update(dev);
+
+            dev.UpdateConfig(new ModbusDeviceConfig { DeviceName = config.DeviceName, Measurepoints = [.. config.Measurepoints, config.Measurepoints[0]] });
+            var done = Update(dev);
+
+            Assert.True(done.Result);
+            Assert.Equal(3, dev.Probes.Count);
         }
 
         [Theory]
