@@ -1,10 +1,12 @@
 using System.Buffers.Binary;
 using AlleRen.Model.Monitoring;
 using AlleRen.Model.Monitoring.A3000F;
+using AlleRen.Model.Monitoring.HygroLogNTF;
 using AlleRen.Model.Monitoring.OEMDevices;
 using AlleRen.Model.Monitoring.Probes;
 using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.HygroLog;
+using RoDevicePortable.Driver.HygroLog.HygroFlex;
 using wDevicePortable.Driver.Enums;
 using Xunit;
 
@@ -27,7 +29,7 @@ namespace AlleRen.Tests
             var file = Path.Combine(Directory.CreateTempSubdirectory("rodevice-").FullName, "devices.json");
             File.WriteAllText(file, "[" + string.Join(",", new[] { 11, 12, 13, 14, 15 }.Select(Hp23)) + "," +
                                     string.Join(",", new[] { 21, 22, 23 }.Select(Logger)) + "," +
-                                    string.Join(",", new[] { 24, 25 }.Select(InputLogger)) + "]");
+                                    string.Join(",", new[] { 24, 25 }.Select(InputLogger)) + "," + FlexLogger + "]");
             Environment.SetEnvironmentVariable("RODEVICE_STANDIN_FILE", file);
             File.WriteAllText(file, File.ReadAllText(file).TrimEnd(']') + "," + Single(31, "HP23", "TemperatureProbe") + "," +
                                     Single(32, "PF4", "PressureProbe") + "," + Single(33, "PF5", "PressureProbe") + "]");
@@ -65,6 +67,11 @@ namespace AlleRen.Tests
               "HLNTStatus": { "FirmwareRelease": "V2.10" },
               "LogFiles": [ { "FileName": "P9.log", "ProbeNr": 9, "CreationTime": "2026-03-04T10:00:00Z",
                               "Data": [ { "TimeStamp": "2026-03-04T10:00:00Z", "Values": [ 55.5, 19.75 ] } ] } ] }
+            """;
+
+        private const string FlexLogger = $$"""
+            { "Port": "{{Host}}:2101", "Address": 26, "Family": "HygroFlex", "HygroLogMeasurement": { "SerialNumber": "203026" },
+              "FlexProperties": { "FirmwareRelease": "1.0", "SysDACBits": 1, "ProbeSettings": [ {}, {} ] } }
             """;
 
         private static MeasureDeviceA3000 Transmitter(int address, int interval = 60) =>
@@ -138,6 +145,21 @@ namespace AlleRen.Tests
             var adjusted = dev.Adjust(10, MeasurePointType.Temperature, true, true, DateTime.UtcNow);
 
             Assert.Equal((AdjustStatus.Success, AdjustStatus.Success), (acquired.Status, adjusted.Status));
+        }
+
+        [Fact]
+        public void WriteProperties_FlexOutputStage_IsStoredOnDevice()
+        {
+            var dev = HygroLog(26);
+            Update(dev);
+            var web = new FlexWebProperties_HTS3 { FirmwareVersion = "1.0" };
+            web.DeserializeReadAnswer(dev.ReadProperties().Data);
+            web.OutputStage = (FlexProperties.eOutputType)2;
+
+            var written = dev.WriteProperties(web.SerializeWriteParameter());
+
+            Assert.True(written.Status);
+            Assert.Equal(web.SerializeWriteParameter(), written.Data);
         }
 
         [Fact]
