@@ -257,7 +257,7 @@ namespace AlleRen.Tests
 
     /// <summary>
     /// The settings file beside the binary: saved as compressed XML and read back by the loader; an unreadable file
-    /// is replaced by defaults.
+    /// gives defaults and is left as it was.
     /// </summary>
     [Collection("Converter")]
     public class SettingsFileTests : IDisposable
@@ -310,7 +310,7 @@ namespace AlleRen.Tests
         }
 
         [Fact]
-        public void UnreadableFile_IsReplacedByDefaults()
+        public void UnreadableFile_GivesDefaultsAndIsKept()
         {
             File.WriteAllBytes(FilePath, "<Settings>"u8.ToArray());   // XML, but not compressed
 
@@ -319,8 +319,7 @@ namespace AlleRen.Tests
             Assert.Equal(0u, loaded.DeviceId);
             Assert.Equal(10, loaded.MaxMeasurePoints);
             Assert.Null(loaded.AESKey);
-            Assert.Equal(0u, Load().DeviceId);   // the rewritten file reads back
-            Assert.Equal(new byte[] { 0x1F, 0x8B }, File.ReadAllBytes(FilePath)[0..2]);
+            Assert.Equal("<Settings>"u8.ToArray(), File.ReadAllBytes(FilePath));
         }
     }
 
