@@ -98,7 +98,7 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
     private static async Task<JsonNode> Login(HttpClient browser, string user, string password, string referer = "Login")
     {
         var request = new HttpRequestMessage(HttpMethod.Post, "cmd/login") { Content = Json(new { User = user, Password = password }) };
-        request.Headers.Referrer = new Uri(browser.BaseAddress, referer);
+        request.Headers.Referrer = referer == null ? null : new Uri(browser.BaseAddress, referer);
         var response = await browser.SendAsync(request);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         return JsonNode.Parse(await response.Content.ReadAsStringAsync());
@@ -169,6 +169,7 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
     {
         var browser = Browser();
         Assert.Equal("/Network", (await Login(browser, Settings.Instance.WebUserName, Settings.Instance.WebUserPassword))["redirectUrl"]?.AsArray()[0]?.GetValue<string>());
+        Assert.Equal("/Network", (await Login(Browser(), Settings.Instance.WebUserName, Settings.Instance.WebUserPassword, null))["redirectUrl"]?.AsArray()[0]?.GetValue<string>());
 
         var stranger = Browser();
         var answer = await Login(stranger, Settings.Instance.WebUserName, Settings.Instance.WebUserPassword + "x");
