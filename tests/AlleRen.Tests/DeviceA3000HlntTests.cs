@@ -1,9 +1,12 @@
 using System.Buffers.Binary;
 using AlleRen.Model.Monitoring;
 using AlleRen.Model.Monitoring.A3000F;
+using AlleRen.Model.Monitoring.HygroLogNTF;
+using AlleRen.Model.Monitoring.OEMDevices;
 using AlleRen.Model.Monitoring.Probes;
 using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.HygroLog;
+using RoDevicePortable.Driver.HygroLog.HygroFlex;
 using wDevicePortable.Driver.Enums;
 using Xunit;
 
@@ -25,8 +28,11 @@ namespace AlleRen.Tests
             Environment.SetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER", "true");
             var file = Path.Combine(Directory.CreateTempSubdirectory("rodevice-").FullName, "devices.json");
             File.WriteAllText(file, "[" + string.Join(",", new[] { 11, 12, 13, 14, 15 }.Select(Hp23)) + "," +
-                                    string.Join(",", new[] { 21, 22, 23 }.Select(Logger)) + "]");
+                                    string.Join(",", new[] { 21, 22, 23 }.Select(Logger)) + "," +
+                                    string.Join(",", new[] { 24, 25 }.Select(InputLogger)) + "," + FlexLogger + "]");
             Environment.SetEnvironmentVariable("RODEVICE_STANDIN_FILE", file);
+            File.WriteAllText(file, File.ReadAllText(file).TrimEnd(']') + "," + Single(31, "HP23", "TemperatureProbe") + "," +
+                                    Single(32, "PF4", "PressureProbe") + "," + Single(33, "PF5", "PressureProbe") + "]");
         }
 
         private static string Hp23(int address) => $$"""
@@ -39,12 +45,33 @@ namespace AlleRen.Tests
               "HP23MFG": { "ProdID": 7, "DAC": true, "DACCount": 4 } }
             """;
 
+        private static string Single(int address, string family, string probe) => $$"""
+            { "Port": "{{Host}}", "Address": {{address}}, "Family": "{{family}}", "DeviceMeasurement": { "Serialnumber": "6110{{address}}",
+                "Probe": [ { "Type": "{{probe}}", "Humi": 21.5, "Temp": 0, "HumiUnit": "°C", "TempUnit": "°C" } ] } }
+            """;
+
         private static string Logger(int address) => $$"""
             { "Port": "{{Host}}:2101", "Address": {{address}}, "Family": "HygroLogNTF",
               "HygroLogMeasurement": { "SerialNumber": "2030{{address}}", "Description": "NT-F bench",
                 "Probes": [ { "Type": "HortHumiTemp", "Value1": 55.5, "Value2": 19.75 } ],
                 "Relais": [ { "Name": "R1", "Value": 0 }, { "Name": "R2", "Value": 0 } ] },
               "HLNTStatus": { "Battery": 80, "FirmwareRelease": "V2.10", "OptionType": "None" } }
+            """;
+
+        // Ten inputs, the analog input eighth (it takes two places in Probes), and a log file of input 9.
+        private static string InputLogger(int address) => $$"""
+            { "Port": "{{Host}}:2101", "Address": {{address}}, "Family": "HygroLogNTF",
+              "HygroLogMeasurement": { "SerialNumber": "2030{{address}}", "Probes": [ {{string.Join(",",
+                  new[] { "Humi10_100", "CTemp", "Analog", "Analog", "Analog", "Analog", "Analog", "AnalogInput", "HortHumiTemp", "PT100" }
+                      .Select(t => "{ \"Type\": \"" + t + "\", \"Value1\": 55.5, \"Value2\": 19.75 }"))}} ] },
+              "HLNTStatus": { "FirmwareRelease": "V2.10" },
+              "LogFiles": [ { "FileName": "P9.log", "ProbeNr": 9, "CreationTime": "2026-03-04T10:00:00Z",
+                              "Data": [ { "TimeStamp": "2026-03-04T10:00:00Z", "Values": [ 55.5, 19.75 ] } ] } ] }
+            """;
+
+        private const string FlexLogger = $$"""
+            { "Port": "{{Host}}:2101", "Address": 26, "Family": "HygroFlex", "HygroLogMeasurement": { "SerialNumber": "203026" },
+              "FlexProperties": { "FirmwareRelease": "1.0", "SysDACBits": 1, "ProbeSettings": [ {}, {} ] } }
             """;
 
         private static MeasureDeviceA3000 Transmitter(int address, int interval = 60) =>
@@ -91,6 +118,63 @@ namespace AlleRen.Tests
             Assert.Equal((byte?)80, dev.Battery);
             Assert.Equal(new[] { 55.5f, 19.75f }, dev.Probes[0].Values.Select(v => v.Value));
             Assert.Equal(2, dev.Probes.OfType<MeasureProbeHLNTRelais>().Count());
+        }
+
+        [Fact]
+        public void Update_AndLogData_OfLoggerInputs_CarryTheirValueTypes()
+        {
+            var dev = new MeasureDeviceHLNT(2, 60, [9], "TCP", Host, 19200, 24, " ", false, "203024");
+            Update(dev);
+            var t = new DateTime(2026, 3, 4, 10, 0, 0, DateTimeKind.Utc);
+
+            var log = dev.GetLogData(t, t.AddHours(1));
+
+            Assert.Equal(new[] { MeasurePointType.Humidity }, dev.Probes[0].Values.Select(v => v.Type));
+            Assert.Equal(new[] { MeasurePointType.Temperature }, dev.Probes[1].Values.Select(v => v.Type));
+            Assert.Equal(new[] { (9, (int)MeasurePointType.Humidity), (9, (int)MeasurePointType.Temperature) },
+                         log.Select(v => (v.ProbeIdx, v.ValueType)));
+        }
+
+        [Fact]
+        public void AdjustPT100_BehindTheAnalogInput_AcquiresAndAdjustsThatProbe()
+        {
+            var dev = HygroLog(25);
+            Update(dev);
+
+            var acquired = dev.Acquire(10, MeasurePointType.Temperature, 20f, true);
+            var adjusted = dev.Adjust(10, MeasurePointType.Temperature, true, true, DateTime.UtcNow);
+
+            Assert.Equal((AdjustStatus.Success, AdjustStatus.Success), (acquired.Status, adjusted.Status));
+        }
+
+        [Fact]
+        public void WriteProperties_FlexOutputStage_IsStoredOnDevice()
+        {
+            var dev = HygroLog(26);
+            Update(dev);
+            var web = new FlexWebProperties_HTS3 { FirmwareVersion = "1.0" };
+            web.DeserializeReadAnswer(dev.ReadProperties().Data);
+            web.OutputStage = (FlexProperties.eOutputType)2;
+
+            var written = dev.WriteProperties(web.SerializeWriteParameter());
+
+            Assert.True(written.Status);
+            Assert.Equal(web.SerializeWriteParameter(), written.Data);
+        }
+
+        [Fact]
+        public void Update_ModbusDevice_AfterConfigWithMoreMeasurepoints_ReadsAll()
+        {
+            using var module = new ModbusInputModule();
+            var config = ModbusDeviceConfig.GetRMS8ADC();
+            var dev = new MeasureDeviceModbus(3, 60, [0], "TCP", module.Address, config);
+            Update(dev);
+
+            dev.UpdateConfig(new ModbusDeviceConfig { DeviceName = config.DeviceName, Measurepoints = [.. config.Measurepoints, config.Measurepoints[0]] });
+            var done = Update(dev);
+
+            Assert.True(done.Result);
+            Assert.Equal(3, dev.Probes.Count);
         }
 
         [Theory]
@@ -153,6 +237,37 @@ namespace AlleRen.Tests
             Assert.Equal((uint)new DateTimeOffset(date).ToUnixTimeSeconds(), BinaryPrimitives.ReadUInt32LittleEndian(info.AsSpan(29)));
             Assert.Equal(3500, BinaryPrimitives.ReadInt16LittleEndian(info.AsSpan(33)));
             Assert.Equal(0, info[53]);
+        }
+
+        [Fact]
+        public void Update_TemperatureProbe_IsTypedTemperature()
+        {
+            var dev = Transmitter(31);
+            Update(dev);
+            Assert.Equal(new[] { (MeasurePointType.Temperature, 21.5f) }, dev.Probes[0].Values.Select(v => (v.Type, v.Value)));
+        }
+
+        [Fact]
+        public void AdjustDiffPressure_Pf4_TwoAcquiredPoints_ReadAdjustInfoSucceeds()
+        {
+            var dev = Transmitter(32);
+            Update(dev);
+            dev.Acquire(0, MeasurePointType.DifferentialPressure, 1f, false);
+            dev.Acquire(0, MeasurePointType.DifferentialPressure, 2f, false);
+
+            var info = dev.ReadAdjustInfo(0, MeasurePointType.DifferentialPressure);
+
+            Assert.Equal(AdjustStatus.Success, info.Status);
+            dev.DeleteAcquired(0, MeasurePointType.DifferentialPressure, 1, false);
+            dev.DeleteAcquired(0, MeasurePointType.DifferentialPressure, 0, false);
+        }
+
+        [Fact]
+        public void WriteProperties_Pf5_UndeclaredPropertyId_ReturnsError()
+        {
+            var dev = Transmitter(33);
+            Update(dev);
+            Assert.False(dev.WriteProperties(new byte[] { 0xEE, 0x03, 0xFF, 0xFF }).Status);   // Pf5DiffP (1006), property id 0xFFFF
         }
 
         [Theory]

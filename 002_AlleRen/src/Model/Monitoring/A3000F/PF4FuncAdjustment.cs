@@ -1,6 +1,7 @@
 using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using RoDevicePortable.Driver.A3000.PF4;
 using wDevicePortable.Driver.Enums;
@@ -50,7 +51,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 };
                 // Copies buffer entries into the slots in buffer order, so slot i is buffer point
                 // i.
-                for (int i = 0; i < _acqData.Count; i++)
+                for (int i = 0; i < _acqData.Count && i < ai.Acquired.Length; i++)
                 {
                     ai.Acquired[i] = new AcquiredItem();
                     ai.Acquired[i].Time = _acqData[i].Time;
@@ -79,7 +80,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             if (returnAdjustInfos)
             {
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.Acquire, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.DeviceNoResponse);
 
@@ -95,7 +96,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             if (returnAdjustInfos)
             {
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.DeleteAcquired, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.DeviceNoResponse);
             }
@@ -116,13 +117,15 @@ namespace AlleRen.Model.Monitoring.A3000F
             // 0.001 goes to the gain adjust.
             if (cnt == 1 && _acqData[0].Reference == 0)
             {
-                ZeroPointAdjust(dev);
+                if (!ZeroPointAdjust(dev))
+                    return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.SavingError);
                 _acqData.Clear();
                 
             }
             else if (cnt == 1)
             {
-                DoGainAdjust(dev, _acqData[0].Reference);
+                if (!DoGainAdjust(dev, _acqData[0].Reference))
+                    return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.SavingError);
                 _acqData.Clear();
                 // Runs after the gain command. ResetPF4 blocks for 4 s, so this call takes at
                 // least that long.
@@ -139,7 +142,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 // Gives the device 1 s after the write before reading back the adjust info.
                 Task.Delay(1000).Wait();
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.Adjust, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.DeviceNoResponse);
             }
@@ -161,23 +164,27 @@ namespace AlleRen.Model.Monitoring.A3000F
                 Measured = measAct
             });
             int cnt = _acqData.Count;
+            bool adjusted = true;
             if (cnt == 1 && _acqData[0].Reference == 0)
             {
-                ZeroPointAdjust(dev);
+                adjusted = ZeroPointAdjust(dev);
                 _acqData.Clear();
 
             }
             else if (cnt == 1)
             {
-                DoGainAdjust(dev, _acqData[0].Reference);
+                adjusted = DoGainAdjust(dev, _acqData[0].Reference);
                 _acqData.Clear();
                 ResetPF4(dev);
             }
+            if (!adjusted)
+                return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.SavingError);
 
             // Read through baseDev but written through dev; only date and ID are changed before
             // the write.
             PF4FDA pfda = new PF4FDA();
-            baseDev.Read(pfda, 1000, 1000);
+            if (baseDev.Read(pfda, 1000, 1000) != Code.NoError)
+                return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.DeviceNoResponse);
             pfda.PressureAdjustDate = DateTime.Now;
             pfda.PressureAdjustID = (int)Settings.Instance.DeviceSerial;
             dev.WriteObject(pfda);
@@ -185,7 +192,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             {
                 Task.Delay(1000).Wait();
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                if (r != null)
+                if (r.Status == AdjustStatus.Success)
                     return AdjustCommandResult.Success(RfAdjustCommand.AcquireAdjust, r.Data);
                 return AdjustCommandResult.Error(RfAdjustCommand.AcquireAdjust, AdjustStatus.DeviceNoResponse);
             }
@@ -204,7 +211,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 if (returnAdjustInfos)
                 {
                     AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
-                    if (r != null)
+                    if (r.Status == AdjustStatus.Success)
                         return AdjustCommandResult.Success(RfAdjustCommand.DeleteUserAdjust, r.Data);
                     return AdjustCommandResult.Error(RfAdjustCommand.DeleteUserAdjust, AdjustStatus.SavingError);
                 }
@@ -233,7 +240,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         private static bool DoGainAdjust(MeasureDeviceA3000 dev, float refValue)
         {
             PF4Test dp = new PF4Test { Number = 26, 
-                                        Parameter = $"{refValue};" };
+                                        Parameter = $"{refValue.ToString(CultureInfo.InvariantCulture)};" };
             bool result = dev.WriteObject(dp);
             return result;
         }
