@@ -21,7 +21,7 @@ namespace AlleRen.Endpoints
     {
         public static int TargetEndpointHttpsPort { get; internal set; } = 443;
 
-        private const Double LogEveryMinute = 5;
+        private const Double LogIntervalMinutes = 5;
 
         private static readonly SemaphoreSlim _StatsSemaphore = new SemaphoreSlim(1, 1);
         private static readonly Dictionary<string, int> _ProcessedCounterByEndpoint = new Dictionary<string, int>();
@@ -174,7 +174,7 @@ namespace AlleRen.Endpoints
             // most of the time we won't need a second check. The actual check check
             // within the lock ensures that only one thread can put stats data
             // to the device log:
-            if (_CounterWatch.Elapsed.TotalMinutes < LogEveryMinute)
+            if (_CounterWatch.Elapsed.TotalMinutes < LogIntervalMinutes)
             {
                 return;
             }
@@ -186,12 +186,12 @@ namespace AlleRen.Endpoints
 
             try
             {
-                if (_CounterWatch.Elapsed.TotalMinutes < LogEveryMinute)
+                if (_CounterWatch.Elapsed.TotalMinutes < LogIntervalMinutes)
                 {
                     return;
                 }
 
-                var minutes = _CounterWatch.Elapsed;
+                var elapsed = _CounterWatch.Elapsed;
                 _CounterWatch.Restart();
                 var ignLines = new List<string>();
                 var procLines = new List<string>();
@@ -248,7 +248,7 @@ namespace AlleRen.Endpoints
                 }
 
                 CLog.Instance.Write(
-                    $"Stats for the last {Math.Round(minutes.TotalMinutes,0)} minutes:{Environment.NewLine}{sb.ToString()}",
+                    $"Stats for the last {Math.Round(elapsed.TotalMinutes,0)} minutes:{Environment.NewLine}{sb.ToString()}",
                     nameof(DeviceServiceGatewayMiddleware));
             }
             finally
