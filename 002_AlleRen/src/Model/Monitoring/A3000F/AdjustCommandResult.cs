@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using AlleRen.Classes;
 using wDevicePortable.Driver.Enums;
 using wDevicePortable.Interfaces;
 

@@ -2,7 +2,6 @@ using wDevicePortable.Driver;
 using wDevicePortable.Driver.Enums;
 using wDevicePortable.Driver.AdjustInfo;
 using wDevicePortable.Interfaces;
-using AlleRen.Classes;
 
 namespace AlleRen.Model.Monitoring.A3000F
 {

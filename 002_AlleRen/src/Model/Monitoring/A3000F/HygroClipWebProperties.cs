@@ -3,7 +3,6 @@ using RoDevicePortable.PortDriver;
 using wDevicePortable.Driver.Enums;
 using wDevicePortable.Interfaces;
 using AlleRen.Attributes;
-using AlleRen.Classes;
 
 namespace AlleRen.Model.Monitoring.A3000F
 {

@@ -2,7 +2,6 @@ using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.A3000.PF4;
 using wDevicePortable.Driver.Enums;
 using AlleRen.Attributes;
-using AlleRen.Classes;
 using AlleRen.Tools;
 
 namespace AlleRen.Model.Monitoring.A3000F
