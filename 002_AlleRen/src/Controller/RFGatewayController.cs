@@ -328,7 +328,7 @@ namespace AlleRen.Controller
         {
             lock (_sync)
             {
-                _openInitCommandId = (uint)(enabled ? commandId : 0);
+                _openInitCommandId = enabled ? commandId : 0;
                 _openInitCommandEndTicks = enabled ? endTimeTicks : 0;
             }
         }

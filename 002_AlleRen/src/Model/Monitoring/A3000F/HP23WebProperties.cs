@@ -165,7 +165,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 ms.Write(fwvb, 0, fwvb.Length);
 
                 // Trailer after the version: RPCId, then RPCDate, in that order.
-                ms.Write((Byte)RPCId);
+                ms.Write(RPCId);
                 ms.Write(RPCDate);
 
                 return ms.ToArray();
@@ -325,7 +325,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 var fwvb = ENC.GetBytes(fwv);
                 ms.Write(fwvb, 0, fwvb.Length);
 
-                ms.Write((Byte)RPCId);
+                ms.Write(RPCId);
                 ms.Write(RPCDate);
 
                 return ms.ToArray();

@@ -12,7 +12,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
     /// The attribute pairs this class with the firmware ID and PropertyId 1, the same two values
     /// written at the start of every block this class produces.
     /// </summary>
-    [ConverterDeviceIdentify((wDevicePortable.Driver.Enums.FirmwareID)FirmwareId, PropertyId)]
+    [ConverterDeviceIdentify(FirmwareId, PropertyId)]
     public class HLNTWebProperties_OptionDigitalAnalog : HLNTWebProperties_Base
     {
         /// <summary>

@@ -11,7 +11,7 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
     /// <summary>
     /// Registers the block for PropertyId 2, which carries no input settings.
     /// </summary>
-    [ConverterDeviceIdentify((wDevicePortable.Driver.Enums.FirmwareID)FirmwareId, PropertyId)]
+    [ConverterDeviceIdentify(FirmwareId, PropertyId)]
     public class HLNTWebProperties_OptionNone : HLNTWebProperties_Base
     {
         public const ushort PropertyId = 2;
