@@ -15,7 +15,7 @@ namespace AlleRen.Model.Monitoring.A3000F
     /// <summary>
     /// WeSense intern verwendete FirmwareId
     /// </summary>
-    public const FirmwareID FirmwareId = (FirmwareID)1005;
+    public const FirmwareID FirmwareId = FirmwareID.CRP;
 
 
     /// <summary>

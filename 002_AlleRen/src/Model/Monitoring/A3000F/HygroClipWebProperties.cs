@@ -16,7 +16,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         /// <summary>
         /// Written as the first ushort of every write record.
         /// </summary>
-        public const FirmwareID FirmwareId = (FirmwareID)1001;
+        public const FirmwareID FirmwareId = FirmwareID.AHH;
         public string FirmwareVersion { get; set; } = default!;
         public byte RPCId { get; set; } = default!;
         public DateTime RPCDate { get; set; } = default!;
