@@ -183,8 +183,7 @@ public class SmartGasBasicEvo(Type portType, string portAddress, byte modbusAddr
     /// <returns>Sample tag time value in seconds or null on failure</returns>
     public ushort? ReadIR4TagNeu()
     {
-        var tagneu = ReadHoldingRegister(0x47);
-        return tagneu != null ? tagneu : null;
+        return ReadHoldingRegister(0x47);
     }
     /// <summary>
     /// Reads CO2 span
@@ -192,7 +191,6 @@ public class SmartGasBasicEvo(Type portType, string portAddress, byte modbusAddr
     /// <returns>CO2 span value in PPM - tk4Ch0 or null on failure</returns>
     public ushort? ReadSpan()
     {
-        var span = ReadHoldingRegister(0x54);
-        return span != null ? span : null;
+        return ReadHoldingRegister(0x54);
     }
 }
