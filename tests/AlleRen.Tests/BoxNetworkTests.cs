@@ -29,7 +29,7 @@ public class BoxNetworkTests
         echo ===; cat /etc/network/interfaces; echo ===; cat /etc/resolv.conf
         """;
 
-    // B12 (and the A03 save through the same writer)
+    // The self-check on the box (and the network page save through the same writer)
     [Fact]
     public async Task SelfCheck_WritesNoSecondDnsWhenThereIsNone()
     {

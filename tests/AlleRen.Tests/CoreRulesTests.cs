@@ -324,14 +324,14 @@ namespace AlleRen.Tests
     }
 
     /// <summary>
-    /// JOBS.md B03: the cleanup of the local store removes the values older than KEEPTIME (7 days) and keeps the
+    /// The cleanup of the local store removes the values older than KEEPTIME (7 days) and keeps the
     /// fresh ones, stored as the converter stores them.
     /// </summary>
     [Collection("Converter")]
     public class RetentionTests
     {
         [Fact]
-        public void B03_Cleanup_RemovesOldValuesAndKeepsFreshOnes()
+        public void Cleanup_RemovesOldValuesAndKeepsFreshOnes()
         {
             const int devId = 9003;
             var now = DateTime.UtcNow;

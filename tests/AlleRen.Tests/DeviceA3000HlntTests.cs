@@ -13,7 +13,7 @@ using Xunit;
 namespace AlleRen.Tests
 {
     /// <summary>
-    /// A3000-family transmitters (D01) and HygroLog loggers (D02) as the monitoring controller creates and calls them,
+    /// A3000-family transmitters and HygroLog loggers as the monitoring controller creates and calls them,
     /// answered by the stand-in devices described in one JSON file (RODEVICE_STANDIN_FILE). Each test has its own bus
     /// address, because device state lives as long as the process.
     /// </summary>

@@ -10,7 +10,7 @@ using Xunit;
 namespace AlleRen.Tests;
 
 /// <summary>
-/// JOBS.md C14 for a GPFG2 device (E10–E12 behind it): the converter of <see cref="ConverterFixture"/> with a radio
+/// The log data restore for a GPFG2 device (the FG2 log reads behind it): the converter of <see cref="ConverterFixture"/> with a radio
 /// logger behind the fake FG2 gateway on 127.0.0.2 (not 127.0.0.1, which FG2 takes as a gateway on this machine),
 /// answering ReadLogData with the logger's samples as the decoder3 stand-in decodes them.
 /// </summary>
@@ -83,7 +83,7 @@ public class Gpfg2LogDataTests
     }
 
     [Fact]
-    public void C14_restores_the_samples_the_logger_holds_through_the_gateway()
+    public void restores_the_samples_the_logger_holds_through_the_gateway()
     {
         var logger = new FakeLogger();
         logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
@@ -114,9 +114,9 @@ public class Gpfg2LogDataTests
         });
     }
 
-    /// <summary>JOBS.md B01: once the converter has stopped, no GPFG2 gateway holder polls the gateway any more.</summary>
+    /// <summary>Once the converter has stopped, no GPFG2 gateway holder polls the gateway any more.</summary>
     [Fact]
-    public void B01_stop_leaves_no_holder_polling_the_gateway()
+    public void stop_leaves_no_holder_polling_the_gateway()
     {
         var logger = new FakeLogger();
         logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature

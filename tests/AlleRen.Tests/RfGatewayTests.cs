@@ -70,7 +70,7 @@ public sealed class RfConverter : IDisposable
     }
 }
 
-/// <summary>JOBS.md B13 (radio), B06 (RF uploads), C11-C13 (init and assignment), C19 (LOGDATA), C20 (RF firmware update).</summary>
+/// <summary>The radio, RF uploads, device init and assignment, LOGDATA and the RF firmware update.</summary>
 [Collection("Converter")]
 public class RfGatewayTests : IClassFixture<RfConverter>
 {
@@ -98,7 +98,7 @@ public class RfGatewayTests : IClassFixture<RfConverter>
     [Fact]
     public void Init_enable_device_init_and_assignment_from_the_cloud_take_effect()
     {
-        // C11: the unassigned logger's next INIT answers the open RfInitEnable
+        // The unassigned logger's next INIT answers the open RfInitEnable
         var enable = _c.Queue(0, 0, RfCommand.RfInitEnable, [1], 30);
         var init = ConverterFixture.WaitFor(() => _c.Responses(enable).FirstOrDefault(), 30);
         Assert.Equal(0, init.Status);
@@ -109,7 +109,7 @@ public class RfGatewayTests : IClassFixture<RfConverter>
         ms.Write((byte)MeasurePointType.Temperature);
         Assert.Equal(ms.ToArray(), Convert.FromHexString(init.DataHex));
 
-        // C12: init data to the logger, which is then assigned under the address given (in the devType field)
+        // Init data to the logger, which is then assigned under the address given (in the devType field)
         ms = new MemoryStream();
         ms.Write(RfConverter.Logger2);
         ms.Write((byte)0);
@@ -120,7 +120,7 @@ public class RfGatewayTests : IClassFixture<RfConverter>
         Assert.Equal(0, _c.F.Send(0, 0, RfCommand.RfDeviceInit, ms.ToArray(), 30).Status);
         Assert.True(_c.IsAssigned(RfConverter.Logger2));
 
-        // C13
+        // Assignment
         _c.Assign(RfConverter.Logger1, 5);
     }
 

@@ -148,7 +148,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Contains("<a href=\"Network\">", html);
     }
 
-    // A01
     [Fact]
     public async Task Login_SetsCookieAndReturnsToTheRequestedPage()
     {
@@ -220,7 +219,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         }
     }
 
-    // A02
     [Fact]
     public async Task NewPassword_ChangesTheLogin()
     {
@@ -259,7 +257,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Equal(password, Settings.Instance.WebUserPassword);
     }
 
-    // A03
     [Fact]
     public async Task Network_ReadsConfigAndSavingChangesNothingOnASoftwareConverter()
     {
@@ -281,7 +278,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Contains("'dnS2'", await browser.GetStringAsync("Network"));
     }
 
-    // A10
     [Fact]
     public async Task Mac_IsTheFirstNetworkCardsAddress()
     {
@@ -292,7 +288,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
             .GetPhysicalAddress().ToString(), mac);
     }
 
-    // A04
     [Fact]
     public async Task Proxy_SavedConfigIsReadBack()
     {
@@ -339,7 +334,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         }
     }
 
-    // A05
     [Fact]
     public async Task Settings_ChecksPathAndSavesCloudAddress()
     {
@@ -370,7 +364,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Equal(Settings.DEFAULTPATH, Settings.Instance.WebServicePath);
     }
 
-    // A06
     [Fact]
     public async Task Pairing_ReportsStatusAndTakesTokens()
     {
@@ -386,7 +379,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Equal(HttpStatusCode.InternalServerError, (await browser.PostAsync("wi/pair/trypair", Json(new { Token = "12a4" }))).StatusCode);
     }
 
-    // A07
     [Fact]
     public async Task Restart_AsksSupervisorToRestartTheConverter()
     {
@@ -394,7 +386,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Contains("supervisorctl restart alleren", _host.Calls());
     }
 
-    // A08
     [Fact]
     public async Task Serial_IsSetAndRootPasswordChanged()
     {
@@ -412,7 +403,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         }
     }
 
-    // A09
     [Fact]
     public async Task MeasurePointLimit_IsSet()
     {
@@ -421,7 +411,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Equal("25", await browser.GetStringAsync("cmd/getmpl"));
     }
 
-    // A11
     [Fact]
     public async Task Update_RunsThePackagesScript()
     {
@@ -442,7 +431,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         File.Delete(marker);
     }
 
-    // A12
     [Fact]
     public async Task Certificate_IsStoredForTheSystem()
     {
@@ -472,7 +460,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Contains("update-ca-certificates", File.ReadAllText(Path.Combine(ConverterOutDir, "updateca.sh")));
     }
 
-    // A13
     [Fact]
     public async Task Diagnostics_ServeTheLogsBesideTheBinary()
     {
@@ -495,7 +482,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         JsonDocument.Parse(await rf.Content.ReadAsStringAsync()).Dispose();
     }
 
-    // A14
     [Fact]
     public async Task Modbus_ConfigIsSavedListedExportedImportedAndDeleted()
     {
@@ -536,7 +522,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Equal("File not found", await browser.GetStringAsync("wi/modbus/export?name=" + Uri.EscapeDataString(name)));
     }
 
-    // A15
     [Fact]
     public async Task ModbusTest_ReadsAndWritesALiveDevice()
     {
@@ -607,7 +592,6 @@ public class WebInterfaceTests : IClassFixture<ConverterHost>
         Assert.Equal("1", read["result"]?.GetValue<string>());
     }
 
-    // A16
     [Fact]
     public async Task Gateway_TakesDeviceServiceCallsAndRefusesWhileNotPaired()
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace JaldaTro.Tests;
 
 /// <summary>
-/// Jobs E10–E12: log reads from the fake gateway, decoded by the decoder3 stand-in that the build puts beside the tests.
+/// Log reads from the fake gateway, decoded by the decoder3 stand-in that the build puts beside the tests.
 /// </summary>
 public sealed class FG2LogTests : IDisposable
 {
@@ -37,7 +37,7 @@ public sealed class FG2LogTests : IDisposable
 	}
 
 	[Fact]
-	public void E10_ReadLogFile_ReturnsAllSamplesUpToMemPos()
+	public void ReadLogFile_ReturnsAllSamplesUpToMemPos()
 	{
 		Assert.True(_fg2.ReadLogFile(_logger.Serial, _logger.NetId, out var log));
 
@@ -48,7 +48,7 @@ public sealed class FG2LogTests : IDisposable
 	}
 
 	[Fact]
-	public void E11_ReadLogFileIncrementalMode_ReturnsTheSamplesSinceTheLastRead()
+	public void ReadLogFileIncrementalMode_ReturnsTheSamplesSinceTheLastRead()
 	{
 		var progress = new List<int>();
 		Assert.True(_fg2.ReadLogFileIncrementalMode(_logger.Serial, _logger.NetId, out var log, progress.Add));
@@ -62,7 +62,7 @@ public sealed class FG2LogTests : IDisposable
 	}
 
 	[Fact]
-	public void E12_DecodedLog_LeavesNoFilesBehind()
+	public void DecodedLog_LeavesNoFilesBehind()
 	{
 		var before = Directory.GetFiles(Path.GetTempPath(), "*1C10042*");
 

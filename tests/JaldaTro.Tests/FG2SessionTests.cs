@@ -8,7 +8,7 @@ using Xunit;
 namespace JaldaTro.Tests;
 
 /// <summary>
-/// Jobs E02–E09 and E13–E17 through FG2 against the fake gateway. The gateway listens on 127.0.0.2 (loopback): FG2
+/// The gateway session jobs through FG2 against the fake gateway. The gateway listens on 127.0.0.2 (loopback): FG2
 /// treats 127.0.0.1 as a gateway on this machine and then takes files from Decode.DecoderPath instead of the protocol.
 /// </summary>
 public sealed class FG2SessionTests : IDisposable
@@ -34,7 +34,7 @@ public sealed class FG2SessionTests : IDisposable
 	[Theory]
 	[InlineData(true)]  // info in the greeting
 	[InlineData(false)] // info asked with "i"
-	public void E02_Connect_ReadsTheInterfaceInfos(bool infoInGreeting)
+	public void Connect_ReadsTheInterfaceInfos(bool infoInGreeting)
 	{
 		_gateway.InfoInGreeting = infoInGreeting;
 
@@ -77,7 +77,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E03_ReadHelloList_ListsTheLoggersHeard()
+	public void ReadHelloList_ListsTheLoggersHeard()
 	{
 		Connect();
 
@@ -92,7 +92,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E04_ReadHelloLiveList_GivesLiveValues()
+	public void ReadHelloLiveList_GivesLiveValues()
 	{
 		Connect();
 
@@ -108,7 +108,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E05_ReadIdentifyDevice_DescribesTheLogger()
+	public void ReadIdentifyDevice_DescribesTheLogger()
 	{
 		_logger.AddSample(_logger.Time, 1f);
 		Connect();
@@ -137,7 +137,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E06_ReadDeviceParameters_ReadsSettingsAndChannels()
+	public void ReadDeviceParameters_ReadsSettingsAndChannels()
 	{
 		PutParameters();
 		Connect();
@@ -156,7 +156,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E07_WriteParameters_WritesTheChangedBlocks()
+	public void WriteParameters_WritesTheChangedBlocks()
 	{
 		PutParameters();
 		Connect();
@@ -185,7 +185,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E08_WriteDeviceTime_SetsTheLoggerClock()
+	public void WriteDeviceTime_SetsTheLoggerClock()
 	{
 		Connect();
 		var time = new DateTime(2026, 12, 13, 11, 22, 34);
@@ -196,7 +196,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E09_WriteInterfaceTime_SetsTheGatewayClock()
+	public void WriteInterfaceTime_SetsTheGatewayClock()
 	{
 		Connect();
 		var time = new DateTime(2026, 12, 13, 11, 22, 35);
@@ -220,7 +220,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E13_ClearFlash_ErasesTheLogMemory()
+	public void ClearFlash_ErasesTheLogMemory()
 	{
 		_logger.AddSample(_logger.Time, 1f);
 		Connect();
@@ -231,7 +231,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E14_UpdateFirmware_UploadsAndActivatesTheFile()
+	public void UpdateFirmware_UploadsAndActivatesTheFile()
 	{
 		var file = Path.GetTempFileName();
 		var firmware = Enumerable.Range(0, 200).Select(i => (byte)i).ToArray();
@@ -265,7 +265,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E15_AdjustCO2_SendsTheReferenceOnlyWhenConnected()
+	public void AdjustCO2_SendsTheReferenceOnlyWhenConnected()
 	{
 		Assert.False(_fg2.AdjustCO2(_logger.Serial, _logger.NetId, 400));
 		Connect();
@@ -285,7 +285,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E16_ReadProBoxNetParameters_ReadsTheNewestParameterFile()
+	public void ReadProBoxNetParameters_ReadsTheNewestParameterFile()
 	{
 		_gateway.Files["3C917912/par/3C917912_1738751256.f2p"] = NetParameters("127.0.0.7", false).ToList();
 		_gateway.Files["3C917912/par/3C917912_1738751300.f2p"] = NetParameters("127.0.0.8", true).ToList();
@@ -312,7 +312,7 @@ public sealed class FG2SessionTests : IDisposable
 	}
 
 	[Fact]
-	public void E17_WriteProBoxNetParameters_StoresTheNewFile()
+	public void WriteProBoxNetParameters_StoresTheNewFile()
 	{
 		Connect();
 		var parameters = new ProBoxFileParameters(new byte[320]) { IP = IPAddress.Parse("127.0.0.9"), DHCP = false };

@@ -5,15 +5,15 @@ using Xunit;
 namespace JaldaTro.Tests;
 
 /// <summary>
-/// E01 (the part of discovery that runs without a network: Discover() itself broadcasts on every Ethernet/Wi-Fi
-/// adapter and skips loopback, so it is not run here) and the pure helpers of E18.
+/// The part of discovery that runs without a network: Discover() itself broadcasts on every Ethernet/Wi-Fi
+/// adapter and skips loopback, so it is not run here) and the pure hex helpers.
 /// </summary>
 public class HelperTests
 {
 	[Theory]
 	[InlineData("AA-BB-CC-12-34-56", 0x123456u)]
 	[InlineData("00-04-A3-3C-91-79", 0x3C9179u)]
-	public void E01_SerialFromMac_TakesTheLastThreeBytes(string mac, uint serial)
+	public void SerialFromMac_TakesTheLastThreeBytes(string mac, uint serial)
 	{
 		var result = new Discovery.DiscoveryResult { MAC = PhysicalAddress.Parse(mac) };
 
@@ -24,7 +24,7 @@ public class HelperTests
 	[InlineData("0A1", new byte[] { 0x0A })]
 	[InlineData("ff00", new byte[] { 0xFF, 0x00 })]
 	[InlineData("", new byte[0])]
-	public void E18_HexStringToByteArray_TakesPairs(string hex, byte[] bytes)
+	public void HexStringToByteArray_TakesPairs(string hex, byte[] bytes)
 	{
 		Assert.Equal(bytes, Tools.HexStringToByteArray(hex));
 	}

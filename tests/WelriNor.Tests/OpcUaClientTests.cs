@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WelriNor.Tests;
 
-/// <summary>Jobs F01–F05 through OpcUaClient against the stand-in server file named by OPCUA_STANDIN_SERVERS.</summary>
+/// <summary>The OPC UA client jobs through OpcUaClient against the stand-in server file named by OPCUA_STANDIN_SERVERS.</summary>
 public sealed class OpcUaClientTests : IDisposable
 {
 	private const string Plant = "opc.tcp://127.0.0.1:4840";
@@ -65,7 +65,7 @@ public sealed class OpcUaClientTests : IDisposable
 	}
 
 	[Fact]
-	public void F01_Factory_CachesOneClientPerHostAndCredentialKey()
+	public void Factory_CachesOneClientPerHostAndCredentialKey()
 	{
 		var host = new Uri(Plant);
 		var anonymous = _factory.GetCreateClient(host, null);
@@ -76,7 +76,7 @@ public sealed class OpcUaClientTests : IDisposable
 	}
 
 	[Fact]
-	public async Task F02_ReadValue_ReturnsTheNodeValue()
+	public async Task ReadValue_ReturnsTheNodeValue()
 	{
 		var client = _factory.GetCreateClient(new UriBuilder(Plant).Uri, null);
 
@@ -124,7 +124,7 @@ public sealed class OpcUaClientTests : IDisposable
 	}
 
 	[Fact]
-	public async Task F03_SubscribeEvents_DeliversDecodedStandardAndRequestedFields()
+	public async Task SubscribeEvents_DeliversDecodedStandardAndRequestedFields()
 	{
 		var client = _factory.GetCreateClient(new Uri(Plant), null);
 		var received = new BlockingCollection<IReadOnlyDictionary<string, string>>();
@@ -170,7 +170,7 @@ public sealed class OpcUaClientTests : IDisposable
 	}
 
 	[Fact]
-	public async Task F04_ClearClients_DisposesClientsAndTheirSubscriptions()
+	public async Task ClearClients_DisposesClientsAndTheirSubscriptions()
 	{
 		var client = _factory.GetCreateClient(new Uri(Plant), null);
 		var received = new BlockingCollection<IReadOnlyDictionary<string, string>>();
@@ -193,7 +193,7 @@ public sealed class OpcUaClientTests : IDisposable
 	[InlineData(":x", 0, ":x")]
 	[InlineData("ab:x", 0, "ab:x")]
 	[InlineData("70000:x", 0, "70000:x")]
-	public void F05_ParseFieldName_TakesAUShortPrefixAsNamespace(string field, int ns, string name)
+	public void ParseFieldName_TakesAUShortPrefixAsNamespace(string field, int ns, string name)
 	{
 		var parsed = OpcUaEventFieldDecoder.ParseFieldName(field);
 
