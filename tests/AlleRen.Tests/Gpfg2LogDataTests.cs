@@ -85,7 +85,7 @@ public class Gpfg2LogDataTests
     [Fact]
     public void restores_the_samples_the_logger_holds_through_the_gateway()
     {
-        var logger = new FakeLogger();
+        var logger = new FakeLogger { Serial = 0x1C10043 }; // not the JaldaTro tests' logger: their log files share the temp folder
         logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
         logger.ParamMemory[0xB20 + 25] = 0x03; // channel 1: humidity
         var t1 = DateTime.UtcNow.AddHours(-2).RoundDown(TimeSpan.FromSeconds(2));
@@ -118,7 +118,7 @@ public class Gpfg2LogDataTests
     [Fact]
     public void stop_leaves_no_holder_polling_the_gateway()
     {
-        var logger = new FakeLogger();
+        var logger = new FakeLogger { Serial = 0x1C10043 }; // not the JaldaTro tests' logger: their log files share the temp folder
         logger.ParamMemory[0xB00 + 25] = 0x01; // channel 0: temperature
         WithGpfg2Device(logger, (gateway, f) =>
         {
