@@ -106,6 +106,8 @@ public sealed class FG2LogTests : IDisposable
 
 		Assert.False(_fg2.ReadLogFileIncrementalMode(_logger.Serial, _logger.NetId, out var log));
 		Assert.Null(log);
+		foreach (var downloaded in Directory.GetFiles(Path.GetTempPath(), "*1C10042*.f2l"))
+			File.Delete(downloaded); // left undecoded; the next test downloads to the same name
 	}
 
 	[Fact]
