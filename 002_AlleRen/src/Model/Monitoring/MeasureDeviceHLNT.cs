@@ -210,8 +210,9 @@ public class MeasureDeviceHLNT : BaseDevice
             if (type == MeasurePointType.Temperature)
             {
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
-                HygroLogMeasurement.ProbeType pType = ConvertProbes(meas.Probes)[probeIndex].Type;
-                float measValue = ConvertProbes(meas.Probes)[probeIndex].Value1;
+                var probe = ConvertProbes(meas.Probes)[probeIndex];
+                HygroLogMeasurement.ProbeType pType = probe.Type;
+                float measValue = probe.Value1;
                 if (pType == HygroLogMeasurement.ProbeType.PT100)
                 {
                     return AcquireTempPT100(dev, probeIndex, refValue, measValue);
