@@ -115,7 +115,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 if (returnAdjustInfos)
                 {
                     var rs = ReadAdjustInfoDiffP(baseDev);
-                    if (rs != null && rs.Data != null && rs.Data.Length > 0)
+                    if (rs.Status == wDevicePortable.Driver.Enums.AdjustStatus.Success)
                         return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustAddPoint, rs.Data);
                     return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAddPoint, wDevicePortable.Driver.Enums.AdjustStatus.Error);
                 }
@@ -153,7 +153,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             if (returnAdjustInfos)
             {
                 var rs = ReadAdjustInfoDiffP(baseDev);
-                if (rs != null && rs.Data != null && rs.Data.Length > 0)
+                if (rs.Status == wDevicePortable.Driver.Enums.AdjustStatus.Success)
                     return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustDeleteAcquired, rs.Data);
                 return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustDeleteAcquired, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
@@ -204,7 +204,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             if (returnAdjustInfos)
             {
                 var rs = ReadAdjustInfoDiffP(baseDev);
-                if (rs != null && rs.Data != null && rs.Data.Length > 0)
+                if (rs.Status == wDevicePortable.Driver.Enums.AdjustStatus.Success)
                     return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustAdjust, rs.Data);
                 return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
@@ -257,7 +257,7 @@ namespace AlleRen.Model.Monitoring.A3000F
             if (returnAdjustInfos)
             {
                 var rs = ReadAdjustInfoDiffP(baseDev);
-                if (rs != null && rs.Data != null && rs.Data.Length > 0)
+                if (rs.Status == wDevicePortable.Driver.Enums.AdjustStatus.Success)
                     return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustAddAndAdjust, rs.Data);
                 return AdjustCommandResult.Error(FirmwareCommandsA3000F.AdjustAddAndAdjust, wDevicePortable.Driver.Enums.AdjustStatus.Error);
             }
@@ -287,7 +287,7 @@ namespace AlleRen.Model.Monitoring.A3000F
                 if (returnAdjustInfos)
                 {
                     var rs = ReadAdjustInfoDiffP(baseDev);
-                    if (rs != null && rs.Data != null && rs.Data.Length > 0)
+                    if (rs.Status == wDevicePortable.Driver.Enums.AdjustStatus.Success)
                         return AdjustCommandResult.Success(FirmwareCommandsA3000F.AdjustDeleteAdjust, rs.Data);
                     // A failed read-back after a successful delete is reported as Rejected rather
                     // than Error.
