@@ -74,9 +74,7 @@ public class ModbusRTUClient
         byte[] rxByte = this.Tranceive(txByte, 1000, 5 + count * 2);
         if (rxByte != null)
         {
-            byte[] rxCrc = BitConverter.GetBytes(CRC16.CalcCRC16(rxByte, 0, rxByte.Length - 2));
-            if (rxByte[0] != ModbusAddress || rxByte[1] != 0x03 ||
-                rxCrc[0] != rxByte[rxByte.Length - 2] || rxCrc[1] != rxByte[rxByte.Length - 1])
+            if (!IsValidReply(rxByte, 0x03))
                 return null;
             ushort[] data = new ushort[count];
             for (int i = 0; i < count; i++)
@@ -129,9 +127,7 @@ public class ModbusRTUClient
         byte[] rxByte = this.Tranceive(txByte, 1000, 5 + count * 2);
         if (rxByte != null)
         {
-            byte[] rxCrc = BitConverter.GetBytes(CRC16.CalcCRC16(rxByte, 0, rxByte.Length - 2));
-            if (rxByte[0] != ModbusAddress || rxByte[1] != 0x04 ||
-                rxCrc[0] != rxByte[rxByte.Length - 2] || rxCrc[1] != rxByte[rxByte.Length - 1])
+            if (!IsValidReply(rxByte, 0x04))
                 return null;
             ushort[] data = new ushort[count];
             for (int i = 0; i < count; i++)
@@ -246,5 +242,15 @@ public class ModbusRTUClient
             if (chan > 0)
                 wDevicePortable.PortDriver.Port.Close(chan);
         }
+    }
+
+    /// <summary>
+    /// A read reply counts only when it comes from this unit, answers the function code and ends in its own CRC.
+    /// </summary>
+    private bool IsValidReply(byte[] rxByte, byte functionCode)
+    {
+        byte[] rxCrc = BitConverter.GetBytes(CRC16.CalcCRC16(rxByte, 0, rxByte.Length - 2));
+        return rxByte[0] == ModbusAddress && rxByte[1] == functionCode &&
+            rxCrc[0] == rxByte[rxByte.Length - 2] && rxCrc[1] == rxByte[rxByte.Length - 1];
     }
 }
