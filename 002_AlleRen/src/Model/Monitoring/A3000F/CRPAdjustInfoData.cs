@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -15,12 +16,14 @@ using wDevicePortable.Interfaces;
 namespace AlleRen.Model.Monitoring.A3000F
 {
   /// <summary>
-  /// Acquired points live only in this static list, in memory. The list is shared by every device
-  /// this process serves and is lost on restart.
+  /// Acquired points live only in memory, in one list per device (port and bus address), and are
+  /// lost on restart.
   /// </summary>
   public static class CRPFunctionsAdjust
   {
-    private static readonly List<AcquiredItem> _acqData = new();
+    private static readonly ConcurrentDictionary<string, List<AcquiredItem>> _acqData = new();
+
+    private static List<AcquiredItem> AcquiredPoints(DeviceBase dev) => _acqData.GetOrAdd($"{dev.PortAddress}/{dev.DeviceAddress}", _ => new());
 
 
     /// <summary>
@@ -28,6 +31,7 @@ namespace AlleRen.Model.Monitoring.A3000F
     /// </summary>
     public static AdjustCommandResult ReadAdjustInfoDiffP(DeviceBase dev)
     {
+      var acqData = AcquiredPoints(dev);
       dev.ComViaHCC = false;
 
       CRPFDA fda = new CRPFDA();
@@ -57,7 +61,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         
         // This is capped at MAXACQ so a longer list cannot overrun Acquired. With MAXACQ 1, at
         // most one point is reported.
-        int acquiredCount = Math.Min(_acqData.Count, (int)AdjustInfoDataCRPDiffP.MAXACQ);
+        int acquiredCount = Math.Min(acqData.Count, (int)AdjustInfoDataCRPDiffP.MAXACQ);
         adjInfo.AcquiredCount = (byte)acquiredCount;
         // Unused slots stay as default items, so the serialized length does not depend on how many
         // points were acquired.
@@ -66,9 +70,9 @@ namespace AlleRen.Model.Monitoring.A3000F
         for (int i = 0; i < acquiredCount; i++)
         {
           adjInfo.Acquired[i] = new AcquiredItem();
-          adjInfo.Acquired[i].Time = _acqData[i].Time;
-          adjInfo.Acquired[i].Reference = _acqData[i].Reference;
-          adjInfo.Acquired[i].Measured = _acqData[i].Measured;
+          adjInfo.Acquired[i].Time = acqData[i].Time;
+          adjInfo.Acquired[i].Reference = acqData[i].Reference;
+          adjInfo.Acquired[i].Measured = acqData[i].Measured;
         }
         return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, adjInfo.SerializeReadParameter());
       }
@@ -82,16 +86,17 @@ namespace AlleRen.Model.Monitoring.A3000F
     /// </summary>
     public static AdjustCommandResult AcquireDiffP(MeasureDeviceA3000 dev, DeviceBase baseDev, float refValue, bool returnAdjustInfos)
     {
+      var acqData = AcquiredPoints(baseDev);
       // Once the list is full, further points are rejected. With MAXACQ 1, a second acquire fails
       // until the point is deleted or an adjustment clears the list.
-      if (_acqData.Count >= AdjustInfoDataCRPDiffP.MAXACQ)
+      if (acqData.Count >= AdjustInfoDataCRPDiffP.MAXACQ)
         return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
 
       // If the device reports no pressure-difference value, this is 0.
       float measuredPressure = GetMeasuredDiffPressure(dev);
 
       // Liste, in die wir unsere Abgleichspunkte hinzufügen
-      _acqData.Add(new AcquiredItem()
+      acqData.Add(new AcquiredItem()
       {
         Time = DateTime.Now,
         Reference = refValue,
@@ -112,11 +117,12 @@ namespace AlleRen.Model.Monitoring.A3000F
 
     public static AdjustCommandResult DeleteAcquiredDiffP(MeasureDeviceA3000 dev, DeviceBase baseDev, byte ptIdx, bool returnAdjustInfos)
     {
+      var acqData = AcquiredPoints(baseDev);
       // ptIdx is a byte, so only indices at or beyond the list count can fail here.
-      if (ptIdx >= _acqData.Count)
+      if (ptIdx >= acqData.Count)
         return AdjustCommandResult.Error(RfAdjustCommand.DeleteAcquired, AdjustStatus.Error);
 
-      _acqData.RemoveAt(ptIdx);
+      acqData.RemoveAt(ptIdx);
 
       if (returnAdjustInfos)
       {
@@ -135,6 +141,7 @@ namespace AlleRen.Model.Monitoring.A3000F
     /// </summary>
     public static AdjustCommandResult AdjustDiffP(MeasureDeviceA3000 dev, DeviceBase baseDev, bool deleteAcquiredPoints, bool returnAdjustInfos)
     {
+      var acqData = AcquiredPoints(baseDev);
       baseDev.ComViaHCC = false;
       
       CRPFDA fda = new CRPFDA();
@@ -148,22 +155,22 @@ namespace AlleRen.Model.Monitoring.A3000F
       fda.PressureAdjustID = (int)Settings.Instance.DeviceSerial;
       dev.WriteObject(fda);
 
-      int count = _acqData.Count;
+      int count = acqData.Count;
       // An adjustment is made only with exactly one point. A reference of exactly 0 selects the
       // zero-point adjust; any other value selects the gain adjust followed by a device reset.
       // With 0 or more than 1 points, no command is sent and the list is kept.
-      if (count == 1 && _acqData[0].Reference == 0)
+      if (count == 1 && acqData[0].Reference == 0)
       {
         if (!ZeroPointAdjust(dev))
           return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
         // The list is cleared only once the device accepted the command.
-        _acqData.Clear();
+        acqData.Clear();
       }
       else if (count == 1)
       {
-        if (!DoGainAdjust(dev, _acqData[0].Reference))
+        if (!DoGainAdjust(dev, acqData[0].Reference))
           return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
-        _acqData.Clear();
+        acqData.Clear();
         ResetCRP(dev);
       }
 
@@ -183,6 +190,7 @@ namespace AlleRen.Model.Monitoring.A3000F
     /// </summary>
     public static AdjustCommandResult AcquireAdjustDiffP(MeasureDeviceA3000 dev, DeviceBase baseDev, float refValue, bool returnAdjustInfos)
     {
+      var acqData = AcquiredPoints(baseDev);
       // This is a single-point calibration in one call: stamp, measure, add, then adjust at once.
       // It has no MAXACQ check. If a point was already acquired, the count becomes 2, no
       // adjustment happens and both points remain.
@@ -202,24 +210,24 @@ namespace AlleRen.Model.Monitoring.A3000F
       float measuredPressure = GetMeasuredDiffPressure(dev);
 
       // Liste, in die wir unsere Abgleichspunkte hinzufügen
-      _acqData.Add(new AcquiredItem()
+      acqData.Add(new AcquiredItem()
       {
         Time = DateTimeExtensions.FromUInt(0xFFFFFFFF),
         Reference = refValue,
         Measured = measuredPressure
       });
 
-      int count = _acqData.Count;
+      int count = acqData.Count;
       var adjusted = true;
-      if (count == 1 && _acqData[0].Reference == 0)
+      if (count == 1 && acqData[0].Reference == 0)
       {
         adjusted = ZeroPointAdjust(dev);
-        _acqData.Clear();
+        acqData.Clear();
       }
       else if (count == 1)
       {
-        adjusted = DoGainAdjust(dev, _acqData[0].Reference);
-        _acqData.Clear();
+        adjusted = DoGainAdjust(dev, acqData[0].Reference);
+        acqData.Clear();
         ResetCRP(dev);
       }
       if (!adjusted)

@@ -1,5 +1,6 @@
 using static RoDevicePortable.PortDriver.AsciiProtocoll;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -12,16 +13,18 @@ using System.Threading.Tasks;
 namespace AlleRen.Model.Monitoring.A3000F
 {
     /// <summary>
-    /// Shares one process-wide buffer of acquired points across every device and call. It is
+    /// Keeps one buffer of acquired points per device (port and bus address). A buffer is
     /// cleared only after a single-point adjust.
     /// </summary>
     public static class PF4FunctionsAdjust
     {
         /// <summary>
-        /// Points stay here between requests. The serialized info has MAXACQ slots, so the buffer
+        /// Points stay here between requests. The serialized info has MAXACQ slots, so a buffer
         /// is expected to hold at most that many.
         /// </summary>
-        private static readonly List<AcquiredItem> _acqData = new List<AcquiredItem>();
+        private static readonly ConcurrentDictionary<string, List<AcquiredItem>> _acqData = new ConcurrentDictionary<string, List<AcquiredItem>>();
+
+        private static List<AcquiredItem> AcquiredPoints(RoDevicePortable.Driver.A3000.DeviceBase dev) => _acqData.GetOrAdd($"{dev.PortAddress}/{dev.DeviceAddress}", _ => new List<AcquiredItem>());
 
         /// <summary>
         /// Builds the adjust info for the front end. Success depends only on the PF4FDA read; the
@@ -29,6 +32,7 @@ namespace AlleRen.Model.Monitoring.A3000F
         /// </summary>
         public static AdjustCommandResult ReadAdjustInfoDiffP(RoDevicePortable.Driver.A3000.DeviceBase dev)
         {
+            var acqData = AcquiredPoints(dev);
             // Both reads below run with ComViaHCC off.
             dev.ComViaHCC = false;
             PF4FDA adj = new PF4FDA();
@@ -46,17 +50,17 @@ namespace AlleRen.Model.Monitoring.A3000F
                     UserAdjustCount = 0xff,                                             // cnt
                     UserAdjustDate = adj.PressureAdjustDate,                            // Datum
                     UserAdjustRefs = new float[AdjustInfoDataPF4DiffP.MAXACQ],          // Refs
-                    AcquiredCount = (byte)_acqData.Count,
+                    AcquiredCount = (byte)acqData.Count,
                     Acquired = Enumerable.Range(0, AdjustInfoDataPF4DiffP.MAXACQ).Select(x => new AcquiredItem()).ToArray()
                 };
                 // Copies buffer entries into the slots in buffer order, so slot i is buffer point
                 // i.
-                for (int i = 0; i < _acqData.Count && i < ai.Acquired.Length; i++)
+                for (int i = 0; i < acqData.Count && i < ai.Acquired.Length; i++)
                 {
                     ai.Acquired[i] = new AcquiredItem();
-                    ai.Acquired[i].Time = _acqData[i].Time;
-                    ai.Acquired[i].Reference = _acqData[i].Reference;
-                    ai.Acquired[i].Measured = _acqData[i].Measured;
+                    ai.Acquired[i].Time = acqData[i].Time;
+                    ai.Acquired[i].Reference = acqData[i].Reference;
+                    ai.Acquired[i].Measured = acqData[i].Measured;
                 }
                 return AdjustCommandResult.Success(RfAdjustCommand.ReadAdjustInfo, ai.SerializeReadParameter());
             }
@@ -69,9 +73,10 @@ namespace AlleRen.Model.Monitoring.A3000F
         /// </summary>
         public static AdjustCommandResult AcquireDiffP(MeasureDeviceA3000 dev, RoDevicePortable.Driver.A3000.DeviceBase baseDev, float refValue, bool returnAdjustInfos)
         {
+            var acqData = AcquiredPoints(baseDev);
             // Returns 0 if no probe reports the differential pressure type.
             float measAct = GetMeasuredDiffPressure(dev);
-            _acqData.Add(new AcquiredItem()
+            acqData.Add(new AcquiredItem()
             {
                 Time = DateTime.Now,
                 Reference = refValue,
@@ -90,9 +95,10 @@ namespace AlleRen.Model.Monitoring.A3000F
 
         public static AdjustCommandResult DeleteAcquiredDiffP(MeasureDeviceA3000 dev, RoDevicePortable.Driver.A3000.DeviceBase baseDev, byte ptIdx, bool returnAdjustInfos)
         {
+            var acqData = AcquiredPoints(baseDev);
             // ptIdx must be below the buffer count, or RemoveAt throws
             // ArgumentOutOfRangeException.
-            _acqData.RemoveAt(ptIdx);
+            acqData.RemoveAt(ptIdx);
             if (returnAdjustInfos)
             {
                 AdjustCommandResult r = ReadAdjustInfoDiffP(baseDev);
@@ -111,22 +117,23 @@ namespace AlleRen.Model.Monitoring.A3000F
         /// </summary>
         public static AdjustCommandResult AdjustDiffP(MeasureDeviceA3000 dev, RoDevicePortable.Driver.A3000.DeviceBase baseDev, bool deleteAcquiredPoints, bool returnAdjustInfos)
         {
+            var acqData = AcquiredPoints(baseDev);
             baseDev.ComViaHCC = false;
-            int cnt = _acqData.Count;
+            int cnt = acqData.Count;
             // Exact float comparison: only a reference of exactly 0 selects the zero-point adjust;
             // 0.001 goes to the gain adjust.
-            if (cnt == 1 && _acqData[0].Reference == 0)
+            if (cnt == 1 && acqData[0].Reference == 0)
             {
                 if (!ZeroPointAdjust(dev))
                     return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.SavingError);
-                _acqData.Clear();
+                acqData.Clear();
                 
             }
             else if (cnt == 1)
             {
-                if (!DoGainAdjust(dev, _acqData[0].Reference))
+                if (!DoGainAdjust(dev, acqData[0].Reference))
                     return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.SavingError);
-                _acqData.Clear();
+                acqData.Clear();
                 // Runs after the gain command. ResetPF4 blocks for 4 s, so this call takes at
                 // least that long.
                 ResetPF4(dev);
@@ -155,26 +162,27 @@ namespace AlleRen.Model.Monitoring.A3000F
         /// </summary>
         public static AdjustCommandResult AcquireAdjustDiffP(MeasureDeviceA3000 dev, RoDevicePortable.Driver.A3000.DeviceBase baseDev, float refValue, bool returnAdjustInfos)
         {
+            var acqData = AcquiredPoints(baseDev);
             baseDev.ComViaHCC = false;
             float measAct = GetMeasuredDiffPressure(dev);
-            _acqData.Add(new AcquiredItem()
+            acqData.Add(new AcquiredItem()
             {
                 Time = DateTime.Now,
                 Reference = refValue,
                 Measured = measAct
             });
-            int cnt = _acqData.Count;
+            int cnt = acqData.Count;
             bool adjusted = true;
-            if (cnt == 1 && _acqData[0].Reference == 0)
+            if (cnt == 1 && acqData[0].Reference == 0)
             {
                 adjusted = ZeroPointAdjust(dev);
-                _acqData.Clear();
+                acqData.Clear();
 
             }
             else if (cnt == 1)
             {
-                adjusted = DoGainAdjust(dev, _acqData[0].Reference);
-                _acqData.Clear();
+                adjusted = DoGainAdjust(dev, acqData[0].Reference);
+                acqData.Clear();
                 ResetPF4(dev);
             }
             if (!adjusted)
