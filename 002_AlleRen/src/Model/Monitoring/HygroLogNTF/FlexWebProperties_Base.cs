@@ -43,11 +43,12 @@ public abstract class FlexWebProperties_Base : IDeserializeReadAnswer, ISerializ
     }
 
     /// <summary>
-    /// Analog maps back to AnalogNew, so a device set to the older Analog type is written back as
-    /// AnalogNew. Any other input becomes HygroClip.
+    /// An input whose type is unchanged keeps the device's own probe type. A changed input gets
+    /// Analog back as AnalogNew; any other input becomes HygroClip.
     /// </summary>
-    protected HygroLogMeasurement.ProbeType ConvertProbeType(FlexInputType type)
+    protected HygroLogMeasurement.ProbeType ConvertProbeType(FlexInputType type, HygroLogMeasurement.ProbeType current)
     {
+        if (ConvertProbeType(current) == type) return current;
         switch (type)
         {
             case FlexInputType.Analog:

@@ -171,13 +171,13 @@ public class FlexWebProperties_HTS3 : FlexWebProperties_Base
     public override void PutDeviceProperties(FlexProperties prop)
     {
         // write Source Properties
-        prop.ProbeSettings[0].Type = ConvertProbeType(Input1Type);
+        prop.ProbeSettings[0].Type = ConvertProbeType(Input1Type, prop.ProbeSettings[0].Type);
         prop.ProbeSettings[0].LowVoltage = Input1RangeLow;
         prop.ProbeSettings[0].HighVoltage = Input1RangeHigh;
         prop.ProbeSettings[0].LowRange = Input1ScaleLow;
         prop.ProbeSettings[0].HighRange = Input1ScaleHigh;
 
-        prop.ProbeSettings[1].Type = ConvertProbeType(Input2Type);
+        prop.ProbeSettings[1].Type = ConvertProbeType(Input2Type, prop.ProbeSettings[1].Type);
         prop.ProbeSettings[1].LowVoltage = Input2RangeLow;
         prop.ProbeSettings[1].HighVoltage = Input2RangeHigh;
         prop.ProbeSettings[1].LowRange = Input2ScaleLow;

@@ -43,11 +43,12 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
             }
         }
         /// <summary>
-        /// Analog maps back only to AnalogPt100, so this is not the exact inverse of the method
-        /// above.
+        /// An input whose type is unchanged keeps the device's own probe type. A changed input
+        /// gets Analog back as AnalogPt100, so this is not the exact inverse of the method above.
         /// </summary>
-        protected RoDevicePortable.Driver.HygroLog.HygroLogMeasurement.ProbeType ConvertProbeType(HLNTInputType_DigitalAnalog type)
+        protected RoDevicePortable.Driver.HygroLog.HygroLogMeasurement.ProbeType ConvertProbeType(HLNTInputType_DigitalAnalog type, RoDevicePortable.Driver.HygroLog.HygroLogMeasurement.ProbeType current)
         {
+            if (ConvertProbeType(current) == type) return current;
             switch (type)
             {
                 case HLNTInputType_DigitalAnalog.Analog:

@@ -181,28 +181,28 @@ namespace AlleRen.Model.Monitoring.HygroLogNTF
         public override void PutDeviceProperties(HLNTProperties prop)
         {
             // Write input 4 (index 3)
-            prop.ProbeSettings[3].Type = ConvertProbeType(Input4Type);
+            prop.ProbeSettings[3].Type = ConvertProbeType(Input4Type, prop.ProbeSettings[3].Type);
             prop.ProbeSettings[3].LowVoltage = Input4RangeLow;
             prop.ProbeSettings[3].HighVoltage = Input4RangeHigh;
             prop.ProbeSettings[3].LowRange = Input4ScaleLow;
             prop.ProbeSettings[3].HighRange = Input4ScaleHigh;
 
             // Write input 5 (index 4)
-            prop.ProbeSettings[4].Type = ConvertProbeType(Input5Type);
+            prop.ProbeSettings[4].Type = ConvertProbeType(Input5Type, prop.ProbeSettings[4].Type);
             prop.ProbeSettings[4].LowVoltage = Input5RangeLow;
             prop.ProbeSettings[4].HighVoltage = Input5RangeHigh;
             prop.ProbeSettings[4].LowRange = Input5ScaleLow;
             prop.ProbeSettings[4].HighRange = Input5ScaleHigh;
 
             // Write input 6 (index 5)
-            prop.ProbeSettings[5].Type = ConvertProbeType(Input6Type);
+            prop.ProbeSettings[5].Type = ConvertProbeType(Input6Type, prop.ProbeSettings[5].Type);
             prop.ProbeSettings[5].LowVoltage = Input6RangeLow;
             prop.ProbeSettings[5].HighVoltage = Input6RangeHigh;
             prop.ProbeSettings[5].LowRange = Input6ScaleLow;
             prop.ProbeSettings[5].HighRange = Input6ScaleHigh;
 
             // Write input 7 (index 6)
-            prop.ProbeSettings[6].Type = ConvertProbeType(Input7Type);
+            prop.ProbeSettings[6].Type = ConvertProbeType(Input7Type, prop.ProbeSettings[6].Type);
             prop.ProbeSettings[6].LowVoltage = Input7RangeLow;
             prop.ProbeSettings[6].HighVoltage = Input7RangeHigh;
             prop.ProbeSettings[6].LowRange = Input7ScaleLow;
