@@ -326,8 +326,7 @@ public class MeasureDeviceHLNT : BaseDevice
     public AdjustCommandResult ReadAdjustInfoTempPT100(byte probeIndex)
     {
         // PT100 info is built locally, not read from the probe. It reports one user adjustment
-        // with reference 0 and a single acquired slot, while AcquiredCount counts stored points of
-        // all probes.
+        // with reference 0 and a single acquired slot, which holds this probe's stored point.
         AdjustInfoDataHC2Temp info = new()
         {
             Status = AdjustStatus.Success,
@@ -337,7 +336,7 @@ public class MeasureDeviceHLNT : BaseDevice
             UserAdjustCount = 255,
             UserAdjustDate = default(DateTime),
             UserAdjustRefs = new float[1],
-            AcquiredCount = (byte)_acqData.Count,
+            AcquiredCount = (byte)(_acqData.ContainsKey(probeIndex) ? 1 : 0),
             Acquired = Enumerable.Range(0, 1).Select(x => new AcquiredItem()).ToArray()
         };
 
@@ -357,8 +356,11 @@ public class MeasureDeviceHLNT : BaseDevice
     public AdjustCommandResult AcquireTempPT100(DeviceBase dev, byte probeIndex, float refValue, float measValue)
     {
         // One acquired point per probe index is allowed. A second acquire for the same probe
-        // before delete or adjust throws from Dictionary.Add.
-        _acqData.Add(probeIndex, new AcquiredItem { Time = DateTime.Now, Reference = refValue, Measured = measValue });
+        // before delete or adjust is rejected.
+        if (!_acqData.TryAdd(probeIndex, new AcquiredItem { Time = DateTime.Now, Reference = refValue, Measured = measValue }))
+        {
+            return AdjustCommandResult.Error(RfAdjustCommand.Acquire, AdjustStatus.Error);
+        }
 
         AdjustCommandResult acqInfo = ReadAdjustInfoTempPT100(probeIndex);
         if (acqInfo is not null)
@@ -371,18 +373,17 @@ public class MeasureDeviceHLNT : BaseDevice
 
     public AdjustCommandResult AdjustTempPT100(DeviceBase dev, byte probeIndex)
     {
-        // Adjustment runs only with exactly one stored point. Only its reference is sent, not the
-        // stored measured value. With zero points or several, nothing is written and the current
-        // info is returned. A failed write keeps the point and returns an error.
-        if (_acqData.Count == 1)
+        // Adjustment runs only with this probe's stored point. Only its reference is sent, not the
+        // stored measured value. Without a point, nothing is written and the current info is
+        // returned. A failed write keeps the point and returns an error.
+        if (_acqData.TryGetValue(probeIndex, out AcquiredItem acqItem))
         {
-            AcquiredItem acqItem = _acqData.First().Value;
             Code code = DoAdjustPT100(dev, acqItem.Reference);
             if (code != Code.NoError)
             {
                 return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
             }
-            _acqData.Clear();
+            _acqData.Remove(probeIndex);
         }
 
         Task.Delay(1000);
