@@ -91,8 +91,9 @@ namespace AlleRen.Model.Monitoring.OEMDevices
         public override PropertyCommandResult ReadProperties()
         {
             // Refreshes the cached input types from the module before serializing, so the answer
-            // reflects the device. At least four types are expected.
+            // reflects the device. At least four types are expected; a failed read is an error.
             byte[] types = Driver.ReadInputTypes();
+            if (types == null) return PropertyCommandResult.Error();
             _properties.Probes[0].inputType = types[0];
             _properties.Probes[1].inputType = types[1];
             _properties.Probes[2].inputType = types[2];
@@ -104,7 +105,8 @@ namespace AlleRen.Model.Monitoring.OEMDevices
         public override PropertyCommandResult WriteProperties(byte[] data)
         {
             // The incoming block replaces the cached types first. The same four types are then
-            // written to the module, and the answer is the re-serialized cache.
+            // written to the module, and the answer is the re-serialized cache, or an error when
+            // the module refused a type.
             _properties.DeserializeReadAnswer(data);
 
             byte input1 = _properties.Probes[0].inputType;
@@ -113,7 +115,7 @@ namespace AlleRen.Model.Monitoring.OEMDevices
             byte input4 = _properties.Probes[3].inputType;
             byte[] types = { input1, input2, input3, input4 };
 
-            Driver.WriteInputTypes(types);
+            if (!Driver.WriteInputTypes(types)) return PropertyCommandResult.Error();
 
             return PropertyCommandResult.Success(_properties.SerializeWriteParameter());
         }
