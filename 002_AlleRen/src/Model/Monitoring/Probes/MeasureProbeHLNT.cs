@@ -76,13 +76,12 @@ namespace AlleRen.Model.Monitoring.Probes
 
         case HygroLogMeasurement.ProbeType.HortHumi:
           if (!Values.Contains(_value1)) Values.Insert(0, _value1);
-          if (!Values.Contains(_value2)) Values.Add(_value2);
-          _value1.Type = MeasurePointType.Unknown;
+          if (Values.Contains(_value2)) Values.Remove(_value2);
+          _value1.Type = MeasurePointType.Humidity;
           _value1.Value = CheckValidGetValue(probeData.Value1, probeData.Value1Status);
-          _value2.Type = MeasurePointType.Temperature;
-          _value2.Value = CheckValidGetValue(probeData.Value1, probeData.Value1Status);
-          // Only _value2 can carry flags here, and it takes its simulator flag from HumiSimulator.
-          SetValueAlarmFlags(false, true, probeData.SensorQualityAlarm, false, probeData.HumiSimulator);
+          _value2.Type = MeasurePointType.Unknown;
+          _value2.Value = float.NaN;
+          SetValueAlarmFlags(true, false, probeData.SensorQualityAlarm, probeData.HumiSimulator, false);
           break;
         default:
           if (Values.Contains(_value1)) Values.Remove(_value1);
