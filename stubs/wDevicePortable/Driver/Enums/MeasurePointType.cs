@@ -19,6 +19,7 @@ namespace wDevicePortable.Driver.Enums
         ParticleCounter = 10,
         ParticlesGe05μm = 11,
         Thermometer = 12,
+        DigitalInput = 13,
 
         None = 100,
         Undefined = 101,

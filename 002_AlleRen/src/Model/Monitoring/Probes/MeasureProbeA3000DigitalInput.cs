@@ -10,7 +10,7 @@ namespace AlleRen.Model.Monitoring.Probes
 
     public MeasureProbeA3000DigitalInput()
     {
-      _digIn = new MeasureValue { Type = MeasurePointType.SurfaceTemperature };
+      _digIn = new MeasureValue { Type = MeasurePointType.DigitalInput };
     }
 
     /// <summary>
