@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using wDevicePortable.PortDriver;
@@ -67,7 +68,7 @@ namespace wExtDriverPortable.Generator
         {
             float result = float.NaN;
             var par = GetNumberString(value);
-            float.TryParse(par, out result);
+            float.TryParse(par, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
             return result;
         }
 
@@ -96,7 +97,7 @@ namespace wExtDriverPortable.Generator
             value = value < -40 ? -40 : value;
             value = value > 200 ? 200 : value;
 
-            string set = "s=" + value.ToString();
+            string set = "s=" + value.ToString(CultureInfo.InvariantCulture);
             Tranceive(set, 1000);
             TempSetpoint = value;
         }
