@@ -7,6 +7,7 @@ using AlleRen.Model.Monitoring.Probes;
 using RoDevicePortable.Driver.A3000;
 using RoDevicePortable.Driver.HygroLog;
 using RoDevicePortable.Driver.HygroLog.HygroFlex;
+using RoDevicePortable.Driver.HygroLog.HygroLogNT;
 using wDevicePortable.Driver.Enums;
 using Xunit;
 
@@ -29,10 +30,12 @@ namespace AlleRen.Tests
             var file = Path.Combine(Directory.CreateTempSubdirectory("rodevice-").FullName, "devices.json");
             File.WriteAllText(file, "[" + string.Join(",", new[] { 11, 12, 13, 14, 15 }.Select(Hp23)) + "," +
                                     string.Join(",", new[] { 21, 22, 23 }.Select(Logger)) + "," +
-                                    string.Join(",", new[] { 24, 25 }.Select(InputLogger)) + "," + FlexLogger + "]");
+                                    string.Join(",", new[] { 24, 25 }.Select(InputLogger)) + "," + FlexLogger + "," + OptionLogger + "]");
             Environment.SetEnvironmentVariable("RODEVICE_STANDIN_FILE", file);
             File.WriteAllText(file, File.ReadAllText(file).TrimEnd(']') + "," + Single(31, "HP23", "TemperatureProbe") + "," +
-                                    Single(32, "PF4", "PressureProbe") + "," + Single(33, "PF5", "PressureProbe") + "]");
+                                    Single(32, "PF4", "PressureProbe") + "," + Single(33, "PF5", "PressureProbe") + "," +
+                                    Single(34, "CRP1", "PressureProbe") + "," + Single(35, "CRP1", "PressureProbe") + "," +
+                                    Single(36, "HP23", "TemperatureProbe").Replace("\"Probe\":", "\"DigitalInputs\": [ { \"Value\": 1 } ], \"Probe\":") + "]");
         }
 
         private static string Hp23(int address) => $$"""
@@ -72,6 +75,15 @@ namespace AlleRen.Tests
         private const string FlexLogger = $$"""
             { "Port": "{{Host}}:2101", "Address": 26, "Family": "HygroFlex", "HygroLogMeasurement": { "SerialNumber": "203026" },
               "FlexProperties": { "FirmwareRelease": "1.0", "SysDACBits": 1, "ProbeSettings": [ {}, {} ] } }
+            """;
+
+        // Analog voltage on input 4 (behind the digital/analog option), two PT100 inputs and a horticulture humidity input.
+        private const string OptionLogger = $$"""
+            { "Port": "{{Host}}:2101", "Address": 27, "Family": "HygroLogNTF",
+              "HygroLogMeasurement": { "SerialNumber": "203027", "Probes": [ { "Type": "PT100", "Value1": 20 }, { "Type": "PT100", "Value1": 21 },
+                                                                           { "Type": "HortHumi", "Value1": 55.5 } ] },
+              "HLNTStatus": { "FirmwareRelease": "V2.10", "OptionType": "DigitalAnalog" },
+              "HLNTProperties": { "ProbeSettings": [ {}, {}, {}, { "Type": "AnalogVolt" }, {}, {}, {} ] } }
             """;
 
         private static MeasureDeviceA3000 Transmitter(int address, int interval = 60) =>
@@ -142,9 +154,46 @@ namespace AlleRen.Tests
             Update(dev);
 
             var acquired = dev.Acquire(10, MeasurePointType.Temperature, 20f, true);
+            var again = dev.Acquire(10, MeasurePointType.Temperature, 21f, true);
             var adjusted = dev.Adjust(10, MeasurePointType.Temperature, true, true, DateTime.UtcNow);
 
-            Assert.Equal((AdjustStatus.Success, AdjustStatus.Success), (acquired.Status, adjusted.Status));
+            Assert.Equal((AdjustStatus.Success, AdjustStatus.Error, AdjustStatus.Success), (acquired.Status, again.Status, adjusted.Status));
+        }
+
+        [Fact]
+        public void AdjustPT100_OnTwoProbes_EachKeepsItsOwnPoint()
+        {
+            var dev = HygroLog(27);
+            Update(dev);
+            var otherInfo = dev.ReadAdjustInfo(1, MeasurePointType.Temperature).Data;
+
+            var acquired = dev.Acquire(0, MeasurePointType.Temperature, 20f, true);
+            Assert.Equal(otherInfo, dev.ReadAdjustInfo(1, MeasurePointType.Temperature).Data);
+            dev.Adjust(1, MeasurePointType.Temperature, true, true, DateTime.UtcNow);
+
+            Assert.Equal(acquired.Data, dev.ReadAdjustInfo(0, MeasurePointType.Temperature).Data);
+            dev.DeleteAcquired(0, MeasurePointType.Temperature, 0, false);
+        }
+
+        [Fact]
+        public void WriteProperties_LoggerAnalogInput_KeepsItsProbeType()
+        {
+            var dev = HygroLog(27);
+            Update(dev);
+            var web = new HLNTWebProperties_OptionDigitalAnalog { FirmwareVersion = "V2.10" };
+            web.DeserializeReadAnswer(dev.ReadProperties().Data);
+            web.Input4ScaleHigh = 50f;
+
+            Assert.True(dev.WriteProperties(web.SerializeWriteParameter()).Status);
+            Assert.Equal(HygroLogMeasurement.ProbeType.AnalogVolt, dev.ReadSpecific<HLNTProperties>(true).ProbeSettings[3].Type);
+        }
+
+        [Fact]
+        public void Update_HortHumiProbe_IsHumidityOnly()
+        {
+            var dev = HygroLog(27);
+            Update(dev);
+            Assert.Equal(new[] { (MeasurePointType.Humidity, 55.5f) }, dev.Probes[2].Values.Select(v => (v.Type, v.Value)));
         }
 
         [Fact]
@@ -160,6 +209,7 @@ namespace AlleRen.Tests
 
             Assert.True(written.Status);
             Assert.Equal(web.SerializeWriteParameter(), written.Data);
+            Assert.Equal(HygroLogMeasurement.ProbeType.Analog, dev.ReadSpecific<FlexProperties>(true).ProbeSettings[0].Type);   // the older analog type stays
         }
 
         [Fact]
@@ -245,6 +295,39 @@ namespace AlleRen.Tests
             var dev = Transmitter(31);
             Update(dev);
             Assert.Equal(new[] { (MeasurePointType.Temperature, 21.5f) }, dev.Probes[0].Values.Select(v => (v.Type, v.Value)));
+        }
+
+        [Fact]
+        public void Update_DigitalInput_IsTypedDigitalInput()
+        {
+            var dev = Transmitter(36);
+            Update(dev);
+            Assert.Equal(new[] { (MeasurePointType.DigitalInput, 1f) }, dev.Probes[1].Values.Select(v => (v.Type, v.Value)));
+        }
+
+        [Fact]
+        public void AdjustDiffPressure_Crp_EachDeviceKeepsItsOwnPoint()
+        {
+            var first = Transmitter(34);
+            var second = Transmitter(35);
+            Update(first);
+            Update(second);
+
+            Assert.Equal(AdjustStatus.Success, first.Acquire(0, MeasurePointType.DifferentialPressure, 1f, false).Status);
+            Assert.Equal(AdjustStatus.Success, second.Acquire(0, MeasurePointType.DifferentialPressure, 2f, false).Status);
+            first.DeleteAcquired(0, MeasurePointType.DifferentialPressure, 0, false);
+            second.DeleteAcquired(0, MeasurePointType.DifferentialPressure, 0, false);
+        }
+
+        [Fact]
+        public void Properties_Datexel8014_WithoutModule_AreAnError()
+        {
+            string address;
+            using (var module = new ModbusInputModule()) address = module.Address;
+            var dev = new MeasureDeviceDatexel8014(4, 60, [0], "TCP", address, 1, null);
+
+            Assert.False(dev.ReadProperties().Status);
+            Assert.False(dev.WriteProperties(new MeasureDeviceDatexel8014.DatExcel8014Properties().SerializeWriteParameter()).Status);
         }
 
         [Fact]

@@ -221,6 +221,22 @@ public class TextDriverTests
     }
 
     [Fact]
+    public void HartBath7103_reads_and_sends_a_decimal_point_on_a_host_with_decimal_commas()
+    {
+        using var dev = FakeDevice.Text(r => r == "t\r" ? "t:  25.03 C\r" : "\r");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var b = new HartBath7103(Tcp, dev.Address);
+            Assert.Equal(25.03f, b.ReadTemp());
+            b.SetTemp(37.5f);
+            Assert.True(dev.Received("s=37.5\r"));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void TTI2050_sets_and_checks_the_frequency()
     {
         string freq = "0";
