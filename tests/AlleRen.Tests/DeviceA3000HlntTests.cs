@@ -170,6 +170,7 @@ namespace AlleRen.Tests
             var acquired = dev.Acquire(0, MeasurePointType.Temperature, 20f, true);
             Assert.Equal(otherInfo, dev.ReadAdjustInfo(1, MeasurePointType.Temperature).Data);
             dev.Adjust(1, MeasurePointType.Temperature, true, true, DateTime.UtcNow);
+            dev.DeleteAcquired(1, MeasurePointType.Temperature, 0, false);
 
             Assert.Equal(acquired.Data, dev.ReadAdjustInfo(0, MeasurePointType.Temperature).Data);
             dev.DeleteAcquired(0, MeasurePointType.Temperature, 0, false);

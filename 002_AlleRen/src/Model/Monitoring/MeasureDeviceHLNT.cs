@@ -239,7 +239,7 @@ public class MeasureDeviceHLNT : BaseDevice
                 HygroLogMeasurement meas = ReadSpecific<HygroLogMeasurement>(false);
                 if (ConvertProbes(meas.Probes)[probeIndex].Type == HygroLogMeasurement.ProbeType.PT100)
                 {
-                    return DeleteAcquiredTempPT100(dev, ptIdx);
+                    return DeleteAcquiredTempPT100(dev, probeIndex);
                 }
 
                 return HygroClipFunctionsAdjust.DeleteAcquiredTemp(dev, ptIdx, returnAdjustInfos);
@@ -398,13 +398,13 @@ public class MeasureDeviceHLNT : BaseDevice
 
     public AdjustCommandResult AcquireAdjustTempPT100(DeviceBase dev, byte probeIndex, float refValue)
     {
-        // Adjusts directly with the given reference and discards any stored points, acquired or
-        // not. A failed write keeps them and returns an error.
+        // Adjusts directly with the given reference and discards this probe's stored point. A
+        // failed write keeps it and returns an error.
         if (DoAdjustPT100(dev, refValue) != Code.NoError)
         {
             return AdjustCommandResult.Error(RfAdjustCommand.Adjust, AdjustStatus.Error);
         }
-        _acqData.Clear();
+        _acqData.Remove(probeIndex);
 
         Task.Delay(1000);
         AdjustCommandResult info = ReadAdjustInfoTempPT100(probeIndex);
@@ -420,7 +420,7 @@ public class MeasureDeviceHLNT : BaseDevice
     {
         if (_acqData.Count > 0)
         {
-            _acqData.Clear();
+            _acqData.Remove(probeIndex);
         }
 
         AdjustCommandResult info = ReadAdjustInfoTempPT100(probeIndex);
