@@ -190,14 +190,6 @@ namespace AlleRen.Tests
         }
 
         [Fact]
-        public void Update_HortHumiProbe_IsHumidityOnly()
-        {
-            var dev = HygroLog(27);
-            Update(dev);
-            Assert.Equal(new[] { (MeasurePointType.Humidity, 55.5f) }, dev.Probes[2].Values.Select(v => (v.Type, v.Value)));
-        }
-
-        [Fact]
         public void WriteProperties_FlexOutputStage_IsStoredOnDevice()
         {
             var dev = HygroLog(26);
@@ -290,20 +282,15 @@ namespace AlleRen.Tests
             Assert.Equal(0, info[53]);
         }
 
-        [Fact]
-        public void Update_TemperatureProbe_IsTypedTemperature()
+        [Theory]
+        [InlineData(true, 31, 0, MeasurePointType.Temperature, 21.5f)]     // temperature probe
+        [InlineData(true, 36, 1, MeasurePointType.DigitalInput, 1f)]       // digital input
+        [InlineData(false, 27, 2, MeasurePointType.Humidity, 55.5f)]       // horticulture humidity probe, one value
+        public void Update_Probe_IsTypedByWhatItMeasures(bool transmitter, int address, int probeIndex, MeasurePointType type, float value)
         {
-            var dev = Transmitter(31);
+            BaseDevice dev = transmitter ? Transmitter(address) : HygroLog(address);
             Update(dev);
-            Assert.Equal(new[] { (MeasurePointType.Temperature, 21.5f) }, dev.Probes[0].Values.Select(v => (v.Type, v.Value)));
-        }
-
-        [Fact]
-        public void Update_DigitalInput_IsTypedDigitalInput()
-        {
-            var dev = Transmitter(36);
-            Update(dev);
-            Assert.Equal(new[] { (MeasurePointType.DigitalInput, 1f) }, dev.Probes[1].Values.Select(v => (v.Type, v.Value)));
+            Assert.Equal(new[] { (type, value) }, dev.Probes[probeIndex].Values.Select(v => (v.Type, v.Value)));
         }
 
         [Fact]
